@@ -300,6 +300,6 @@ public static class AlanGirdisi
         "ucte" => AlanGenisligi.Ucte,
         "ceyrek" => AlanGenisligi.Ceyrek,
         "ikiucte" => AlanGenisligi.IkiUcte,
-        _ => a.Tip is "uzunmetin" or "coklusecim" ? AlanGenisligi.Tam : AlanGenisligi.Yari
+        _ => a.Tip is "uzunmetin" or "coklusecim" ? AlanGenisligi.Tam : AlanGenisligi.Yarim
     };
 }

@@ -44,11 +44,11 @@ public interface IGezinmeHedefi
 
 public interface IGirisHizmeti
 {
-    string GirisYap(string kullaniciAdi, string sifre);
-    string SonKullaniciAdi { get; }
+    string? GirisYap(string kullaniciAdi, string sifre);
+    string? SonKullaniciAdi { get; }
     string FirmaAdi { get; }
-    string YoneticiKullaniciAdi { get; }
-    string YoneticiSifresiniDegistir(string yeniSifre);
+    string? YoneticiKullaniciAdi { get; }
+    string? YoneticiSifresiniDegistir(string yeniSifre);
 }
 
 public interface IGuncellemeHizmeti
@@ -62,9 +62,9 @@ public interface IGuncellemeHizmeti
 public interface IKurulumHizmeti
 {
     bool VeriVar { get; }
-    KurulumBilgisi MevcutBilgiler { get; }
-    BulutKlasoru BulutKlasoru { get; }
-    string Tamamla(KurulumBilgisi bilgi);
+    KurulumBilgisi? MevcutBilgiler { get; }
+    BulutKlasoru? BulutKlasoru { get; }
+    string? Tamamla(KurulumBilgisi bilgi);
 }
 
 public interface IRaporGezginHedefi

@@ -8,9 +8,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CY.Belge;
-using CY.Lisans;
-using CY.Veri;
+using ALMERO.Belge;
+using ALMERO.Lisans;
+using ALMERO.Veri;
 using Microsoft.Data.Sqlite;
 
 namespace ALMERO.Arayuz;
@@ -79,7 +79,7 @@ public static class EkranGoruntusuModu
         string on = koyu ? "koyu-" : string.Empty;
         StringBuilder gunluk = new StringBuilder();
         int hata = 0;
-        var lisansHizmeti = new CY.Lisans.LisansHizmeti(sektor.Marka.UrunKodu, yollar.Kok);
+        var lisansHizmeti = new ALMERO.Lisans.LisansHizmeti(sektor.Marka.UrunKodu, yollar.Kok);
         var lisansArayuz = new LisansArayuzHizmeti(lisansHizmeti);
         var giris = new GirisArayuzHizmeti(app);
         string Yol(string ad) => Path.Combine(klasor, on + ad + ".png");
@@ -116,7 +116,7 @@ public static class EkranGoruntusuModu
             if (varlik.KalemUst != null) continue;
             if (varlik.SaltOkunur) continue;
             // With no records, ilk is null and the form opens empty for a new record.
-            CY.Veri.Kayit? ilk = app.Listele(vk, limit: 1).FirstOrDefault();
+            ALMERO.Veri.Kayit? ilk = app.Listele(vk, limit: 1).FirstOrDefault();
             await Cek("form-" + vk, () =>
             {
                 KayitFormu f = KayitFormu.Olustur(app, vk, ilk?.Id);
@@ -161,7 +161,7 @@ public static class EkranGoruntusuModu
         {
             // The dashboard is captured through PencereyiYakala because it opens the shell window.
             // Every later CekK shot reuses the same open shell and only navigates it.
-            await EkranYakalayici.PencereyiYakala(kabuk, Yol("pano"), 1200, _ => { kabuk.Git("panel"); return Task.CompletedTask; }, cokluKare: false);
+            await EkranYakalayici.PencereyiYakala(kabuk, Yol("pano"), 1200, _ => { kabuk.Git("panel"); return Task.CompletedTask; }, kapat: false);
             gunluk.AppendLine("tamam  " + on + "pano");
 
             // Yan menüdeki tüm listeler (görünüm).
@@ -244,10 +244,10 @@ public static class EkranGoruntusuModu
             {
                 try
                 {
-                    Func<CY.Veri.Kayit, Uygulama, bool>? kosul = app.Davranis.BelgeKosuluFn(bk);
+                    Func<ALMERO.Veri.Kayit, Uygulama, bool>? kosul = app.Davranis.BelgeKosuluFn(bk);
                     // Searches the first 200 records for one that meets the document's condition.
                     // A document with no condition takes the first record.
-                    CY.Veri.Kayit? ek = app.Listele(bt.Varlik, limit: 200).FirstOrDefault(k => kosul == null || kosul(k, app));
+                    ALMERO.Veri.Kayit? ek = app.Listele(bt.Varlik, limit: 200).FirstOrDefault(k => kosul == null || kosul(k, app));
                     if (ek == null) { gunluk.AppendLine("atlandı belge-" + bk + ": örnek veride uygun kayıt yok"); continue; }
                     IReadOnlyList<string> sayfalar = BelgeServisi.Belge(app, bk, bt.Varlik, ek.Id).SayfaGorselleri(klasor, "belge-" + bk, 100);
                     // Only the first two pages of each document are kept as samples.
@@ -258,11 +258,11 @@ public static class EkranGoruntusuModu
             }
 
             // Kayıt dökümü: ilk yazdırılabilir kalemli varlığın örnek kaydından.
-            CY.Veri.VarlikTanim? ilkKalemli = app.Tanim.Varliklar.Values.FirstOrDefault(v => v.Kalemler != null && v.Yazdir)
+            ALMERO.Veri.VarlikTanim? ilkKalemli = app.Tanim.Varliklar.Values.FirstOrDefault(v => v.Kalemler != null && v.Yazdir)
                                             ?? app.Tanim.Varliklar.Values.FirstOrDefault(v => v.KalemUst == null && v.Yazdir);
             if (ilkKalemli != null)
             {
-                CY.Veri.Kayit? k = app.Listele(ilkKalemli.Anahtar, limit: 1).FirstOrDefault();
+                ALMERO.Veri.Kayit? k = app.Listele(ilkKalemli.Anahtar, limit: 1).FirstOrDefault();
                 if (k != null)
                     try
                     {
@@ -297,12 +297,12 @@ public static class EkranGoruntusuModu
             : "1.1.0";
 
     /// <summary>Örnek aramaya karşılık gelen ilk anlamlı kelime (genel arama ekranı için).</summary>
-    private static string AramaOrnegi(CY.Veri.Uygulama app)
+    private static string AramaOrnegi(ALMERO.Veri.Uygulama app)
     {
         foreach (var (vk, v) in app.Tanim.Varliklar)
         {
             if (v.AraAlanlari.Count == 0 || v.KalemUst != null) continue;
-            CY.Veri.Kayit? k = app.Listele(vk, limit: 1).FirstOrDefault();
+            ALMERO.Veri.Kayit? k = app.Listele(vk, limit: 1).FirstOrDefault();
             if (k == null) continue;
             string gorunum = app.GorunumAdi(vk, k);
             string? kelime = gorunum.Split(' ', StringSplitOptions.RemoveEmptyEntries)

@@ -14,7 +14,7 @@ public sealed class GenisTabloKabi : ScrollViewer
     private readonly Grid? _izgara;
     private readonly double _yildizEnAz;
 
-    internal GenisTabloKabi(UIElement icerik, Grid? izgara, double enAz, double yildizEnAz)
+    internal GenisTabloKabi(UIElement icerik, Grid? izgara, double enAz = 0, double yildizEnAz = 0)
     {
         Icerik = icerik;
         EnAz = Math.Max(0, enAz);

@@ -164,6 +164,9 @@ public class SayiAlani : GirdiAlani
         _bicimleniyor = false;
     }
 
+    /// <summary>Kutu boş ya da okunabilir bir sayı.</summary>
+    public bool GecerliMi => string.IsNullOrWhiteSpace(Kutu.Text) || Ayristir.Ondalik(Kutu.Text) is not null;
+
     /// <summary>En az (belirtilirse). Boşsa kenar denetimi yapılmaz.</summary>
     public decimal? EnAz { get; set; }
     /// <summary>En çok (belirtilirse). Boşsa kenar denetimi yapılmaz.</summary>

@@ -25,11 +25,11 @@ public sealed class KurulumBilgisi
     public string YoneticiAdi { get; set; } = string.Empty;
     public string KullaniciAdi { get; set; } = "yonetici";
     public string Sifre { get; set; } = string.Empty;
-    public string Telefon { get; set; }
-    public string Il { get; set; }
+    public string? Telefon { get; set; }
+    public string? Il { get; set; }
     public bool OrnekVeri { get; set; }
     public bool BulutYedegi { get; set; }
-    public string BulutKlasoru { get; set; }
+    public string? BulutKlasoru { get; set; }
 }
 
 public sealed record BulutKlasoru(string Ad, string Yol);
@@ -128,7 +128,7 @@ public sealed record HizliIslem(string Etiket, string Simge, Action Tikla);
 public sealed record YedekDurumu(YedekSeviyesi Seviye, string Baslik, string Aciklama)
 {
     /// <summary>Son yedek tarihinden «Yedek durumu» rozetini üretir:
-    /// 2 günden yeni Tam, 7 günden yeni İyi, daha eskisi ya da hiç yoksa Hata.</summary>
+    /// 2 günden yeni İyi, 7 günden yeni Uyarı, daha eskisi ya da hiç yoksa Hata.</summary>
     public static YedekDurumu SonYedektenUret(DateTime? sonYedek, bool bulutVar = false)
     {
         // A missing date always yields Hata with a prompt to back up now.
@@ -137,20 +137,14 @@ public sealed record YedekDurumu(YedekSeviyesi Seviye, string Baslik, string Aci
 
         TimeSpan fark = DateTime.Now - tarih;
         string baslik = bulutVar ? "Yedeklendi + bulut" : "Yedeklendi";
-        // Under 2 days gives 0 (Tam), under 7 gives 1 (Iyi), anything older gives 2 (Hata). A
-        // backup 3.5 days old is rated Iyi. A future date gives a negative span and counts as Tam.
+        // Under 2 days gives 0 (Iyi), under 7 gives 1 (Uyari), anything older gives 2 (Hata). A
+        // backup 3.5 days old is rated Uyari. A future date gives a negative span and counts as Iyi.
         int derece = fark.TotalDays < 2 ? 0 : fark.TotalDays < 7 ? 1 : 2;
-        // The int is cast straight to the enum, so Tam, Iyi and Hata must keep their order at the
+        // The int is cast straight to the enum, so Iyi, Uyari and Hata must keep their order at the
         // start of YedekSeviyesi. The cloud suffix is dropped once the backup counts as old.
         return new YedekDurumu((YedekSeviyesi)derece, derece == 2 ? "Yedek eski" : baslik,
             "Son: " + Bicim.Goreli(tarih));
     }
 }
-
-/// <summary>
-/// The order matters: SonYedektenUret casts 0, 1 and 2 to these values. Bilinmiyor is never
-/// produced by that method.
-/// </summary>
-public enum YedekSeviyesi { Tam, Iyi, Hata, Bilinmiyor }
 
 public sealed record KullaniciBilgisi(string AdSoyad, string Rol);

@@ -181,7 +181,7 @@ public sealed class KalemDuzenleyici : Border
             // records.
             if (kayit == null && varsayilanlar && VarsayilanVar(alan))
                 deger = _app.Motor.VarsayilanCoz(alan);
-            var hucre = AlanGirdisi.Olustur(_app, alan, deger, kompakt: true);
+            var hucre = AlanGirdisi.Olustur(_app, alan, deger, kalemHucresi: true);
             hucre.Girdi.Margin = new Thickness(4, 5, 4, 5);
             hucre.Girdi.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetRow(hucre.Girdi, y);

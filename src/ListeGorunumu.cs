@@ -51,7 +51,7 @@ public sealed partial class ListeGorunumu : UserControl, IYenilenebilir, IAramaH
         if (_t.Yazdir || app.Tanim.Belgeler.Values.Any(b => b.Varlik == varlik))
             _yazdirDugmesi = _arac.Ekle("Yazdır", "yazdir", YazdirMenusu);
         _arac.Ekle("Excel'e Aktar", "excel", ExceleAktar);
-        if (_yazabilir) _arac.Ekle("Excel'den Aktar", "yukle", () => Gezgin.Sayfa("__aktar", new j<string>(varlik)));
+        if (_yazabilir) _arac.Ekle("Excel'den Aktar", "yukle", () => Gezgin.Sayfa("__aktar", new { v = varlik }));
         // Edit, delete and print only apply to a selected row. Only the buttons actually created
         // are registered.
         _arac.SecimGerektirir([.. new[] { _duzenleDugmesi, _silDugmesi, _yazdirDugmesi }.Where(b => b != null).Select(b => b!)]);

@@ -3,15 +3,15 @@ using System.Linq;
 
 namespace ALMERO.Arayuz;
 
-/// <summary>Paketlenmiş uygulamanın kendi içindeki öz-testleri. Veri testleri CY.Veri.OzTest'te,
+/// <summary>Paketlenmiş uygulamanın kendi içindeki öz-testleri. Veri testleri ALMERO.Veri.OzTest'te,
 /// ekran testleri ArayuzTestleri'nde çalışır. Sonuç veri klasöründeki selftest-sonuc.txt'e yazılır.
 /// Çıkış: 1 başlatılamadı; aksi halde test sonucunun çıkış kodu.</summary>
 public static class OzTestModu
 {
-    public static int Calistir(System.Windows.Application wpf, CY.Veri.Sektor sektor, string[] args)
+    public static int Calistir(System.Windows.Application wpf, ALMERO.Veri.Sektor sektor, string[] args)
     {
         // Veri klasörü argümanla verilmişse o, değilse markanın varsayılan veri yolu kullanılır.
-        string k = CY.Veri.VeriYollari.VeriArgumani(args) ?? CY.Veri.VeriYollari.Coz(sektor.Marka.AsciiAd, null).Kok;
+        string k = ALMERO.Veri.VeriYollari.VeriArgumani(args) ?? ALMERO.Veri.VeriYollari.Coz(sektor.Marka.AsciiAd, null).Kok;
         // The folder may not exist on a fresh machine; both writes below would throw without it.
         Directory.CreateDirectory(k);
         string dosya = Path.Combine(k, "selftest-sonuc.txt");
@@ -21,13 +21,13 @@ public static class OzTestModu
         ALMERO.Arayuz.KayitIslemleri.Sessiz = true;
         Gezgin.Hedef = new SessizGezgin();
 
-        CY.Veri.OzTestSonucu s;
+        ALMERO.Veri.OzTestSonucu s;
         // Captured before the run so the report's date marks when testing began, not when it
         // finished.
         DateTime baslangic = DateTime.Now;
         try
         {
-            var baglami = new CY.Veri.OzTest(sektor)
+            var baglami = new ALMERO.Veri.OzTest(sektor)
             {
                 Ayrinti = args.Any(a => a.Equals("--ayrinti", StringComparison.OrdinalIgnoreCase)),
                 EkranTestleri = b => ArayuzTestleri.Ekranlar(b, sektor, marka),
