@@ -16,7 +16,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
     private DispatcherTimer? _rozetZamanlayici;
     private bool _bildirimBekliyor;
 
-    public ProgramOturumu(Sektor sektor, Uygulama app, MarkaBilgisi marka, ALMERO.Lisans.LisansHizmeti? lisans, ALMERO.Lisans.GuncellemeHizmeti? guncelleme)
+    public ProgramOturumu(Sektor sektor, Uygulama app, MarkaBilgisi marka, ALMERO.Lisans.LisansHizmeti? lisans = null, ALMERO.Lisans.GuncellemeHizmeti? guncelleme = null)
     {
         Sektor = sektor;
         App = app;
