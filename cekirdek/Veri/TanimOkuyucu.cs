@@ -17,7 +17,7 @@ public static partial class TanimOkuyucu
     };
 
     // Columns every table gets from the engine; a field may not take these names.
-    private static readonly string[] AyrilmisAlanlar = ["id", "olusturma", "guncelleme", "olusturan"];
+    private static readonly string[] AyrilmisAlanlar = ["id", "olusturma", "guncelleme", "olusturan_id"];
     private static readonly string[] Seviyeler = ["tam", "yaz", "oku", "yok"];
     private static readonly string[] PanoTipleri = ["sayi", "grafik", "liste", "ozel"];
     private static readonly string[] MenuTurleri = ["varlik", "sayfa", "rapor", "baglanti"];
