@@ -110,7 +110,7 @@ public static class Baslat
     internal static void DemoKur(Uygulama app, Sektor sektor)
     {
         var firma = (sektor as ArayuzSektoru)?.DemoFirmaAdi ?? ("Örnek " + (string.IsNullOrWhiteSpace(sektor.Marka.Sektor) ? "İşletme" : sektor.Marka.Sektor));
-        app.Kur(new KurulumBilgisi { Firma = firma, YoneticiAd = "Demo Yönetici", KullaniciAdi = "yonetici", Sifre = "Demo1234", Demo = app.Davranis.DemoFn is not null });
+        app.Kur(new Veri.KurulumBilgisi { Firma = firma, YoneticiAd = "Demo Yönetici", KullaniciAdi = "yonetici", Sifre = "Demo1234", Demo = app.Davranis.DemoFn is not null });
         app.AyarYaz("son_kullanici_adi", "yonetici");
     }
 

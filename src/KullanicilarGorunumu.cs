@@ -108,7 +108,7 @@ public sealed class KullanicilarGorunumu : UserControl, IYenilenebilir {
             // visible.
             foreach (var a in alanlar) a.HataGoster(null);
             try {
-                var id = _app.Kimlik.KullaniciKaydet(new KullaniciBilgisi {
+                var id = _app.Kimlik.KullaniciKaydet(new Veri.KullaniciBilgisi {
                     Ad = ad.Deger, KullaniciAdi = kadi.Deger, Eposta = eposta.Deger, Telefon = tel.Deger,
                     Rol = rol.SeciliDeger ?? "", Aktif = aktif.Deger, Sifre = sifre.Deger
                 }, _duzenlenen);

@@ -474,7 +474,8 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
             {
                 // Only data-folder and demo arguments are passed on. Each argument is wrapped in
                 // quotes, so paths with spaces survive.
-                IEnumerable<string> args = Environment.GetCommandLineArgs().Skip(1).Where(a => a.StartsWith("--veri", StringComparison.OrdinalIgnoreCase) || a == "--demo");
+                string[] tum = Environment.GetCommandLineArgs().Skip(1).ToArray();
+                IEnumerable<string> args = tum.Where((a, i) => a.StartsWith("--veri", StringComparison.OrdinalIgnoreCase) || a == "--demo" || (i > 0 && tum[i - 1].Equals("--veri", StringComparison.OrdinalIgnoreCase)));
                 Process.Start(new ProcessStartInfo(yol, string.Join(' ', args.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
             }
         }
