@@ -476,7 +476,7 @@ public static partial class TanimOkuyucu
         {
             JsonValueKind.Undefined or JsonValueKind.Null => null,
             JsonValueKind.String => E.GetString(),
-            JsonValueKind.Number => E.TryGetInt64(out var l) ? l : E.GetDecimal(),
+            JsonValueKind.Number => E.TryGetInt64(out var l) ? (object)l : E.GetDecimal(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Array => E.EnumerateArray().Select((x, i) => new Dugum(x, Yol + "." + i).Deger()).ToList(),
