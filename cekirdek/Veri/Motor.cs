@@ -370,8 +370,5 @@ public sealed partial class Motor
     }
 
     /// <summary>Sütun saklanıyor mu: alanlar (sanal olmayan), <c>id</c> ve sistem sütunları, kalem bağlantısı.</summary>
-    public bool KolonVar(VarlikTanim t, string kolon)
-        => kolon is "id" or Sutun.Olusturma or Sutun.Guncelleme or Sutun.Olusturan
-           || t.Alan(kolon) is { Sanal: false }
-           || kolon == t.KalemBaglanti;
+    public bool KolonVar(VarlikTanim t, string kolon) => Sema.SutunVar(t, kolon);
 }
