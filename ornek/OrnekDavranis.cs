@@ -1,3 +1,4 @@
+using ALMERO.Belge;
 using ALMERO.Veri;
 
 namespace ALMERO.Ornek;
@@ -10,6 +11,8 @@ public static class OrnekDavranis
     public static void Kur(Davranis d)
     {
         d.Demo(OrnekVeri)
+         .Belge("fatura", FaturaBelgesi)
+         .Belge("makbuz", MakbuzBelgesi)
          .BelgeKosulu("fatura", (k, _) => k.Metin("durum") != "iptal")
          .Varsayilan("fatura_kalem", "garanti", (_, _) => DateTime.Today.AddYears(1))
          .Rapor("borclular", (app, _) => Borclular(app));
@@ -18,6 +21,50 @@ public static class OrnekDavranis
     /// <summary>Bakiyesi artıda olan müşteriler, en borçlu önce.</summary>
     public static List<Kayit> Borclular(Uygulama app)
         => app.Db.Satirlar("SELECT * FROM musteri WHERE bakiye > 0 ORDER BY bakiye DESC, id");
+
+    /// <summary>Fatura: müşteri ve fatura kutuları, kalem tablosu, toplamlar, imzalar.</summary>
+    public static void FaturaBelgesi(object yazici, Kayit f, Uygulama app)
+    {
+        var b = (BelgeYazici)yazici;
+        var t = app.Varlik("fatura");
+        string G(string alan) => Deger(t, f, alan, app);
+        var simge = Alan.ParaSimgesi(t.Alanlar["toplam"], f);
+
+        var kutular = b.Kutular("Sayın", "Fatura bilgileri");
+        if (app.Bul("musteri", f.Tam("musteri")) is { } m)
+        {
+            var mt = app.Varlik("musteri");
+            kutular[0].Paragraf("**" + Deger(mt, m, "ad", app) + "**");
+            kutular[0].Paragraf(Deger(mt, m, "adres", app));
+            kutular[0].TanimTablosu([("VKN/TCKN", Deger(mt, m, m.Metin("tur") == "kurumsal" ? "vkn" : "tckn", app)), ("Telefon", Deger(mt, m, "telefon", app))], 1);
+        }
+        kutular[1].TanimTablosu([("Fatura No", G("no")), ("Tarih", G("tarih")), ("Vade", G("vade")), ("Durum", G("durum"))], 1);
+
+        var kt = app.Varlik("fatura_kalem");
+        var satirlar = app.Kalemler("fatura", f.Id).Select(k => (IReadOnlyList<string?>)
+        [
+            Deger(kt, k, "urun", app), Deger(kt, k, "miktar", app),
+            Tr.ParaBicim(Cevir.Ondalik(k["birim_fiyat"]), simge), Tr.ParaBicim(Cevir.Ondalik(k["tutar"]), simge),
+        ]);
+        b.Bolum("Kalemler");
+        b.Tablo(["Ürün / hizmet", "Miktar", "Birim fiyat", "Tutar"], satirlar, [1, 2, 3], null, [4f, 1.2f, 1.6f, 1.6f]);
+        b.Toplamlar([("Ara toplam", G("ara_toplam")), ("KDV " + G("kdv_orani"), G("kdv")), ("Genel toplam", G("toplam"))]);
+        if (f.MetinVeyaNull("aciklama") is not null) b.UzunMetin("Açıklama", G("aciklama"));
+        b.Imzalar("Teslim eden", "Teslim alan");
+    }
+
+    /// <summary>Tahsilat makbuzu.</summary>
+    public static void MakbuzBelgesi(object yazici, Kayit o, Uygulama app)
+    {
+        var b = (BelgeYazici)yazici;
+        var t = app.Varlik("odeme");
+        b.TanimTablosu(new[] { "musteri", "tarih", "tutar", "yontem", "fatura", "aciklama" }.Select(a => (t.Alanlar[a].Etiket, Deger(t, o, a, app))), 2);
+        b.Paragraf($"Yukarıda yazılı **{Deger(t, o, "tutar", app)}** tutarındaki ödeme tahsil edilmiştir.");
+        b.Imzalar("Ödeyen", "Tahsil eden");
+    }
+
+    private static string Deger(VarlikTanim t, Kayit k, string alan, Uygulama app)
+        => Alan.Goster(t.Alanlar[alan], k[alan], app, k) is { Length: > 0 } s ? BelgeBicim.Kacis(s) : "—";
 
     private static readonly string[] Adlar = ["Ayşe", "Mehmet", "Zeynep", "Ali", "Elif", "Mustafa", "Fatma", "Emre", "Selin", "Burak", "Deniz", "Hakan"];
     private static readonly string[] Soyadlar = ["Yılmaz", "Kaya", "Demir", "Şahin", "Çelik", "Öztürk", "Aydın", "Arslan", "Doğan", "Kılıç"];
@@ -153,11 +200,12 @@ public static class OrnekDavranis
 
             // An advance payment leaves one customer owed money: a negative balance.
             var avans = musteriler[1];
+            var avansTutari = bakiye[avans] + 2500m;
             Ekle("odeme", bugun.AddDays(-4), new()
             {
-                ["musteri"] = avans, ["tarih"] = bugun.AddDays(-4), ["tutar"] = 2500m, ["yontem"] = "havale", ["aciklama"] = "Avans",
+                ["musteri"] = avans, ["tarih"] = bugun.AddDays(-4), ["tutar"] = avansTutari, ["yontem"] = "havale", ["aciklama"] = "Avans",
             });
-            bakiye[avans] -= 2500m;
+            bakiye[avans] -= avansTutari;
             foreach (var (mid, tutar) in bakiye)
                 Db.Guncelle(b, t, "musteri", mid, new Dictionary<string, object?> { ["bakiye"] = tutar });
 
