@@ -34,7 +34,7 @@ public static class OrnekArayuz
             Ui.Istatistik("Bugünkü tahsilat", Tr.ParaBicim(tahsilat, "₺"), "para", "yesil"),
             Ui.Istatistik("Açık fatura", acik.ToString(Tr.Kultur), "belge", "turuncu", gecikmis + " gecikmiş",
                 () => Gezgin.Liste("fatura", new Dictionary<string, string?> { ["durum"] = "acik" })),
-            Ui.Istatistik("Bu hafta muayene", muayene.Count.ToString(Tr.Kultur), "arac", "mavi"),
+            Ui.Istatistik("Bu hafta muayene", muayene.Count.ToString(Tr.Kultur), "ayar", "mavi"),
         }, 3, 16, 200);
         var tablo = Ui.Tablo([new TabloSutunu("Plaka"), new TabloSutunu("Müşteri"), new TabloSutunu("Muayene")],
             muayene.Select(k => (IEnumerable<object?>)[Goster(app, "arac", k, "plaka"), Goster(app, "arac", k, "musteri"), Goster(app, "arac", k, "muayene")]),
@@ -64,7 +64,7 @@ public static class OrnekArayuz
             {
                 Ui.Istatistik("Bakiye", Goster(app, "musteri", m, "bakiye") is { Length: > 0 } b ? b : Tr.ParaBicim(0, "₺"), "para",
                     Cevir.Ondalik(m["bakiye"]) > 0 ? "turuncu" : "yesil"),
-                Ui.Istatistik("Kredi limiti", Tr.ParaBicim(Cevir.Ondalik(m["kredi_limiti"]), "₺"), "kalkan", "mavi"),
+                Ui.Istatistik("Kredi limiti", Tr.ParaBicim(Cevir.Ondalik(m["kredi_limiti"]), "₺"), "kilit", "mavi"),
             }, 2, 16, 200),
             Ui.Kart(tablo, sinir.Length > 0 ? "Son hareketler" : "Hareketler")))
         {
