@@ -212,7 +212,7 @@ public sealed class IceAktarGorunumu : UserControl, IGezinmeHedefi
         var sutunlar = new List<TabloSutunu> { new("Satır", true, "Auto") };
         // At most five mapped fields are shown, to keep the table readable. A key with no field
         // definition falls back to the raw key as its header.
-        sutunlar.AddRange(eslesen.Take(5).Select(a => new TabloSutunu(tanim.Alan(a)?.Etiket ?? a, Genislik: "*")));
+        sutunlar.AddRange(eslesen.Take(5).Select(a => new TabloSutunu(tanim.Alan(a)?.Etiket ?? a, genislik: "*")));
         sutunlar.Add(new TabloSutunu("Durum", false, "1.6*", 0, true));
         var satirlar = onizleme.Satirlar.Select(s =>
         {
@@ -222,7 +222,7 @@ public sealed class IceAktarGorunumu : UserControl, IGezinmeHedefi
             h.Add(s.Hata != null ? Ui.Yazi(s.Hata, false, 12, false, true) : Ui.Rozet("Uygun", "yesil"));
             return (IEnumerable<object>)h;
         }).ToList();
-        blok.Add(Ui.Kart(Ui.Tablo(sutunlar, satirlar, bosIleti: "Dosyada veri satırı yok."),
+        blok.Add(Ui.Kart(Ui.Tablo(sutunlar, satirlar, bosYazi: "Dosyada veri satırı yok."),
             "İlk " + onizleme.Satirlar.Count + " satır", null, onizleme.Eslesme.Count + " sütun eşleşti"));
         _onizleme.Content = Ui.Dikey(16, blok.ToArray());
         // Import is enabled only when at least one row validates. A file whose rows all fail

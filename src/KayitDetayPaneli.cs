@@ -430,7 +430,7 @@ public sealed class KayitDetayPaneli : DetayPaneli
             }
         }
 
-        return Ui.Tablo(sutunlar, satirlar, ozet, emptyMessage: "Satır yok.");
+        return Ui.Tablo(sutunlar, satirlar, ozet, bosYazi: "Satır yok.");
     }
 
     private UIElement AltListe(string v, long id, AltListe al)
@@ -452,8 +452,8 @@ public sealed class KayitDetayPaneli : DetayPaneli
 
         // The click and colour callbacks index al.Kayitlar directly. This relies on rows being
         // built in the same order as Kayitlar.
-        TabloGorunumu tablo = Ui.Tablo(cols, rows, null, onRowClick: i => Gezgin.Ac(vt.Anahtar, al.Kayitlar[i].Id), emptyMessage: "Kayıt yok.",
-            rowBackgroundFn: i => _app.Motor.SatirRengi(vt.Anahtar, al.Kayitlar[i]));
+        TabloGorunumu tablo = Ui.Tablo(cols, rows, null, onSatir: i => Gezgin.Ac(vt.Anahtar, al.Kayitlar[i].Id), bosYazi: "Kayıt yok.",
+            satirRengi: i => _app.Motor.SatirRengi(vt.Anahtar, al.Kayitlar[i]));
 
         // Bölüm altındaki eylemler: Tümü (filtreli liste) · Ekle.
         WrapPanel eyl = new() { Margin = new Thickness(0, 8, 0, 0) };

@@ -122,7 +122,7 @@ public sealed class PanoGorunumu : UserControl, IYenilenebilir
                 }
             case "liste":
                 {
-                    var sutunlar = (k.Basliklar ?? new List<string?>()).Select((b, i) => i == 0 ? new TabloSutunu(b, Genislik: "1.4*") : new TabloSutunu(b)).ToList();
+                    var sutunlar = (k.Basliklar ?? new List<string?>()).Select((b, i) => i == 0 ? new TabloSutunu(b, genislik: "1.4*") : new TabloSutunu(b)).ToList();
                     var satirlar = (k.Satirlar ?? new List<(long Id, string Ilk, List<string?> Hucreler)>())
                         .Select(s => (IEnumerable<object?>)new object?[] { s.Ilk }.Concat(s.Hucreler.Select(h => h.Length > 0 ? (object?)h : null))).ToList();
                     // The ids are kept in the same order as the rows, so the row index passed to

@@ -29,6 +29,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
             guncelleme.YedekKancasi = etiket => Yedekleyici.SimdiAlAsync(etiket);
         }
         Etkin = this;
+        ResimYoluDonusturucu.YolBulucu = app.DosyaYolu;
         Gezgin.Hedef = this;
         app.Bildirildi += (_, _) => BildirimleriPlanla();
         KayitIslemleri.Degisti += (_, _) => RozetleriPlanla();

@@ -355,7 +355,7 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
             ? new object?[] { "Toplam" }.Concat(sonuc.ToplamMetinleri.Select(t => t.Length > 0 ? (object?)t : null)).ToArray()
             : null;
         ay.Add(Ui.Kart(
-            Ui.Tablo(sutunlar, satirlar, toplamsatiri, bosMesaji: "Seçilen aralıkta veri yok."),
+            Ui.Tablo(sutunlar, satirlar, toplamsatiri, bosYazi: "Seçilen aralıkta veri yok."),
             "Rapor tablosu",
             ustMetin: sonuc.Satirlar.Count + " satır"));
 
