@@ -8,18 +8,6 @@ public sealed class Ekler
     private readonly Uygulama _app;
     internal Ekler(Uygulama app) => _app = app;
 
-    /// <summary>Kaydın ekleri, en yeni önce; her satırda <c>tam_yol</c> ve <c>boyut_metni</c> de var.</summary>
-    public List<Kayit> Listele(string v, long id)
-    {
-        var liste = _app.Db.Satirlar("SELECT * FROM sistem_ek WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC", v, id);
-        foreach (var e in liste)
-        {
-            e["tam_yol"] = Path.GetFullPath(Path.Combine(_app.Yollar.MedyaKlasoru, e.Metin("yol")));
-            e["boyut_metni"] = BoyutMetni(e.Tam("boyut"));
-        }
-        return liste;
-    }
-
     /// <summary>Dosyayı kayda ekler; ekin id'sini döndürür. Kayda yazma yetkisi gerekir.</summary>
     public long Ekle(string v, long id, string dosyaYolu)
     {
@@ -48,12 +36,4 @@ public sealed class Ekler
         _app.MedyaSil(e.Metin("yol"));
         _app.KayitEkle("ek", e.Metin("varlik"), e.TamVeyaNull("kayit_id"), e.Metin("ad") + " silindi");
     }
-
-    /// <summary>"12 bayt", "3,4 KB", "1,2 MB".</summary>
-    internal static string BoyutMetni(long bayt) => bayt switch
-    {
-        < 1024 => bayt.ToString(Tr.Kultur) + " bayt",
-        < 1024 * 1024 => (bayt / 1024m).ToString("0.#", Tr.Kultur) + " KB",
-        _ => (bayt / (1024m * 1024m)).ToString("0.#", Tr.Kultur) + " MB",
-    };
 }

@@ -6,10 +6,6 @@ public sealed class Notlar
     private readonly Uygulama _app;
     internal Notlar(Uygulama app) => _app = app;
 
-    /// <summary>Kaydın notları, en yeni önce.</summary>
-    public List<Kayit> Listele(string v, long id)
-        => _app.Db.Satirlar("SELECT * FROM sistem_not WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC", v, id);
-
     /// <summary>Not ekler, id'sini döndürür; boş metin için 0. Kaydı görebilen herkes not yazabilir.</summary>
     public long Ekle(string v, long id, string metin)
     {
