@@ -17,7 +17,7 @@ public static partial class TanimOkuyucu
     };
 
     // Columns every table gets from the engine; a field may not take these names.
-    private static readonly string[] AyrilmisAlanlar = ["id", "olusturma", "guncelleme", "olusturan"];
+    private static readonly string[] AyrilmisAlanlar = ["id", "olusturma", "guncelleme", "olusturan_id"];
     private static readonly string[] Seviyeler = ["tam", "yaz", "oku", "yok"];
     private static readonly string[] PanoTipleri = ["sayi", "grafik", "liste", "ozel"];
     private static readonly string[] MenuTurleri = ["varlik", "sayfa", "rapor", "baglanti"];
@@ -476,7 +476,7 @@ public static partial class TanimOkuyucu
         {
             JsonValueKind.Undefined or JsonValueKind.Null => null,
             JsonValueKind.String => E.GetString(),
-            JsonValueKind.Number => E.TryGetInt64(out var l) ? l : E.GetDecimal(),
+            JsonValueKind.Number => E.TryGetInt64(out var l) ? (object)l : E.GetDecimal(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Array => E.EnumerateArray().Select((x, i) => new Dugum(x, Yol + "." + i).Deger()).ToList(),
