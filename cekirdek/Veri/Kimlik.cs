@@ -31,7 +31,7 @@ public sealed class Kimlik
     /// <summary>Şifreyle giriş; başarıda <c>null</c>, yoksa gösterilecek ileti.</summary>
     public string? Giris(string kullaniciAdi, string sifre)
     {
-        var satir = _app.Db.Satir("SELECT id, aktif, sifre FROM sistem_kullanici WHERE kullanici_adi = @p0", Normal(kullaniciAdi));
+        var satir = AdIleBul(kullaniciAdi);
         if (satir == null || !SifreDogru(sifre ?? "", satir.Metin("sifre"))) return "Kullanıcı adı veya şifre hatalı.";
         if (satir.Tam("aktif") != 1) return "Bu kullanıcı pasif. Yöneticinizle görüşün.";
         OturumAc(satir.Id);
@@ -119,7 +119,7 @@ public sealed class Kimlik
         var hatalar = new Dictionary<string, string>();
         if (string.IsNullOrWhiteSpace(b.Ad)) hatalar["ad"] = "Ad soyad yazın.";
         var ad = AdDenetle(b.KullaniciAdi, hatalar);
-        if (!hatalar.ContainsKey("kullanici_adi") && _app.Db.DegerTam("SELECT id FROM sistem_kullanici WHERE kullanici_adi = @p0 AND id <> @p1", ad, id ?? 0) > 0)
+        if (!hatalar.ContainsKey("kullanici_adi") && AdIleBul(ad) is { } ayni && ayni.Id != id)
             hatalar["kullanici_adi"] = "Bu kullanıcı adı kullanılıyor.";
         var eposta = (b.Eposta ?? "").Trim();
         if (eposta.Length > 0 && !EpostaGecerli(eposta)) hatalar["eposta"] = "Geçerli bir e-posta adresi yazın.";
@@ -169,8 +169,7 @@ public sealed class Kimlik
     /// <summary>Şifre sıfırlama kodundan sonra yöneticinin şifresini yeniler.</summary>
     public void SifreSifirla(string kullaniciAdi, string yeniSifre)
     {
-        var id = _app.Db.DegerTam("SELECT id FROM sistem_kullanici WHERE kullanici_adi = @p0", Normal(kullaniciAdi));
-        if (id == 0) throw new Hata("Kullanıcı bulunamadı.");
+        var id = AdIleBul(kullaniciAdi)?.Id ?? throw new Hata("Kullanıcı bulunamadı.");
         var hatalar = new Dictionary<string, string>();
         SifreDenetle(yeniSifre, "sifre", hatalar);
         if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
@@ -199,8 +198,7 @@ public sealed class Kimlik
         {
             ["ad"] = ad, ["kullanici_adi"] = kadi, ["rol"] = "yonetici", ["aktif"] = 1L, ["sifre"] = SifreOzeti(sifre),
         };
-        var id = _app.Db.DegerTam("SELECT id FROM sistem_kullanici WHERE kullanici_adi = @p0", kadi);
-        if (id > 0) { _app.Db.Guncelle("sistem_kullanici", id, degerler); return id; }
+        if (AdIleBul(kadi) is { } mevcut) { _app.Db.Guncelle("sistem_kullanici", mevcut.Id, degerler); return mevcut.Id; }
         degerler["olusturma"] = Simdi();
         return _app.Db.Ekle("sistem_kullanici", degerler);
     }
@@ -254,6 +252,14 @@ public sealed class Kimlik
             return CryptographicOperations.FixedTimeEquals(ozet, beklenen);
         }
         catch (FormatException) { return false; }
+    }
+
+    /// <summary>Adı büyük/küçük harf (ı/i dahil) gözetmeden eşleşen kullanıcı; kullanıcı tablosu küçüktür.</summary>
+    private Kayit? AdIleBul(string? kullaniciAdi)
+    {
+        static string Anahtar(string? ad) => Normal(ad).Replace('ı', 'i');
+        var aranan = Anahtar(kullaniciAdi);
+        return _app.Db.Satirlar("SELECT id, kullanici_adi, aktif, sifre FROM sistem_kullanici").FirstOrDefault(k => Anahtar(k.Metin("kullanici_adi")) == aranan);
     }
 
     private Kayit? Oku(long id) => _app.Db.Satir($"SELECT {KullaniciSutunlari} FROM sistem_kullanici WHERE id = @p0", id);

@@ -50,7 +50,7 @@ public sealed partial class Uygulama
 
         var renkler = new Dictionary<long, string>();
         foreach (var k in satirlar)
-            if (t.SatirRengiAlani is { } ra && t.Alan(ra)?.Renkler is { } rr && rr.TryGetValue(k.Metin(ra), out var r)) renkler[k.Id] = r;
+            if (Motor.SatirRengi(v, k) is { Length: > 0 } r) renkler[k.Id] = r;
         return new ListeSonucu
         {
             Varlik = v, Satirlar = satirlar, Toplam = toplam, Sayfa = sayfa, SayfaSayisi = sayfaSayisi, SatirRenkleri = renkler,
