@@ -131,8 +131,16 @@ public sealed class ExcelHizmeti
         if (r.Satirlar.Count > 0)
         {
             ws.Cell(satir, 1).Value = "Toplam";
-            var c = 2;
-            foreach (var m in r.ToplamMetinleri) MetinSayiYaz(ws.Cell(satir, c++), m);
+            for (var i = 0; i < r.ToplamMetinleri.Count; i++)
+            {
+                var h = ws.Cell(satir, i + 2);
+                if (i < r.Toplamlar.Count && r.Toplamlar[i] is { } toplam)
+                {
+                    h.Value = (double)toplam;
+                    h.Style.NumberFormat.Format = toplam == decimal.Truncate(toplam) ? "#,##0" : "#,##0.00";
+                }
+                else MetinSayiYaz(h, r.ToplamMetinleri[i]);
+            }
             ws.Row(satir).Style.Font.Bold = true;
         }
         Kaydet(wb, ws, basliklar.Count, dosya, baslikSatiri: 4);
