@@ -307,6 +307,10 @@ public static partial class TanimOkuyucu
             var v = Varlik(r.Varlik, y + ".varlik");
             AlanVar(v, r.TarihAlani, y + ".tarih_alani");
             AlanVar(v, r.Grup?.Split(':')[0], y + ".grup");
+            if (r.Grup?.Split(':') is [_, var birim] && birim is not ("gun" or "ay" or "yil"))
+                throw new Hata($"{y}.grup: tarih birimi gun, ay ya da yil olmalı");
+            if (r.Donem is not (null or "bu_ay" or "bu_yil" or "son_30_gun" or "son_12_ay" or "tumu"))
+                throw new Hata($"{y}.donem: bu_ay, bu_yil, son_30_gun, son_12_ay ya da tumu olmalı");
             if (r.Olcumler.Count == 0) throw new Hata($"{y}.olcumler: en az bir ölçüm gerekli");
             for (var i = 0; i < r.Olcumler.Count; i++)
                 if (r.Olcumler[i].Islem != "say") AlanVar(v, r.Olcumler[i].Alan, $"{y}.olcumler.{i}.alan");
