@@ -1,5 +1,8 @@
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using ALMERO.Belge;
+using ALMERO.Ornek;
 using ALMERO.Veri;
 using Xunit;
 
@@ -174,5 +177,39 @@ public class TanimTestleri
         Assert.Equal("1********9", Alan.Maskele(a, "12345678909"));
         Assert.Equal("**", Alan.Maskele(a, "ab"));
         Assert.Null(Alan.Maskele(a, ""));
+    }
+
+    [Fact]
+    public void OrnekVeriHerEkranaIcerikVerir()
+    {
+        using var o = new TestOrtami();
+        var app = o.App;
+        foreach (var v in app.Tanim.Varliklar.Keys)
+            Assert.True(app.Db.DegerTam($"SELECT COUNT(*) FROM {Db.QAd(v)}") > 0, v);
+        Assert.True(app.Db.DegerTam("SELECT COUNT(*) FROM musteri") > 50);   // the list pages at 50
+
+        // Reminders overdue, today, this week, this month and later.
+        var gunler = app.Hatirlatmalar(365).Select(h => h.Gun).ToList();
+        Assert.All(new Func<int, bool>[] { g => g < 0, g => g == 0, g => g is > 0 and <= 7, g => g is > 7 and <= 30, g => g > 30 },
+            bant => Assert.Contains(gunler, g => bant(g)));
+        Assert.True(app.Db.DegerTam("SELECT COUNT(DISTINCT substr(tarih, 1, 7)) FROM fatura WHERE durum = 'odendi'") >= 6);
+        Assert.Equal(1, app.Db.DegerTam("SELECT COUNT(*) FROM musteri WHERE bakiye < 0"));
+        Assert.All(OrnekDavranis.Borclular(app), k => Assert.True(Cevir.Ondalik(k["bakiye"]) > 0));
+
+        // Stored totals agree with the line items and with the definition's formulas.
+        var t = app.Varlik("fatura");
+        Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM fatura f WHERE abs(ara_toplam - (SELECT SUM(tutar) FROM fatura_kalem k WHERE k.fatura = f.id)) > 0.001"));
+        var f = app.Listele("fatura", limit: 1).First();
+        Assert.Equal(Cevir.Ondalik(f["toplam"]), Formul.Hesapla(t.Alan("toplam")!.Formul!, a => Cevir.OndalikVeyaNull(f[a])));
+        Assert.Equal("Test Yönetici", Alan.Goster(app.Varlik("musteri").Alan("temsilci")!, o.App.Kimlik.KullaniciId, app));
+
+        var kosul = app.Davranis.BelgeKosuluFn("fatura")!;
+        Assert.Contains(app.Listele("fatura", limit: 200), k => kosul(k, app));
+        foreach (var b in app.Tanim.Belgeler.Values)
+        {
+            var y = new BelgeYazici(new FirmaBilgisi { Ad = "Test Ltd." }, app.Marka.Ad);
+            app.Davranis.BelgeFn(b.Anahtar)!(y, app.Listele(b.Varlik, limit: 1).First(), app);
+            Assert.StartsWith("%PDF", Encoding.ASCII.GetString(y.PdfBaytlari(), 0, 4));
+        }
     }
 }
