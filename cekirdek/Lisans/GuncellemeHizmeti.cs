@@ -93,7 +93,13 @@ public sealed class GuncellemeHizmeti
             File.WriteAllText(dosya, bugun);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* asked anyway */ }
+        return await DenetleAsync().ConfigureAwait(false);
+    }
 
+    /// <summary>Sunucuya hemen sorar (ayarlar ekranındaki "Denetle"); yeni sürüm varsa bildirimini, yoksa
+    /// null döner. Sunucuya ulaşılamazsa ya da bildirim bozuksa fırlatır.</summary>
+    public async Task<GuncellemeBildirimi?> DenetleAsync()
+    {
         using var yanit = await Http.GetAsync(BildirimAdresi).ConfigureAwait(false);
         yanit.EnsureSuccessStatusCode();
         var b = JsonSerializer.Deserialize<Bildirim>(await yanit.Content.ReadAsStringAsync().ConfigureAwait(false), Json);
