@@ -115,7 +115,7 @@ public sealed partial class Motor
                     kayit[alan] = TipeGoreYuvarla(hedef, satirlar.Sum(s => Cevir.Ondalik(s[alt])));
         }
         FormulGuvenli(t, kayit, "", hatalar);
-        if (hatalar.Count == 0) BenzersizDenetle(t, kayit, yeni ? 0 : id!.Value, hatalar);
+        BenzersizDenetle(t, kayit, yeni ? 0 : id!.Value, hatalar);
         if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
 
         var kullanici = _app.Kimlik.Kullanici?.Id;
@@ -167,12 +167,11 @@ public sealed partial class Motor
                 foreach (var es in eskiSatirlar.Where(s => !kalan.Contains(s.Id)))
                     using (var k = Db.Komut(b, $"DELETE FROM {Db.QAd(ct.Anahtar)} WHERE id = @p0", [es.Id], tr)) k.ExecuteNonQuery();
             }
+            kayit["id"] = kid;
+            _app.KayitEkle(b, tr, yeni ? "ekle" : "guncelle", v, kid,
+                yeni ? _app.GorunumAdi(v, kayit) : DegisiklikOzeti(t, eski!, kayit, ct, eskiSatirlar, satirlar));
             return kid;
         });
-
-        // Logged after the commit: the log writes through its own connection.
-        if (yeni) _app.KayitEkle("ekle", v, kid, _app.GorunumAdi(v, kid));
-        else _app.KayitEkle("guncelle", v, kid, DegisiklikOzeti(t, eski!, kayit, ct, eskiSatirlar, satirlar));
         return kid;
     }
 
@@ -214,8 +213,7 @@ public sealed partial class Motor
             k[a.Anahtar] = deger;
         }
         foreach (var a in t.Alanlar.Values)
-            if (a.Zorunlu && a.Tip is not ("otomatik_no" or "evethayir") && a.FormdaDuzenlenir && !a.Sanal
-                && BosDeger(k[a.Anahtar]) && GorunurMu(a, k))
+            if (a.Zorunlu && a.Tip != "evethayir" && Duzenlenir(a, yeni) && BosDeger(k[a.Anahtar]) && GorunurMu(a, k))
                 hatalar.TryAdd(onEk + a.Anahtar, a.Etiket + " zorunludur.");
         return k;
     }

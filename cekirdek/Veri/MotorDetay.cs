@@ -17,12 +17,6 @@ public sealed partial class Motor
     {
         var t = _app.Varlik(v);
         var k = Getir(t, id);
-        var ekler = _app.Db.Satirlar("SELECT * FROM sistem_ek WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC", v, id);
-        foreach (var e in ekler)
-        {
-            e["tam_yol"] = _app.DosyaYolu(e.MetinVeyaNull("yol"));
-            e["boyut_metni"] = BoyutMetni(e.Tam("boyut"));
-        }
         return new KayitDetayi
         {
             Varlik = t,
@@ -35,8 +29,8 @@ public sealed partial class Motor
             Kalemler = t.Kalemler is { } kt ? KalemTablosuKur(t, kt, k) : null,
             DetayEkVar = _app.Davranis.DetayEkFn(v) != null,
             AltListeler = AltListeler(t, id),
-            Notlar = _app.Db.Satirlar("SELECT * FROM sistem_not WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC", v, id),
-            Ekler = ekler,
+            Notlar = _app.Notlar.Listele(v, id),
+            Ekler = _app.Ekler.Listele(v, id),
             Gecmis = _app.Db.Satirlar("SELECT * FROM sistem_islem WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC LIMIT 50", v, id),
             Olusturma = Tr.TarihSaatBicim(k[Sutun.Olusturma]),
             Olusturan = k.TamVeyaNull(Sutun.Olusturan) is { } u ? _app.KullaniciAdi(u) : "",
@@ -104,7 +98,7 @@ public sealed partial class Motor
                 var s = _app.Listele(e.Anahtar, istek);
                 sonuc.Add(new AltListe
                 {
-                    Baslik = baglar.Count > 1 ? $"{e.Baslik} ({bag.Etiket})" : e.Baslik,
+                    Baslik = baglar.Count > 1 || e == t ? $"{e.Baslik} ({bag.Etiket})" : e.Baslik,
                     Varlik = e,
                     BaglantiAlani = bag,
                     Sutunlar = e.ListeAlanlari.Where(x => x != bag.Anahtar).Select(x => e.Alanlar[x]).ToList(),
@@ -130,13 +124,6 @@ public sealed partial class Motor
     [GeneratedRegex(@"\{(\w+)\}")]
     private static partial Regex AlanYeri();
 
-    private static string BoyutMetni(long bayt) => bayt switch
-    {
-        < 1024 => bayt + " B",
-        < 1024 * 1024 => (bayt / 1024m).ToString("0.#", Tr.Kultur) + " KB",
-        _ => (bayt / (1024m * 1024m)).ToString("0.#", Tr.Kultur) + " MB",
-    };
-
     /// <summary>Kaydın dökümü: bilgi çiftleri, kalem tablosu, toplamlar (kalemli varlıkta formüllü ya da
     /// kalemden beslenen sayısal alanlar) ve uzun metinler.</summary>
     public Dokum Dokum(string v, long id)
@@ -157,9 +144,8 @@ public sealed partial class Motor
         };
     }
 
-    /// <summary>Kayıt düzeyinde erişim: varlığı (kalemse üst varlığı da) okuma izni.</summary>
-    public bool ErisimVar(string v, long id)
-        => _app.Kimlik.Izin(v, "oku") && (_app.Varlik(v).KalemUst is not { } ust || _app.Kimlik.Izin(ust, "oku"));
+    /// <summary>Kayıt düzeyinde erişim. Tanımda kayıt başına kural yok: varlığı (kalemse üst varlığı) okuma izni.</summary>
+    public bool ErisimVar(string v, long id) => _app.Kimlik.Izin(v, "oku");
 
     /// <summary>Bu kayıt için bu kullanıcıya görünen belgeler (roller ve belge koşulu).</summary>
     public IEnumerable<BelgeTanim> GorunurBelgeler(string v, Kayit kayit)
