@@ -1,4 +1,6 @@
 using System.Collections;
+using System.Globalization;
+using Microsoft.Data.Sqlite;
 
 namespace ALMERO.Veri;
 
@@ -104,7 +106,6 @@ public sealed partial class Motor
                 var sid = s.TamVeyaNull("id");
                 var eskiSatir = sid is { } x && eskiler.TryGetValue(x, out var es) ? es : null;
                 var satir = AlanlariAl(ct, eskiSatir, s, eskiSatir is null, $"kalem.{satirlar.Count}.", hatalar);
-                if (eskiSatir != null) satir["id"] = eskiSatir.Id;
                 FormulGuvenli(ct, satir, $"kalem.{satirlar.Count}.", hatalar);
                 satirlar.Add(satir);
             }
@@ -121,7 +122,7 @@ public sealed partial class Motor
         var kullanici = _app.Kimlik.Kullanici?.Id;
         long kid = _app.Db.Islem((b, tr) =>
         {
-            var simdi = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var simdi = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             foreach (var a in t.Alanlar.Values)
                 if (a.Tip == "otomatik_no" && !kayit.Var(a.Anahtar))
                     kayit[a.Anahtar] = SiradakiNo(b, tr, t, a);
@@ -249,11 +250,12 @@ public sealed partial class Motor
 
     /// <summary>Otomatik numara: <see cref="AlanTanim.NoBicimi"/> kalıbına göre ("FT-{yil}-{sira:0000}"),
     /// aynı önekli en büyük sıranın bir fazlası. Kalıp yoksa yalnız sıra.</summary>
-    private static string SiradakiNo(Microsoft.Data.Sqlite.SqliteConnection b, Microsoft.Data.Sqlite.SqliteTransaction tr, VarlikTanim t, AlanTanim a)
+    private static string SiradakiNo(SqliteConnection b, SqliteTransaction tr, VarlikTanim t, AlanTanim a)
     {
         var simdi = DateTime.Now;
         var kalip = string.IsNullOrEmpty(a.NoBicimi) ? "{sira}" : a.NoBicimi;
-        string Tarihli(string s) => s.Replace("{yil}", simdi.ToString("yyyy")).Replace("{ay}", simdi.ToString("MM")).Replace("{gun}", simdi.ToString("dd"));
+        string Tarihli(string s) => s.Replace("{yil}", simdi.ToString("yyyy", CultureInfo.InvariantCulture))
+            .Replace("{ay}", simdi.ToString("MM", CultureInfo.InvariantCulture)).Replace("{gun}", simdi.ToString("dd", CultureInfo.InvariantCulture));
         int i = kalip.IndexOf("{sira", StringComparison.Ordinal);
         int j = i < 0 ? -1 : kalip.IndexOf('}', i);
         var onEk = Tarihli(i < 0 ? kalip : kalip[..i]);
@@ -262,7 +264,7 @@ public sealed partial class Motor
         var sql = $"SELECT MAX(CAST(substr({Db.QAd(a.Anahtar)}, @p1) AS INTEGER)) FROM {Db.QAd(t.Anahtar)} WHERE substr({Db.QAd(a.Anahtar)}, 1, @p2) = @p0";
         var enBuyuk = Db.Satirlar(b, tr, sql, onEk, onEk.Length + 1, onEk.Length).FirstOrDefault()?.Values.FirstOrDefault();
         var sira = Cevir.Tam(enBuyuk) + 1;
-        return onEk + sira.ToString(bicim, System.Globalization.CultureInfo.InvariantCulture) + sonEk;
+        return onEk + sira.ToString(bicim, CultureInfo.InvariantCulture) + sonEk;
     }
 
     /// <summary>"guncelle" kaydının özeti: değişen alanlar eski → yeni; görülemeyen alanın değeri yazılmaz.</summary>
