@@ -149,6 +149,9 @@ public sealed class MotorTestleri : IDisposable
         var f = Fatura(m, Urun("A1", 100m));
         M.FormKaydet("arac", null, new Kayit { ["plaka"] = "06 AB 1234", ["musteri"] = m }, null);
         App.Notlar.Ekle("fatura", f, "Ara beni");
+        var dosya = Path.Combine(_o.Kok, "teklif.pdf");
+        File.WriteAllBytes(dosya, new byte[2048]);
+        App.Ekler.Ekle("fatura", f, dosya);
 
         var d = M.Detay("fatura", f);
         Assert.Equal($"FT-{DateTime.Today.Year}-0001", d.Ad);
@@ -161,6 +164,9 @@ public sealed class MotorTestleri : IDisposable
         Assert.Null(kt.ToplamSatiri[kt.Sutunlar.FindIndex(a => a.Anahtar == "miktar")]);
         Assert.Equal(["Müşteri hesabı", "Online ödeme", "İptal talebi"], d.Islemler.Select(i => i.Etiket));   // durum = acik
         Assert.Equal("Ara beni", Assert.Single(d.Notlar).Metin("metin"));
+        var ek = Assert.Single(d.Ekler);
+        Assert.True(File.Exists(ek["tam_yol"] as string));
+        Assert.Equal(("teklif.pdf", "2 KB"), (ek.Metin("ad"), ek.Metin("boyut_metni")));
         Assert.Contains(d.Gecmis, g => g.Metin("islem") == "ekle");
         Assert.Equal("turuncu", M.SatirRengi("fatura", d.Kayit));
         Assert.Equal(["fatura"], M.GorunurBelgeler("fatura", d.Kayit).Select(b => b.Anahtar));

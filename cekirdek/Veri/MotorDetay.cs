@@ -29,8 +29,8 @@ public sealed partial class Motor
             Kalemler = t.Kalemler is { } kt ? KalemTablosuKur(t, kt, k) : null,
             DetayEkVar = _app.Davranis.DetayEkFn(v) != null,
             AltListeler = AltListeler(t, id),
-            Notlar = _app.Notlar.Listele(v, id),
-            Ekler = _app.Ekler.Listele(v, id),
+            Notlar = _app.Db.Satirlar("SELECT * FROM sistem_not WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC", v, id),
+            Ekler = Ekler(v, id),
             Gecmis = _app.Db.Satirlar("SELECT * FROM sistem_islem WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC LIMIT 50", v, id),
             Olusturma = Tr.TarihSaatBicim(k[Sutun.Olusturma]),
             Olusturan = k.TamVeyaNull(Sutun.Olusturan) is { } u ? _app.KullaniciAdi(u) : "",
@@ -123,6 +123,21 @@ public sealed partial class Motor
 
     [GeneratedRegex(@"\{(\w+)\}")]
     private static partial Regex AlanYeri();
+
+    /// <summary>Kaydın ekleri, en yeni önce; <c>tam_yol</c> (dosya yoksa null) ve <c>boyut_metni</c> ile.</summary>
+    private List<Kayit> Ekler(string v, long id)
+    {
+        var ekler = _app.Db.Satirlar("SELECT * FROM sistem_ek WHERE varlik = @p0 AND kayit_id = @p1 ORDER BY id DESC", v, id);
+        foreach (var e in ekler)
+        {
+            e["tam_yol"] = _app.DosyaYolu(e.MetinVeyaNull("yol"));
+            var bayt = e.Tam("boyut");
+            e["boyut_metni"] = bayt < 1024 ? bayt + " B"
+                : bayt < 1024 * 1024 ? (bayt / 1024m).ToString("0.#", Tr.Kultur) + " KB"
+                : (bayt / (1024m * 1024m)).ToString("0.#", Tr.Kultur) + " MB";
+        }
+        return ekler;
+    }
 
     /// <summary>Kaydın dökümü: bilgi çiftleri, kalem tablosu, toplamlar (kalemli varlıkta formüllü ya da
     /// kalemden beslenen sayısal alanlar) ve uzun metinler.</summary>
