@@ -16,7 +16,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
     private DispatcherTimer? _rozetZamanlayici;
     private bool _bildirimBekliyor;
 
-    public ProgramOturumu(Sektor sektor, Uygulama app, MarkaBilgisi marka, ALMERO.Lisans.LisansHizmeti? lisans, ALMERO.Lisans.GuncellemeHizmeti? guncelleme)
+    public ProgramOturumu(Sektor sektor, Uygulama app, MarkaBilgisi marka, ALMERO.Lisans.LisansHizmeti? lisans = null, ALMERO.Lisans.GuncellemeHizmeti? guncelleme = null)
     {
         Sektor = sektor;
         App = app;
@@ -29,6 +29,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
             guncelleme.YedekKancasi = etiket => Yedekleyici.SimdiAlAsync(etiket);
         }
         Etkin = this;
+        ResimYoluDonusturucu.YolBulucu = app.DosyaYolu;
         Gezgin.Hedef = this;
         app.Bildirildi += (_, _) => BildirimleriPlanla();
         KayitIslemleri.Degisti += (_, _) => RozetleriPlanla();
@@ -474,7 +475,8 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
             {
                 // Only data-folder and demo arguments are passed on. Each argument is wrapped in
                 // quotes, so paths with spaces survive.
-                IEnumerable<string> args = Environment.GetCommandLineArgs().Skip(1).Where(a => a.StartsWith("--veri", StringComparison.OrdinalIgnoreCase) || a == "--demo");
+                string[] tum = Environment.GetCommandLineArgs().Skip(1).ToArray();
+                IEnumerable<string> args = tum.Where((a, i) => a.StartsWith("--veri", StringComparison.OrdinalIgnoreCase) || a == "--demo" || (i > 0 && tum[i - 1].Equals("--veri", StringComparison.OrdinalIgnoreCase)));
                 Process.Start(new ProcessStartInfo(yol, string.Join(' ', args.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
             }
         }
