@@ -6,6 +6,7 @@ public abstract class Sektor
 {
     private readonly Lazy<ProgramTanimi> _tanim;
 
+    /// <summary>Tanım ilk okunuşta bir kez okunur; hatası da saklanır.</summary>
     protected Sektor() => _tanim = new Lazy<ProgramTanimi>(() => TanimOkuyucu.Oku(TanimMetni()));
 
     /// <summary>Okunmuş ve denetlenmiş tanım.</summary>

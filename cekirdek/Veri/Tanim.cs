@@ -53,6 +53,7 @@ public sealed class ProgramTanimi
 /// <summary>Varlık (kayıt türü); anahtarı aynı zamanda tablo adıdır.</summary>
 public sealed class VarlikTanim
 {
+    /// <summary>Anahtar.</summary>
     public string Anahtar { get; init; } = "";
     /// <summary>Çoğul başlık, "Müşteriler".</summary>
     public string Baslik { get; init; } = "";
@@ -60,6 +61,7 @@ public sealed class VarlikTanim
     public string Tekil { get; init; } = "";
     /// <summary>Sayfa alt başlığı; yoksa "".</summary>
     public string Aciklama { get; init; } = "";
+    /// <summary>Simge adı.</summary>
     public string Ikon { get; init; } = "belge";
     /// <summary>Yeni kayıt düğmesinin metni, "Yeni müşteri".</summary>
     public string YeniMetni { get; init; } = "";
@@ -108,7 +110,9 @@ public sealed class VarlikTanim
 /// <summary>Alan tanımı; anahtarı aynı zamanda sütun adıdır. Bazı üyeleri form, bir kopyada değiştirir.</summary>
 public sealed class AlanTanim
 {
+    /// <summary>Anahtar.</summary>
     public string Anahtar { get; init; } = "";
+    /// <summary>Görünen ad.</summary>
     public string Etiket { get; set; } = "";
     /// <summary>Tür: metin, uzunmetin, sayi, para, ondalik, yuzde, tarih, tarihsaat, saat, evethayir, secim,
     /// coklusecim, kullanici, iliski, dosya, resim, renk, telefon, eposta, url, iban, tckn, vkn, vkn_tckn,
@@ -132,10 +136,11 @@ public sealed class AlanTanim
     public string? ToplamKaynak { get; internal set; }
     /// <summary>Alan yalnız bu koşul tutunca görünür.</summary>
     public Kosul? GosterEger { get; init; }
-    /// <summary>Varsayılan değer; <see cref="FnIsareti"/> ise <see cref="Davranis.VarsayilanFn"/>'den gelir.</summary>
+    /// <summary>Varsayılan değer ("bugun" bugünün tarihi); <see cref="FnIsareti"/> ise <see cref="Davranis.VarsayilanFn"/>'den gelir.</summary>
     public object? Varsayilan { get; init; }
     /// <summary>Alanın varlığı (yükleyici doldurur).</summary>
     public string? SahipVarlik { get; internal set; }
+    /// <summary>Birim, "kg".</summary>
     public string? Birim { get; init; }
     /// <summary>Para simgesi; yoksa "₺".</summary>
     public string? Simge { get; init; }
@@ -145,8 +150,11 @@ public sealed class AlanTanim
     public int? Basamak { get; init; }
     /// <summary>Geçerli ondalık basamak: sayi 0, para 2, yoksa <see cref="Basamak"/> ya da 2.</summary>
     public int EtkinBasamak => Tip switch { "sayi" => 0, "para" => 2, _ => Math.Clamp(Basamak ?? 2, 0, 10) };
+    /// <summary>Binlik ayracı gösterilir.</summary>
     public bool BinlikAyrac { get; init; } = true;
+    /// <summary>En küçük değer.</summary>
     public decimal? Min { get; init; }
+    /// <summary>En büyük değer.</summary>
     public decimal? Max { get; init; }
     /// <summary>Uzun metnin satır sayısı.</summary>
     public int? Satir { get; init; }
@@ -154,12 +162,19 @@ public sealed class AlanTanim
     public int? Uzunluk { get; init; }
     /// <summary>Form genişliği: tam, ucte, ceyrek, ikiucte.</summary>
     public string? Genislik { get; init; }
+    /// <summary>Evet/hayır kutusunun metni.</summary>
     public string? OnayMetni { get; init; }
+    /// <summary>Evet/hayır alanında etiket de gösterilir.</summary>
     public bool EtiketGoster { get; init; }
+    /// <summary>Metin alanının önerileri.</summary>
     public IReadOnlyList<string>? Oneriler { get; init; }
+    /// <summary>Boş alandaki yer tutucu metin.</summary>
     public string? YerTutucu { get; init; }
+    /// <summary>Yardım metni.</summary>
     public string? Yardim { get; set; }
+    /// <summary>Boş bırakılamaz.</summary>
     public bool Zorunlu { get; set; }
+    /// <summary>Elle salt okunur.</summary>
     public bool SaltOkunur { get; set; }
     /// <summary>Saklanan sütunu yok; sıralanmaz, toplanmaz.</summary>
     public bool Sanal { get; init; }
@@ -204,6 +219,7 @@ public sealed class KalemTanim
 {
     /// <summary>Kalem varlığının anahtarı.</summary>
     public string Varlik { get; init; } = "";
+    /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "Kalemler";
     /// <summary>En az satır sayısı.</summary>
     public int EnAz { get; init; }
@@ -216,9 +232,13 @@ public sealed class KalemTanim
 /// <summary>Özel sayfa; içeriği <see cref="Davranis.SayfaFn"/>'den gelir.</summary>
 public sealed class SayfaTanim
 {
+    /// <summary>Anahtar.</summary>
     public string Anahtar { get; init; } = "";
+    /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "";
+    /// <summary>Açıklama; yoksa "".</summary>
     public string Aciklama { get; init; } = "";
+    /// <summary>Simge adı.</summary>
     public string Ikon { get; init; } = "belge";
     /// <summary>Sayfayı açabilen roller; null ya da boş herkes.</summary>
     public IReadOnlyList<string>? Roller { get; init; }
@@ -227,14 +247,19 @@ public sealed class SayfaTanim
 /// <summary>Rapor: bir varlığın kayıtlarını gruplayıp ölçer, ya da <see cref="Ozel"/> ise işlevi çalıştırır.</summary>
 public sealed class RaporTanim
 {
+    /// <summary>Anahtar.</summary>
     public string Anahtar { get; init; } = "";
+    /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "";
+    /// <summary>Açıklama; yoksa "".</summary>
     public string Aciklama { get; init; } = "";
+    /// <summary>Simge adı.</summary>
     public string Ikon { get; init; } = "grafik";
     /// <summary>İçeriği <see cref="Davranis.RaporFn"/>'den gelir.</summary>
     public bool Ozel { get; init; }
     /// <summary>Çubuk grafik gösterilir.</summary>
     public bool Grafik { get; init; }
+    /// <summary>Varlık anahtarı.</summary>
     public string? Varlik { get; init; }
     /// <summary>Gruplama: alan anahtarı, tarih alanı için "alan:ay" / "alan:gun" / "alan:yil".</summary>
     public string? Grup { get; init; }
@@ -242,9 +267,11 @@ public sealed class RaporTanim
     public string? TarihAlani { get; init; }
     /// <summary>Varsayılan dönem: bu_ay, bu_yil, son_30_gun, son_12_ay, tumu.</summary>
     public string? Donem { get; init; }
+    /// <summary>Ölçümler.</summary>
     public IReadOnlyList<RaporOlcum> Olcumler { get; init; } = [];
     /// <summary>Raporu görebilen roller; null ya da boş herkes.</summary>
     public IReadOnlyList<string>? Roller { get; init; }
+    /// <summary>Kayıtları süzen koşul.</summary>
     public Kosul Kosul { get; init; } = new();
 }
 
@@ -254,8 +281,11 @@ public sealed record RaporOlcum(string Islem, string Alan, string Etiket);
 /// <summary>Belge (PDF çıktısı); üretici <see cref="Davranis.BelgeFn"/>'dir.</summary>
 public sealed class BelgeTanim
 {
+    /// <summary>Anahtar.</summary>
     public string Anahtar { get; init; } = "";
+    /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "";
+    /// <summary>Varlık anahtarı.</summary>
     public string Varlik { get; init; } = "";
     /// <summary>Belgeyi üretebilen roller; null ya da boş herkes.</summary>
     public IReadOnlyList<string>? Roller { get; init; }
@@ -266,8 +296,11 @@ public sealed class PanoOgesi
 {
     /// <summary>Listedeki yeri (0'dan); <see cref="Davranis.PanoOzelFn"/>'in anahtarı.</summary>
     public int Sira { get; init; }
+    /// <summary>Tür.</summary>
     public string Tip { get; init; } = "sayi";
+    /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "";
+    /// <summary>Varlık anahtarı.</summary>
     public string? Varlik { get; init; }
     /// <summary>Toplanan alan (<c>topla</c>) ya da grafik değeri.</summary>
     public string? Alan { get; init; }
@@ -275,11 +308,15 @@ public sealed class PanoOgesi
     public string Islem { get; init; } = "say";
     /// <summary>"para" ya da sayı.</summary>
     public string? Bicim { get; init; }
+    /// <summary>Simge adı.</summary>
     public string? Ikon { get; init; }
+    /// <summary>Renk adı.</summary>
     public string? Renk { get; init; }
+    /// <summary>Alt satır metni.</summary>
     public string? Alt { get; init; }
     /// <summary>"tam" ise kart tam genişliktedir.</summary>
     public string? Genislik { get; init; }
+    /// <summary>Kayıtları süzen koşul.</summary>
     public Kosul Kosul { get; init; } = new();
     /// <summary>İçeriği <see cref="Davranis.PanoOzelFn"/>'den gelir.</summary>
     public FnIsareti? Fn { get; init; }
@@ -296,7 +333,9 @@ public sealed class PanoOgesi
 /// <summary>Kayıt işlemi: özel sayfa açar ya da bağlantı açar.</summary>
 public sealed class IslemTanim
 {
+    /// <summary>Görünen ad.</summary>
     public string Etiket { get; init; } = "";
+    /// <summary>Simge adı.</summary>
     public string? Ikon { get; init; }
     /// <summary>ana, tehlike, basari, hayalet; yoksa ikincil.</summary>
     public string? Tur { get; init; }
@@ -315,16 +354,23 @@ public sealed class IslemTanim
 /// <summary>Menü grubu.</summary>
 public sealed class MenuGrubu
 {
+    /// <summary>Grup başlığı.</summary>
     public string Grup { get; init; } = "";
+    /// <summary>Öğeler.</summary>
     public IEnumerable<MenuOgesi> Ogeler { get; init; } = [];
 }
 
 /// <summary>Menü öğesi: <c>varlik</c>, <c>sayfa</c>, <c>rapor</c> ya da <c>baglanti</c>.</summary>
 public sealed class MenuOgesi
 {
+    /// <summary>Tür.</summary>
     public string Tur { get; init; } = "";
+    /// <summary>Anahtar.</summary>
     public string Anahtar { get; init; } = "";
+    /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "";
+    /// <summary>Simge adı.</summary>
     public string? Ikon { get; init; }
+    /// <summary>Bağlantı adresi.</summary>
     public string? Url { get; init; }
 }
