@@ -42,7 +42,7 @@ public sealed class Pano(Uygulama app)
         var deger = Cevir.Ondalik(app.Db.Deger($"SELECT {(topla ? $"TOTAL({Db.QAd(alan!.Anahtar)})" : "COUNT(*)")} FROM {Db.QAd(t.Anahtar)}{s.Where}", s.Parametreler.ToArray()));
         return new PanoKutucugu
         {
-            Baslik = o.Baslik, Deger = Bicimle(deger, topla ? alan : null, o.Bicim), Ikon = o.Ikon ?? t.Ikon, Renk = o.Renk, Alt = o.Alt,
+            Baslik = o.Baslik, Deger = Bicimle(deger, topla ? alan : null, o.Bicim), Ikon = o.Ikon ?? t.Ikon, Renk = o.Renk ?? "ana", Alt = o.Alt,
             Varlik = t.Anahtar, Filtre = o.Kosul.Bos ? null : PanoMotoru.KosulFiltresi(o.Kosul),
         };
     }
@@ -153,8 +153,9 @@ public sealed class PanoKutucugu
     public string Baslik { get; init; } = "";
     /// <summary>Biçimli değer; null "0" gösterilir.</summary>
     public string? Deger { get; init; }
-    public string? Ikon { get; init; }
-    public string? Renk { get; init; }
+    public string Ikon { get; init; } = "";
+    /// <summary>Palet rengi; tanımda yoksa "ana".</summary>
+    public string Renk { get; init; } = "ana";
     public string? Alt { get; init; }
     public string? Varlik { get; init; }
     /// <summary>Liste süzgeci (<see cref="PanoMotoru.KosulFiltresi"/>).</summary>
