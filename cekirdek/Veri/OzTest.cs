@@ -121,7 +121,7 @@ public sealed class OzTest(Sektor sektor) : OzTestBaglami
             Adim("Veri: liste " + v, () => App.Listele(v, new ListeIstegi { Sayfa = 1, Adet = 20 }));
             var ilk = App.Listele(v, null, null, limit: 1).FirstOrDefault();
             if (ilk is null) continue;
-            Adim("Veri: form " + v, () => App.Motor.FormHazirla(v, ilk.Id, null));
+            if (!t.SaltOkunur) Adim("Veri: form " + v, () => App.Motor.FormHazirla(v, ilk.Id, null));
             Adim("Veri: detay " + v, () => App.Motor.Detay(v, ilk.Id));
             Adim("Veri: döküm " + v, () => App.Motor.Dokum(v, ilk.Id));
         }
@@ -137,15 +137,22 @@ public sealed class OzTest(Sektor sektor) : OzTestBaglami
 
     private void RolDenetimleri()
     {
+        // Users are made while the administrator is still logged in, then each role logs in turn.
+        var kullanicilar = new List<(string Rol, string Ad)>();
         foreach (var rol in App.Tanim.Roller.Keys.Skip(1))
         {
             var ad = "oztest_" + rol;
-            long id = 0;
-            Adim("Rol " + rol + ": kullanıcı", () => id = App.Kimlik.KullaniciKaydet(new KullaniciBilgisi
+            Adim("Rol " + rol + ": kullanıcı", () =>
             {
-                Ad = "Öz Test " + rol, KullaniciAdi = ad, Eposta = "", Telefon = "", Rol = rol, Aktif = true, Sifre = "OzTest1234",
-            }, null));
-            if (id <= 0) continue;
+                App.Kimlik.KullaniciKaydet(new KullaniciBilgisi
+                {
+                    Ad = "Öz Test " + rol, KullaniciAdi = ad, Eposta = "", Telefon = "", Rol = rol, Aktif = true, Sifre = "OzTest1234",
+                }, null);
+                kullanicilar.Add((rol, ad));
+            });
+        }
+        foreach (var (rol, ad) in kullanicilar)
+        {
             App.Kimlik.Cikis();
             Adim("Rol " + rol + ": giriş", () => { if (App.Kimlik.Giris(ad, "OzTest1234") is { } hata) throw new InvalidOperationException(hata); });
             if (!App.Kimlik.Girisli) continue;
@@ -155,7 +162,6 @@ public sealed class OzTest(Sektor sektor) : OzTestBaglami
                     if (!App.Kimlik.Izin(oge.Anahtar, "oku")) throw new InvalidOperationException(oge.Anahtar + " menüde ama okunamıyor.");
             });
             RolEkranTestleri?.Invoke(this, rol);
-            App.Kimlik.Cikis();
         }
     }
 }
