@@ -37,7 +37,7 @@ public static class Bildirim
             return;
         }
         TemaYoneticisi.GerekirseKur();
-        var sahip = pencere is { IsVisible: true } ? pencere : AppPencere.EtkinPencere();
+        var sahip = pencere is { IsVisible: true } and not BildirimPenceresi ? pencere : EtkinSahip();
 
         // The kinds are matched by name: BildirimTuru and IletiTuru number their members differently.
         var (simge, renk) = tur switch
@@ -85,7 +85,7 @@ public static class Bildirim
         kart.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         kart.SetResourceReference(UIElement.EffectProperty, "PopupShadow");
 
-        var toast = new Window
+        var toast = new BildirimPenceresi
         {
             WindowStyle = WindowStyle.None,
             AllowsTransparency = true,
@@ -139,6 +139,18 @@ public static class Bildirim
         }
     }
 
+    /// <summary>
+    /// Bildirim ve ileti pencerelerine sahip olacak görünür pencere; bildirimlerin kendisi sayılmaz
+    /// (kendiliğinden kapanan bir sahip, sahiplendiği pencereyi de kapatırdı).
+    /// </summary>
+    internal static Window? EtkinSahip()
+    {
+        var w = AppPencere.EtkinPencere();
+        if (w is BildirimPenceresi)
+            w = Application.Current?.Windows.OfType<Window>().LastOrDefault(x => x.IsVisible && x is not BildirimPenceresi);
+        return w is { IsVisible: true } ? w : null;
+    }
+
     private static Rect Alan(Window? sahip)
     {
         if (sahip == null || sahip.WindowState == WindowState.Minimized) return SystemParameters.WorkArea;
@@ -146,4 +158,9 @@ public static class Bildirim
         if (sahip.WindowState == WindowState.Maximized) return SystemParameters.WorkArea;
         return new Rect(sahip.Left, sahip.Top, sahip.ActualWidth, sahip.ActualHeight);
     }
+}
+
+/// <summary>Bir bildirimin kenarlıksız, saydam penceresi.</summary>
+internal sealed class BildirimPenceresi : Window
+{
 }

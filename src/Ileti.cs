@@ -111,5 +111,5 @@ public static class Ileti
     private static bool Ac(CommonDialog d) => (Sahip() is { } s ? d.ShowDialog(s) : d.ShowDialog()) == true;
 
     // Only a visible window can own a dialog; before the first window is shown there is none.
-    private static Window? Sahip() => AppPencere.EtkinPencere() is { IsVisible: true } w ? w : null;
+    private static Window? Sahip() => Bildirim.EtkinSahip();
 }

@@ -69,9 +69,11 @@ public static class Ui
         var kart = new Border();
         kart.SetResourceReference(FrameworkElement.StyleProperty, "Card");
         kart.Padding = new Thickness(0);
-        bool ustVar = baslik != null || sag != null || ustMetin != null;
+        bool baslikVar = !string.IsNullOrWhiteSpace(baslik);
+        bool ustVar = baslikVar || sag != null || !string.IsNullOrWhiteSpace(ustMetin);
         var tablo = icerik as TabloGorunumu;
-        tablo?.KartIcinde(baslik != null);
+        // The table keeps a top line only when a header row sits above it.
+        tablo?.KartIcinde(ustVar);
 
         var govde = new DockPanel { LastChildFill = true };
         if (ustVar)
@@ -80,7 +82,7 @@ public static class Ui
             ust.ColumnDefinitions.Add(new ColumnDefinition());
             ust.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var sol = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            if (baslik != null)
+            if (baslikVar)
                 sol.Children.Add(new TextBlock { Text = baslik, FontSize = 14.5, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
             if (!string.IsNullOrWhiteSpace(ustMetin))
             {
