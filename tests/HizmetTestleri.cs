@@ -155,6 +155,10 @@ public sealed class HizmetTestleri
         Assert.Equal((3, "abc"), (on.Satirlar[1].SatirNo, on.Satirlar[1].Veri["fiyat"]));
         Assert.NotNull(on.Satirlar[1].Hata);
 
+        // Without the required code column no row can go in.
+        var eksik = x.Onizle("urun", b, s, 0, new Dictionary<int, string> { [1] = "ad" });
+        Assert.Equal(("Kod", 0), (Assert.Single(eksik.EksikZorunluAlanlar).Etiket, eksik.GecerliSatir));
+
         var sonuc = x.IceAktar("urun", b, s, eslesme);
         Assert.Equal(2, sonuc.Aktarilan);
         Assert.StartsWith("Satır 3:", Assert.Single(sonuc.Hatalar));

@@ -391,8 +391,9 @@ public sealed class ExcelHizmeti
             {
                 try
                 {
-                    // Defaults come from the same form preparation a new record gets on screen.
-                    var form = _app.Motor.FormHazirla(varlik, null, degerler);
+                    // Defaults come from the same form preparation a new record gets on screen; an empty
+                    // cell keeps the default.
+                    var form = _app.Motor.FormHazirla(varlik, null, degerler.Where(kv => kv.Value != null).ToDictionary());
                     var kayit = new Kayit();
                     foreach (var a in t.Alanlar.Values.Where(a => a.FormdaDuzenlenir && (!a.RolKisitli || _app.Kimlik.AlaniDuzenler(a, true))))
                         kayit[a.Anahtar] = form.Kayit[a.Anahtar];
@@ -448,7 +449,7 @@ public sealed class ExcelHizmeti
         .ToDictionary(kv => kv.Key, kv => kv.Value);
 
     private static List<AlanTanim> EksikZorunlu(IReadOnlyList<AlanTanim> alanlar, Dictionary<int, string> eslesme) =>
-        alanlar.Where(a => a.Zorunlu && !eslesme.ContainsValue(a.Anahtar)).ToList();
+        alanlar.Where(a => a is { Zorunlu: true, Varsayilan: null } && !eslesme.ContainsValue(a.Anahtar)).ToList();
 
     /// <summary>Bir satırın ham metinleri, çevrilmiş değerleri ve (varsa) ilk hatası.</summary>
     private (Dictionary<string, string?> Veri, Dictionary<string, object?> Degerler, string? Hata) SatirHazirla(
@@ -469,7 +470,7 @@ public sealed class ExcelHizmeti
             var a = alanlar.First(x => x.Anahtar == anahtar);
             if (ham == null)
             {
-                if (a.Zorunlu) hatalar.Add(a.Etiket + " boş olamaz.");
+                if (a is { Zorunlu: true, Varsayilan: null }) hatalar.Add(a.Etiket + " boş olamaz.");
                 degerler[anahtar] = null;
                 continue;
             }

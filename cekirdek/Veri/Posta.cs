@@ -16,8 +16,8 @@ public sealed class PostaHizmeti
 
     public PostaHizmeti(Uygulama app) => _app = app;
 
-    /// <summary>Sunucu ve alıcı girilmişse doğru.</summary>
-    public bool Ayarli => !string.IsNullOrWhiteSpace(_app.Ayar("posta_sunucu")) && Alicilar().Count > 0;
+    // Configured: a server and at least one recipient.
+    private bool Ayarli => !string.IsNullOrWhiteSpace(_app.Ayar("posta_sunucu")) && Alicilar().Count > 0;
 
     /// <summary>Günlük özet açık, e-posta ayarlı ve bugün henüz gönderilmemişse bugünün ve gecikmiş
     /// hatırlatmaların özetini gönderir. Havuz iş parçacığından çağrılabilir; gönderilemezse fırlatır.</summary>
