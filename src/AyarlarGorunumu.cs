@@ -122,7 +122,7 @@ public sealed class AyarlarGorunumu : UserControl
                 Yaz("belge_alt_notu", altNot.Deger);
                 logo.DegerNesnesi = logoYolu;
                 tel.Deger = Tr.TelefonBicim(_app.Ayar("firma_telefon"));
-                if (ProgramOturumu.Etkin?.Kabuk is { } kabuk) kabuk.FirmaAdi = ad.Deger.Trim();
+                if (Window.GetWindow(this) is KabukPenceresi kabuk) kabuk.FirmaAdi = ad.Deger.Trim();
                 Bildirim.Basari("Firma bilgileri kaydedildi", "Yeni belgelerde görünür.");
             }
             catch (DogrulamaHatasi h) { HatalariGoster(alanlar, h.Hatalar); }
@@ -171,7 +171,8 @@ public sealed class AyarlarGorunumu : UserControl
             if (gun.Deger is not { } g || g != Math.Floor(g)) { gun.HataGoster("Tam bir gün sayısı yazın."); return; }
             _app.AyarYaz("hatirlatma_bildir", bildir.Deger ? "1" : "0");
             _app.AyarYaz("hatirlatma_rozet_gun", ((long)g).ToString(System.Globalization.CultureInfo.InvariantCulture));
-            ProgramOturumu.Etkin?.RozetleriGuncelle();
+            // The shell recounts its reminder badge when it is refreshed.
+            if (Window.GetWindow(this) is KabukPenceresi kabuk) kabuk.Yenile();
             Bildirim.Basari("Hatırlatma ayarları kaydedildi");
         }
 
