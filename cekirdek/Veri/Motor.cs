@@ -11,7 +11,7 @@ public sealed partial class Motor
     internal const string YetkiYok = "Bu işlem için yetkiniz yok. Yöneticinizle görüşün.";
     private readonly Uygulama _app;
 
-    public Motor(Uygulama app) => _app = app;
+    internal Motor(Uygulama app) => _app = app;
 
     // ---- form -------------------------------------------------------------------------------
 
@@ -327,7 +327,7 @@ public sealed partial class Motor
 
     /// <summary>Koşulun bütün maddeleri kayıtta tutar mı. Anahtarlar <c>alan</c>, <c>alan__bas</c>,
     /// <c>alan__bit</c>; değer <c>__bos</c> boş demek, liste değer "bunlardan biri" demektir.</summary>
-    public static bool KosulTutar(Kosul kosul, Kayit k)
+    internal static bool KosulTutar(Kosul kosul, Kayit k)
     {
         foreach (var (anahtar, beklenen) in kosul)
         {
