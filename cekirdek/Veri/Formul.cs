@@ -4,7 +4,7 @@ namespace ALMERO.Veri;
 
 /// <summary>Alan formüllerinin küçük aritmetik değerlendiricisi: sayılar, alan anahtarları, + - * /,
 /// tekli eksi ve parantez. Kod çalıştırmaz; bilinmeyen bir şeyle karşılaşınca <see cref="Hata"/> atar.</summary>
-internal static class Formul
+public static class Formul
 {
     /// <summary>Formülü değerlendirir. <paramref name="deger"/> bir alan anahtarını sayıya çevirir (boş
     /// değer için <c>null</c>, 0 sayılır; bilinmeyen anahtarda kendisi hata atar). Sıfıra bölmede sonuç
