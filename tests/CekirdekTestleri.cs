@@ -132,6 +132,9 @@ public sealed class CekirdekTestleri
         Assert.Contains(Liste(i => i.Arama = ilk.ToString()).Satirlar, k => k.Id == ilk);
         Assert.Empty(Liste(i => i.Arama = "yok%").Satirlar);
         Assert.Single(app.Listele("musteri", new Kosul { ["referans"] = ilk }, limit: 5));
+        // A list value in a condition (as tanim.json reads an array) means "any of these".
+        Assert.Equal(ilk, app.Listele("musteri", new Kosul { ["ebulten"] = true, ["durum"] = new List<object?> { "pasif", "aktif" } }).Single().Id);
+        Assert.Empty(app.Listele("musteri", new Kosul { ["durum"] = new List<object?>() }));
         Assert.Equal("ŞAHİN Ticaret", app.GorunumAdi("musteri", ilk));
     }
 

@@ -176,11 +176,19 @@ internal sealed class ListeSorgusu(Uygulama app, VarlikTanim t)
 
     private string Icerir(string ifade, string metin) => $"trkucuk({ifade}) LIKE {P("%" + Kacir(Tr.TrKucuk(metin)) + "%")} ESCAPE '\\'";
 
-    /// <summary>Koşulun her öğesi eşitliktir; <c>null</c> değer boş demektir.</summary>
+    /// <summary>Koşulun her öğesi eşitliktir; <c>null</c> değer boş, liste değer "bunlardan biri" demektir.</summary>
     public void KosulEkle(Kosul kosul)
     {
         foreach (var (a, d) in kosul)
-            FiltreEkle(a, d switch { null => "__bos", bool b => b ? "1" : "0", _ => Cevir.Metin(d) }, esitlik: true);
+        {
+            if (d is not System.Collections.IEnumerable liste || d is string) { FiltreEkle(a, PanoMotoru.KosulDegeri(d), esitlik: true); continue; }
+            int n = _parcalar.Count;
+            foreach (var x in liste) FiltreEkle(a, PanoMotoru.KosulDegeri(x), esitlik: true);
+            var veya = _parcalar.Skip(n).ToList();
+            _parcalar.RemoveRange(n, veya.Count);
+            // An empty list matches nothing, as in Motor.KosulTutar.
+            if (veya.Count > 0 || !liste.Cast<object?>().Any()) _parcalar.Add(veya.Count == 0 ? "1 = 0" : "(" + string.Join(" OR ", veya) + ")");
+        }
     }
 
     /// <summary>Tek süzgeç: <c>alan__bas</c>/<c>alan__bit</c> tarih aralığı, <c>__bos</c> boş; metin alanları
