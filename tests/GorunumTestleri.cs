@@ -80,8 +80,10 @@ public sealed class GorunumTestleri
         Assert.Equal([yakin, uzak], liste.Satirlar!.Select(s => s.Id));
         Assert.All(liste.Satirlar!, s => Assert.Equal(["", Tr.TarihBicim(Gun(s.Id == yakin ? 3 : 10))], s.Hucreler.Take(2)));
         var istek = new ListeIstegi();
-        foreach (var (a, d) in PanoMotoru.KosulFiltresi(liste.Oge.Kosul)) istek.Filtreler[a] = d!;
+        foreach (var (a, d) in PanoMotoru.KosulFiltresi(liste.Oge.Kosul)) istek.Filtreler[a] = d ?? "__bos";
         Assert.Equal(liste.Satirlar!.Select(s => s.Id).Order(), o.App.Listele("fatura", istek).Satirlar.Select(k => k.Id).Order());
+        // An empty-value condition reaches the list as null, which the list shows as "(boş)" and asks as "__bos".
+        Assert.Null(PanoMotoru.KosulFiltresi(new Kosul { ["vade"] = null })["vade"]);
 
         Assert.Contains(p.Kartlar, k => k.Tip == "ozel");
         Assert.Equal(2, p.Hatirlatmalar.Count);

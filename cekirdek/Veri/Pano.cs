@@ -190,10 +190,10 @@ public sealed class PanoKarti
 /// <summary>Pano koşullarının listeye çevrilmesi.</summary>
 public static class PanoMotoru
 {
-    /// <summary>Koşulu liste süzgecine çevirir ("Tümü →"): alan → değer metni; boş değer <c>__bos</c>,
-    /// evet/hayır "1"/"0".</summary>
+    /// <summary>Koşulu liste süzgecine çevirir ("Tümü →"): alan → değer metni; boş değer <c>null</c> (liste
+    /// ekranı onu "(boş)" gösterir ve <c>__bos</c> diye sorar), evet/hayır "1"/"0".</summary>
     public static Dictionary<string, string?> KosulFiltresi(Kosul k)
-        => k.ToDictionary(kv => kv.Key, kv => (string?)KosulDegeri(kv.Value), StringComparer.Ordinal);
+        => k.ToDictionary(kv => kv.Key, kv => kv.Value is null ? null : KosulDegeri(kv.Value), StringComparer.Ordinal);
 
     internal static string KosulDegeri(object? d) => d switch { null => "__bos", bool b => b ? "1" : "0", _ => Cevir.Metin(d) };
 }
