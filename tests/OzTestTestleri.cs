@@ -8,14 +8,13 @@ public class OzTestTestleri
     [Fact]
     public void OrnekSektorOzTestiGecerVeHerAdimiYazar()
     {
-        var sonuc = new OzTest(new TestSektoru()).Calistir();
+        var sonuc = new OzTest(new TestSektoru()) { Ayrinti = true }.Calistir();
         var rapor = sonuc.Metin(true);
 
         Assert.True(sonuc.CikisKodu == 0, rapor);
         Assert.Contains("[ OK ] Kurulum ve örnek veri", rapor);
         Assert.Contains("[ OK ] Veri: detay fatura", rapor);
         Assert.Contains("[ OK ] Rol ", rapor);
-        Assert.DoesNotContain("[ OK ]", sonuc.Metin(false));
     }
 
     [Fact]
@@ -27,6 +26,8 @@ public class OzTestTestleri
         }.Calistir();
 
         Assert.NotEqual(0, sonuc.CikisKodu);
-        Assert.Contains("[HATA] Arayüz: bozuk ekran — çizilemedi", sonuc.Metin(false));
+        // Without --ayrinti the report (as OzTestModu writes it) lists only what failed.
+        Assert.Contains("[HATA] Arayüz: bozuk ekran — çizilemedi", sonuc.Metin(true));
+        Assert.DoesNotContain("[ OK ]", sonuc.Metin(true));
     }
 }

@@ -35,15 +35,20 @@ public class OzTestBaglami
         lock (_kayitlar) _kayitlar.Add((tur, baslik, mesaj, ms));
     }
 
-    protected OzTestSonucu Sonuc() => new([.. _kayitlar]);
+    protected OzTestSonucu Sonuc(bool ayrinti) => new([.. _kayitlar], ayrinti);
 }
 
 /// <summary>Öz-test sonucu: rapor metni ve çıkış kodu (0 geçti, 2 en az bir adım düştü).</summary>
 public sealed class OzTestSonucu
 {
     private readonly IReadOnlyList<(string Tur, string Baslik, string Mesaj, long Ms)> _kayitlar;
+    private readonly bool _ayrinti;
 
-    internal OzTestSonucu(IReadOnlyList<(string Tur, string Baslik, string Mesaj, long Ms)> kayitlar) => _kayitlar = kayitlar;
+    internal OzTestSonucu(IReadOnlyList<(string Tur, string Baslik, string Mesaj, long Ms)> kayitlar, bool ayrinti)
+    {
+        _kayitlar = kayitlar;
+        _ayrinti = ayrinti;
+    }
 
     public int Gecen => _kayitlar.Count(k => k.Tur == "tamam");
     public int Dusen => _kayitlar.Count(k => k.Tur == "hata");
@@ -51,17 +56,18 @@ public sealed class OzTestSonucu
     /// <summary>1 "başlatılamadı" için ayrıldığından düşen adım 2 verir.</summary>
     public int CikisKodu => Dusen > 0 ? 2 : 0;
 
-    /// <summary>Rapor; <paramref name="ayrinti"/> geçen adımları da süreleriyle yazar.</summary>
-    public string Metin(bool ayrinti)
+    /// <summary>Rapor. Ayrıntılı çalışmada (<see cref="OzTest.Ayrinti"/>, <c>--ayrinti</c>) geçen adımlar da
+    /// yazılır; <paramref name="sureli"/> onların sürelerini ekler.</summary>
+    public string Metin(bool sureli)
     {
         var sb = new StringBuilder();
         foreach (var (tur, baslik, mesaj, ms) in _kayitlar)
         {
-            if (tur == "tamam" && !ayrinti) continue;
+            if (tur == "tamam" && !_ayrinti) continue;
             var etiket = tur switch { "tamam" => "[ OK ]", "hata" => "[HATA]", "uyari" => "[UYARI]", _ => "[" + tur.ToUpperInvariant() + "]" };
             sb.Append(etiket).Append(' ').Append(baslik);
             if (mesaj.Length > 0) sb.Append(" — ").Append(mesaj);
-            if (tur == "tamam") sb.Append(" (").Append(ms).Append(" ms)");
+            if (tur == "tamam" && sureli) sb.Append(" (").Append(ms).Append(" ms)");
             sb.AppendLine();
         }
         sb.AppendLine(new string('-', 60));
@@ -110,7 +116,7 @@ public sealed class OzTest(Sektor sektor) : OzTestBaglami
         {
             try { Directory.Delete(kok, true); } catch (Exception) { /* a locked temp folder is left for the OS */ }
         }
-        return Sonuc();
+        return Sonuc(Ayrinti);
     }
 
     private void VeriDenetimleri()
