@@ -92,6 +92,19 @@ public sealed class CekirdekTestleri
     }
 
     [Fact]
+    public void ListeGoremedigiAlaniMaskeler()
+    {
+        using var o = new TestOrtami();
+        var app = o.App;
+        var ham = app.Listele("musteri", new ListeIstegi { Adet = 0 }).Satirlar.First(k => k.Var("tckn"));
+        app.Kimlik.Cikis();
+        Assert.Null(app.Kimlik.Giris("usta", "Demo1234"));
+        var gorulen = app.Listele("musteri", new ListeIstegi { Adet = 0 }).Satirlar.First(k => k.Id == ham.Id);
+        Assert.Equal(Alan.Maskele(app.Varlik("musteri").Alan("tckn")!, ham["tckn"]), gorulen["tckn"]);
+        Assert.NotEqual(ham.Metin("tckn"), gorulen.Metin("tckn"));
+    }
+
+    [Fact]
     public void ListeSuzgecAramaSiralamaSayfa()
     {
         using var o = new TestOrtami(ornekVeri: false);

@@ -51,10 +51,14 @@ public sealed partial class Uygulama
         var renkler = new Dictionary<long, string>();
         foreach (var k in satirlar)
             if (Motor.SatirRengi(v, k) is { Length: > 0 } r) renkler[k.Id] = r;
+        // Fields this user may not see leave the list masked, as the form and the detail show them.
+        var gizli = t.Alanlar.Values.Where(a => !Kimlik.AlaniGorur(a)).ToList();
+        foreach (var k in satirlar)
+            foreach (var a in gizli) k[a.Anahtar] = Alan.Maskele(a, k[a.Anahtar]);
         return new ListeSonucu
         {
             Varlik = v, Satirlar = satirlar, Toplam = toplam, Sayfa = sayfa, SayfaSayisi = sayfaSayisi, SatirRenkleri = renkler,
-            Toplamlar = toplanan.Select((a, i) => (a, Cevir.Ondalik(ozet["t" + i]))).ToDictionary(x => x.a, x => x.Item2),
+            Toplamlar = toplanan.Select((a, i) => (a, Cevir.Ondalik(ozet["t" + i]))).Where(x => !gizli.Any(g => g.Anahtar == x.a)).ToDictionary(x => x.a, x => x.Item2),
         };
     }
 
