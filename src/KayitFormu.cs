@@ -155,10 +155,11 @@ public sealed class KayitFormu : DuzenlePenceresi
         HatalariTemizle();
         _kalem?.HatalariTemizle();
         var k = new Kayit();
-        foreach (var kp in _kontroller.Values)
-            if (kp.Alan.FormdaDuzenlenir) k[kp.Anahtar] = kp.KayitDegeri(_t.Anahtar);
         try
         {
+            // KayitDegeri copies a chosen file into storage, which throws Hata for a refused type.
+            foreach (var kp in _kontroller.Values)
+                if (kp.Alan.FormdaDuzenlenir) k[kp.Anahtar] = kp.KayitDegeri(_t.Anahtar);
             var krs = _kalem?.KayitSatirlari();
             KayitId = _app.Motor.FormKaydet(_t.Anahtar, _id, k, krs);
             return true;

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using ALMERO.Belge;
+using ALMERO.Veri;
 using Xunit;
 
 namespace ALMERO.Testler;
@@ -45,6 +46,36 @@ public sealed class BelgeTestleri : IDisposable
         Assert.Contains("Kaşar peyniri indirimli", metin);
         Assert.DoesNotContain("**indirimli**", metin);
         Assert.Contains("2*3 **değil** kalın", metin);
+    }
+
+    [Fact]
+    public void OrnekFaturaDokumuPdfMetnindeBaslikAdVeToplamTasir()
+    {
+        using var o = new TestOrtami();
+        var app = o.App;
+        // A sample invoice whose customer name carries Turkish letters.
+        var d = app.Db.Satirlar("SELECT id FROM fatura ORDER BY id").Select(k => app.Motor.Dokum("fatura", k.Id))
+            .First(x => x.Ciftler.Any(c => c.Etiket == "Müşteri" && c.Metin.Any("çğıöşüÇĞİÖŞÜ".Contains)));
+        var musteri = d.Ciftler.Single(c => c.Etiket == "Müşteri").Metin;
+
+        // What BelgeServisi.KayitDokumu writes, less the WPF text measuring of the column widths.
+        var f = app.Firma;
+        var b = new BelgeYazici(new FirmaBilgisi { Ad = f.Ad, LogoYolu = f.LogoYolu }, app.Marka.Ad) { AnaRenk = app.Tanim.Renk, AltNot = f.BelgeAltNotu };
+        b.Baslik(d.Baslik, d.Ad, null, Cevir.Tarih(d.Kayit["olusturma"]) ?? DateTime.Today);
+        b.TanimTablosu(d.Ciftler.Select(c => (c.Etiket, c.Metin.Length > 0 ? BelgeBicim.Kacis(c.Metin) : "—")), 2);
+        var kt = d.Kalemler!;
+        b.Bolum(kt.Tanim.Baslik);
+        b.Tablo(["#", .. kt.Sutunlar.Select(a => a.Etiket)],
+            kt.Satirlar.Select((s, i) => (IReadOnlyList<string?>)[(i + 1).ToString(), .. s.Select(h => h == null ? null : BelgeBicim.Kacis(h))]),
+            kt.Sutunlar.Select((a, i) => (a, i)).Where(x => x.a.Sayisal).Select(x => x.i + 1),
+            kt.ToplamSatiri is { } ts ? ["", .. ts.Select(x => x ?? "")] : null);
+        b.Toplamlar(d.Toplamlar);
+        b.Imzalar("Teslim eden", "Teslim alan");
+
+        var metin = string.Join("\n", Pdfium.Metinler(b.PdfBaytlari()));
+        var genel = d.Toplamlar.Single(t => t.Etiket == "Genel toplam").Metin;
+        foreach (var beklenen in new[] { "Fatura", d.Ad, musteri, genel, kt.Satirlar[0][0]!, "Test Ltd." })
+            Assert.Contains(beklenen, metin);
     }
 
     [Fact]
