@@ -45,7 +45,7 @@ public static class Cevir
         if (decimal.TryParse(s, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var v) && !(s.Contains(',') && !s.Contains('.')))
             return v;
         // Turkish typing: "1.234,56" or "12,5"
-        if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.GetCultureInfo("tr-TR"), out v)) return v;
+        if (decimal.TryParse(s, NumberStyles.Number, Tr.Kultur, out v)) return v;
         return null;
     }
 
