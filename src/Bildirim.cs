@@ -17,8 +17,6 @@ public static class Bildirim
 
     public static void Basari(string baslik, string? mesaj = null, Window? owner = null) => Goster(baslik, mesaj, BildirimTuru.Basari, owner, 4);
 
-    public static void Bilgi(string baslik, string? mesaj = null, Window? owner = null) => Goster(baslik, mesaj, BildirimTuru.Bilgi, owner, 5);
-
     public static void Uyari(string baslik, string? mesaj = null, Window? owner = null) => Goster(baslik, mesaj, BildirimTuru.Uyari, owner, 6);
 
     public static void Hata(string baslik, string? mesaj = null, Window? owner = null) => Goster(baslik, mesaj, BildirimTuru.Hata, owner, 7);
