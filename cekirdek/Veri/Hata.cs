@@ -14,7 +14,4 @@ public class DogrulamaHatasi : Hata
 
     public DogrulamaHatasi(IReadOnlyDictionary<string, string> hatalar)
         : base(string.Join(" ", hatalar.Values)) => Hatalar = hatalar;
-
-    public DogrulamaHatasi(string alan, string mesaj)
-        : this(new Dictionary<string, string> { [alan] = mesaj }) { }
 }
