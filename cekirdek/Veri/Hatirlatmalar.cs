@@ -52,7 +52,7 @@ public sealed partial class Uygulama
                 var s = new ListeSorgusu(this, t);
                 if (a.HatirlatmaKosul != null) s.KosulEkle(a.HatirlatmaKosul);
                 var q = Db.QAd(a.Anahtar);
-                var where = SorguEki.Ve(s.Where, $"{q} IS NOT NULL AND {q} <> '' AND substr({q}, 1, 10) <= {s.Param(sinir)}");
+                var where = SorguEki.Ve(s.Where, $"{q} IS NOT NULL AND {q} <> '' AND substr({q}, 1, 10) <= {s.P(sinir)}");
                 foreach (var k in Db.Satirlar(b, null, $"SELECT * FROM {Db.QAd(t.Anahtar)}{where}", s.Parametreler.ToArray()))
                 {
                     if (Cevir.Tarih(k[a.Anahtar]) is not { } tarih) continue;
@@ -72,13 +72,6 @@ public sealed partial class Uygulama
 /// <summary><see cref="ListeSorgusu"/>'na görünümlerin eklediği koşullar.</summary>
 internal static class SorguEki
 {
-    /// <summary>Değeri sorgunun parametrelerine ekler, yer tutucusunu döndürür.</summary>
-    public static string Param(this ListeSorgusu s, object? d)
-    {
-        s.Parametreler.Add(d);
-        return "@p" + (s.Parametreler.Count - 1).ToString(CultureInfo.InvariantCulture);
-    }
-
     /// <summary>WHERE metnine bir VE koşulu ekler.</summary>
     public static string Ve(string where, string kosul) => where.Length == 0 ? " WHERE " + kosul : where + " AND " + kosul;
 }

@@ -83,7 +83,7 @@ public sealed class Pano(Uygulama app)
         var s = new ListeSorgusu(app, t);
         s.KosulEkle(o.Kosul);
         var q = Db.QAd(o.TarihAlani ?? "olusturma");
-        var where = SorguEki.Ve(s.Where, $"substr({q}, 1, 10) BETWEEN {s.Param(ilk.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))} AND {s.Param(buAy.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))}");
+        var where = SorguEki.Ve(s.Where, $"substr({q}, 1, 10) BETWEEN {s.P(ilk.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))} AND {s.P(buAy.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))}");
         var degerler = app.Db.Satirlar($"SELECT substr({q}, 1, 7) AS ay, {(topla ? $"TOTAL({Db.QAd(alan!.Anahtar)})" : "COUNT(*)")} AS d FROM {Db.QAd(t.Anahtar)}{where} GROUP BY ay", s.Parametreler.ToArray())
             .ToDictionary(k => k.Metin("ay"), k => Cevir.Ondalik(k["d"]), StringComparer.Ordinal);
         kart.Seri = [.. Enumerable.Range(0, aylar).Select(i => ilk.AddMonths(i))

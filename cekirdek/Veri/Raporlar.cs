@@ -56,7 +56,7 @@ public sealed class Raporlar(Uygulama app)
         s.KosulEkle(r.Kosul);
         var where = s.Where;
         if (tarihAlani != null)
-            where = SorguEki.Ve(where, $"substr({Db.QAd(tarihAlani)}, 1, 10) BETWEEN {s.Param(basMetni)} AND {s.Param(bitMetni)}");
+            where = SorguEki.Ve(where, $"substr({Db.QAd(tarihAlani)}, 1, 10) BETWEEN {s.P(basMetni)} AND {s.P(bitMetni)}");
         var grup = Grup(t, r.Grup);
         var secim = string.Join(", ", olcumler.Select((o, i) => o.Sql + " AS o" + i.ToString(CultureInfo.InvariantCulture)));
         var tablo = Db.QAd(t.Anahtar);

@@ -27,7 +27,7 @@ public sealed class Takvim(Uygulama app)
                 kaynaklar.Add(kaynak);
                 var s = new ListeSorgusu(app, t);
                 var q = Db.QAd(a.Anahtar);
-                var where = SorguEki.Ve(s.Where, $"substr({q}, 1, 10) BETWEEN {s.Param(bas)} AND {s.Param(bit)}");
+                var where = SorguEki.Ve(s.Where, $"substr({q}, 1, 10) BETWEEN {s.P(bas)} AND {s.P(bit)}");
                 foreach (var k in Db.Satirlar(b, null, $"SELECT * FROM {Db.QAd(t.Anahtar)}{where}", s.Parametreler.ToArray()))
                 {
                     if (Cevir.Tarih(k[a.Anahtar]) is not { } tarih) continue;

@@ -48,7 +48,7 @@ public sealed partial class Uygulama
         if (!string.IsNullOrWhiteSpace(f.Arama))
         {
             var s = f.Arama.Trim();
-            var desen = P("%" + Tr.TrKucuk(s).Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%");
+            var desen = P("%" + ListeSorgusu.Kacir(Tr.TrKucuk(s)) + "%");
             var veya = $"trkucuk(ozet) LIKE {desen} ESCAPE '\\' OR trkucuk(kayit_ad) LIKE {desen} ESCAPE '\\'";
             if (long.TryParse(s.TrimStart('#'), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)) veya += " OR kayit_id = " + P(n);
             kosul.Add("(" + veya + ")");

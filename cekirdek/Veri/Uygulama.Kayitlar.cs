@@ -170,13 +170,15 @@ internal sealed class ListeSorgusu(Uygulama app, VarlikTanim t)
 
     public string Where => _parcalar.Count == 0 ? "" : " WHERE " + string.Join(" AND ", _parcalar);
 
-    private string P(object? d)
+    /// <summary>Değeri sorgunun parametrelerine ekler, yer tutucusunu döndürür.</summary>
+    public string P(object? d)
     {
         Parametreler.Add(d);
         return "@p" + (Parametreler.Count - 1).ToString(CultureInfo.InvariantCulture);
     }
 
-    private static string Kacir(string s) => s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+    /// <summary>LIKE deseninde ters bölü, <c>%</c> ve <c>_</c> düz karakter olur (<c>ESCAPE '\'</c> ile).</summary>
+    internal static string Kacir(string s) => s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 
     private string Icerir(string ifade, string metin) => $"trkucuk({ifade}) LIKE {P("%" + Kacir(Tr.TrKucuk(metin)) + "%")} ESCAPE '\\'";
 
