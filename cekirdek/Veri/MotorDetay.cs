@@ -49,12 +49,10 @@ public sealed partial class Motor
             try { FormulHesapla(t, hesap); } catch (Hata) { hesap = k; }
         }
         return t.Alanlar.Values.Where(a => GorunurMu(a, hesap))
-            .Select(a => Gorur(a) ? new AlanSatiri(a, a.Etiket, Alan.Goster(a, hesap[a.Anahtar], _app, hesap), hesap[a.Anahtar])
+            .Select(a => _app.Kimlik.AlaniGorur(a) ? new AlanSatiri(a, a.Etiket, Alan.Goster(a, hesap[a.Anahtar], _app, hesap), hesap[a.Anahtar])
                                   : Maskeli(a, hesap[a.Anahtar]))
             .ToList();
     }
-
-    private bool Gorur(AlanTanim a) => !a.RolKisitli || _app.Kimlik.AlaniGorur(a);
 
     private static AlanSatiri Maskeli(AlanTanim a, object? deger)
     {
@@ -62,7 +60,8 @@ public sealed partial class Motor
         return new AlanSatiri(a, a.Etiket, Cevir.Metin(m), m);
     }
 
-    private string HucreMetni(AlanTanim a, Kayit satir) => Gorur(a) ? Alan.Goster(a, satir[a.Anahtar], _app, satir) : Maskeli(a, satir[a.Anahtar]).Metin;
+    /// <summary>Hücrede gösterilen metin; görme yetkisi olmayan KVKK alanı maskelenir.</summary>
+    internal string HucreMetni(AlanTanim a, Kayit satir) => _app.Kimlik.AlaniGorur(a) ? Alan.Goster(a, satir[a.Anahtar], _app, satir) : Maskeli(a, satir[a.Anahtar]).Metin;
 
     /// <summary>Kalemlerin tablosu: kalem sütunları, biçimli hücreler ve toplanan sütunların toplamı.</summary>
     private KalemTablosu KalemTablosuKur(VarlikTanim t, KalemTanim kt, Kayit k)
@@ -70,7 +69,7 @@ public sealed partial class Motor
         var sutunlar = KalemSutunlari(kt);
         var kayitlar = _app.Kalemler(t.Anahtar, k.Id);
         var toplanan = kt.Toplamlar.Values.ToHashSet(StringComparer.Ordinal);
-        bool Toplanir(AlanTanim a) => a.Sayisal && toplanan.Contains(a.Anahtar) && Gorur(a);
+        bool Toplanir(AlanTanim a) => a.Sayisal && toplanan.Contains(a.Anahtar) && _app.Kimlik.AlaniGorur(a);
         return new KalemTablosu
         {
             Tanim = kt,
@@ -169,7 +168,7 @@ public sealed partial class Motor
 
     /// <summary>Satırın zemin rengi: varlığın satır rengi alanının değerine karşılık gelen renk.</summary>
     public string? SatirRengi(string v, Kayit k)
-        => _app.Varlik(v) is { SatirRengiAlani: { } f } t && t.Alan(f) is { Renkler: { } r } a && Gorur(a)
+        => _app.Varlik(v) is { SatirRengiAlani: { } f } t && t.Alan(f) is { Renkler: { } r } a && _app.Kimlik.AlaniGorur(a)
            && r.TryGetValue(k.Metin(f), out var renk) ? renk : null;
 
     // ---- ilişkiler --------------------------------------------------------------------------

@@ -108,14 +108,11 @@ public sealed class Pano(Uygulama app)
         kart.Basliklar = [.. sutunlar.Select(a => (string?)a.Etiket)];
         kart.Satirlar = [.. kayitlar.Select(k =>
         {
-            var hucreler = sutunlar.Select(a => Hucre(a, k)).ToList();
+            var hucreler = sutunlar.Select(a => app.Motor.HucreMetni(a, k)).ToList();
             var ilk = hucreler.Count > 0 && hucreler[0].Length > 0 ? hucreler[0] : app.GorunumAdi(t.Anahtar, k);
             return (k.Id, ilk, hucreler.Skip(1).Select(h => (string?)h).ToList());
         })];
     }
-
-    private string Hucre(AlanTanim a, Kayit k)
-        => app.Kimlik.AlaniGorur(a) ? Alan.Goster(a, k[a.Anahtar], app, k) : Cevir.Metin(Alan.Maskele(a, k[a.Anahtar]));
 
     // Administrators see the whole log; others only rows of entities they may read.
     private List<Kayit> SonIslemler()
