@@ -166,7 +166,7 @@ public sealed partial class Motor
                     }
                 }
                 foreach (var es in eskiSatirlar.Where(s => !kalan.Contains(s.Id)))
-                    using (var k = Db.Komut(b, $"DELETE FROM {Db.QAd(ct.Anahtar)} WHERE id = @p0", [es.Id], tr)) k.ExecuteNonQuery();
+                    Db.Calistir(b, tr, $"DELETE FROM {Db.QAd(ct.Anahtar)} WHERE id = @p0", es.Id);
             }
             kayit["id"] = kid;
             _app.KayitEkle(b, tr, yeni ? "ekle" : "guncelle", v, kid,

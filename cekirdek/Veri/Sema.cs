@@ -23,9 +23,9 @@ internal static class Sema
             ("metin", "TEXT"), ("tarih", "TEXT"), ("kullanici_id", "INTEGER"), ("kullanici_ad", "TEXT")]);
         Tablo(b, t, "sistem_ek", [("id", "INTEGER PRIMARY KEY AUTOINCREMENT"), ("varlik", "TEXT"), ("kayit_id", "INTEGER"),
             ("ad", "TEXT"), ("yol", "TEXT"), ("boyut", "INTEGER"), ("tarih", "TEXT"), ("kullanici_id", "INTEGER"), ("kullanici_ad", "TEXT")]);
-        Sql(b, t, "CREATE INDEX IF NOT EXISTS ix_sistem_islem_kayit ON sistem_islem (varlik, kayit_id)");
-        Sql(b, t, "CREATE INDEX IF NOT EXISTS ix_sistem_not_kayit ON sistem_not (varlik, kayit_id)");
-        Sql(b, t, "CREATE INDEX IF NOT EXISTS ix_sistem_ek_kayit ON sistem_ek (varlik, kayit_id)");
+        Db.Calistir(b, t, "CREATE INDEX IF NOT EXISTS ix_sistem_islem_kayit ON sistem_islem (varlik, kayit_id)");
+        Db.Calistir(b, t, "CREATE INDEX IF NOT EXISTS ix_sistem_not_kayit ON sistem_not (varlik, kayit_id)");
+        Db.Calistir(b, t, "CREATE INDEX IF NOT EXISTS ix_sistem_ek_kayit ON sistem_ek (varlik, kayit_id)");
 
         foreach (var v in tanim.Varliklar.Values)
         {
@@ -38,7 +38,7 @@ internal static class Sema
             if (v.KalemBaglanti is { } bag && !v.Alanlar.ContainsKey(bag)) sutunlar.Add((bag, "INTEGER"));
             Tablo(b, t, v.Anahtar, sutunlar);
             if (v.KalemBaglanti is { } k)
-                Sql(b, t, $"CREATE INDEX IF NOT EXISTS {Db.QAd("ix_" + v.Anahtar + "_" + k)} ON {Db.QAd(v.Anahtar)} ({Db.QAd(k)})");
+                Db.Calistir(b, t, $"CREATE INDEX IF NOT EXISTS {Db.QAd("ix_" + v.Anahtar + "_" + k)} ON {Db.QAd(v.Anahtar)} ({Db.QAd(k)})");
         }
         t.Commit();
     }
@@ -60,17 +60,11 @@ internal static class Sema
         var mevcut = Db.Satirlar(b, t, $"PRAGMA table_info({Db.QAd(ad)})").Select(r => r.Metin("name")).ToHashSet(StringComparer.OrdinalIgnoreCase);
         if (mevcut.Count == 0)
         {
-            Sql(b, t, $"CREATE TABLE {Db.QAd(ad)} ({string.Join(", ", sutunlar.Select(s => Db.QAd(s.Ad) + " " + s.Tip))})");
+            Db.Calistir(b, t, $"CREATE TABLE {Db.QAd(ad)} ({string.Join(", ", sutunlar.Select(s => Db.QAd(s.Ad) + " " + s.Tip))})");
             return;
         }
         // ALTER TABLE cannot add PRIMARY KEY or UNIQUE columns; only the plain type is kept.
         foreach (var (sad, tip) in sutunlar.Where(s => !mevcut.Contains(s.Ad)))
-            Sql(b, t, $"ALTER TABLE {Db.QAd(ad)} ADD COLUMN {Db.QAd(sad)} {tip.Split(' ')[0]}");
-    }
-
-    private static void Sql(SqliteConnection b, SqliteTransaction t, string sql)
-    {
-        using var k = Db.Komut(b, sql, [], t);
-        k.ExecuteNonQuery();
+            Db.Calistir(b, t, $"ALTER TABLE {Db.QAd(ad)} ADD COLUMN {Db.QAd(sad)} {tip.Split(' ')[0]}");
     }
 }

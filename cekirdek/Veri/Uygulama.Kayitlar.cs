@@ -1,5 +1,4 @@
 using System.Globalization;
-using Microsoft.Data.Sqlite;
 
 namespace ALMERO.Veri;
 
@@ -83,21 +82,15 @@ public sealed partial class Uygulama
         var dosyalar = Db.Islem((b, tr) =>
         {
             if (t.Kalemler is { } kt && KalemBaglantisi(kt) is { } bag)
-                Calistir(b, tr, $"DELETE FROM {Db.QAd(kt.Varlik)} WHERE {Db.QAd(bag)} = @p0", id);
+                Db.Calistir(b, tr, $"DELETE FROM {Db.QAd(kt.Varlik)} WHERE {Db.QAd(bag)} = @p0", id);
             var ekler = Db.Satirlar(b, tr, "SELECT yol FROM sistem_ek WHERE varlik = @p0 AND kayit_id = @p1", v, id).Select(e => e.Metin("yol")).ToList();
-            Calistir(b, tr, "DELETE FROM sistem_ek WHERE varlik = @p0 AND kayit_id = @p1", v, id);
-            Calistir(b, tr, "DELETE FROM sistem_not WHERE varlik = @p0 AND kayit_id = @p1", v, id);
-            Calistir(b, tr, $"DELETE FROM {Db.QAd(t.Anahtar)} WHERE id = @p0", id);
+            Db.Calistir(b, tr, "DELETE FROM sistem_ek WHERE varlik = @p0 AND kayit_id = @p1", v, id);
+            Db.Calistir(b, tr, "DELETE FROM sistem_not WHERE varlik = @p0 AND kayit_id = @p1", v, id);
+            Db.Calistir(b, tr, $"DELETE FROM {Db.QAd(t.Anahtar)} WHERE id = @p0", id);
             Db.Ekle(b, tr, "sistem_islem", IslemSatiri("sil", v, id, ad, ad));
             return ekler;
         });
         foreach (var d in dosyalar) MedyaSil(d);
-    }
-
-    private static void Calistir(SqliteConnection b, SqliteTransaction tr, string sql, params object?[] p)
-    {
-        using var k = Db.Komut(b, sql, p, tr);
-        k.ExecuteNonQuery();
     }
 
     [ThreadStatic] private static int _adDerinligi;
