@@ -11,7 +11,7 @@ public sealed class Ekler
     /// <summary>Dosyayı kayda ekler; ekin id'sini döndürür. Kayda yazma yetkisi gerekir.</summary>
     public long Ekle(string v, long id, string dosyaYolu)
     {
-        if (!_app.Kimlik.Izin(v, "yaz")) throw new Hata("Bu işlem için yetkiniz yok. Yöneticinizle görüşün.");
+        if (!_app.Kimlik.Izin(v, "yaz")) throw new Hata(Kimlik.YetkiYok);
         if (_app.Bul(v, id) == null) throw new Hata("Kayıt bulunamadı.");
         if (!File.Exists(dosyaYolu)) throw new Hata("Dosya bulunamadı.");
         var ad = Path.GetFileName(dosyaYolu);
@@ -31,7 +31,7 @@ public sealed class Ekler
     public void Sil(long ekId)
     {
         var e = _app.Db.Satir("SELECT * FROM sistem_ek WHERE id = @p0", ekId) ?? throw new Hata("Ek bulunamadı.");
-        if (!_app.Kimlik.Izin(e.Metin("varlik"), "yaz")) throw new Hata("Bu işlem için yetkiniz yok. Yöneticinizle görüşün.");
+        if (!_app.Kimlik.Izin(e.Metin("varlik"), "yaz")) throw new Hata(Kimlik.YetkiYok);
         _app.Db.Calistir("DELETE FROM sistem_ek WHERE id = @p0", ekId);
         _app.MedyaSil(e.Metin("yol"));
         _app.KayitEkle("ek", e.Metin("varlik"), e.TamVeyaNull("kayit_id"), e.Metin("ad") + " silindi");

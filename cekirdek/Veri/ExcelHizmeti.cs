@@ -50,7 +50,6 @@ public sealed class IceAktarmaSonucu
 /// (<c>Motor.FormKaydet</c>) yazılır, böylece aynı doğrulamadan geçer.</summary>
 public sealed class ExcelHizmeti
 {
-    private const string YetkiYok = "Bu işlem için yetkiniz yok. Yöneticinizle görüşün.";
     private readonly Uygulama _app;
     private Dictionary<string, object> _aramalar = new(StringComparer.Ordinal);
 
@@ -77,7 +76,7 @@ public sealed class ExcelHizmeti
     /// Yazılan kayıt sayısını döndürür.</summary>
     public int ListeAktar(string varlik, string dosya, ListeIstegi istek)
     {
-        if (!_app.Kimlik.Izin(varlik, "oku")) throw new Hata(YetkiYok);
+        if (!_app.Kimlik.Izin(varlik, "oku")) throw new Hata(Kimlik.YetkiYok);
         var t = _app.Varlik(varlik);
         var sonuc = _app.Listele(varlik, istek);
         var alanlar = t.Alanlar.Values.ToList();
@@ -375,7 +374,7 @@ public sealed class ExcelHizmeti
         IReadOnlyDictionary<int, string> eslesme)
     {
         var t = _app.Varlik(varlik);
-        if (!_app.Kimlik.Izin(varlik, "yaz") || t.SaltOkunur) throw new Hata(YetkiYok);
+        if (!_app.Kimlik.Izin(varlik, "yaz") || t.SaltOkunur) throw new Hata(Kimlik.YetkiYok);
         _aramalar = new(StringComparer.Ordinal);
         var alanlar = IceAktarilacakAlanlar(varlik);
         var gecerli = GecerliEslesme(alanlar, basliklar, eslesme);

@@ -5,7 +5,8 @@ namespace ALMERO.Veri;
 /// <summary>Oturum, roller, yetkiler ve kullanıcı hesapları.</summary>
 public sealed class Kimlik
 {
-    private const string YetkiYok = "Bu işlem için yetkiniz yok. Yöneticinizle görüşün.";
+    /// <summary>Yetkisiz işlemin iletisi.</summary>
+    internal const string YetkiYok = "Bu işlem için yetkiniz yok. Yöneticinizle görüşün.";
     private const string KullaniciSutunlari = "id, kullanici_adi, ad, eposta, telefon, rol, aktif, son_giris, olusturma";
     private readonly Uygulama _app;
     private volatile Kayit? _kullanici;

@@ -8,7 +8,6 @@ namespace ALMERO.Veri;
 /// kalemler), detayı ve dökümü kurar, ilişki seçeneklerini verir.</summary>
 public sealed partial class Motor
 {
-    internal const string YetkiYok = "Bu işlem için yetkiniz yok. Yöneticinizle görüşün.";
     private readonly Uygulama _app;
 
     internal Motor(Uygulama app) => _app = app;
@@ -48,7 +47,7 @@ public sealed partial class Motor
 
     private void YazmaDenetle(VarlikTanim t, bool yeni)
     {
-        if (!_app.Kimlik.Izin(t.Anahtar, "yaz")) throw new Hata(YetkiYok);
+        if (!_app.Kimlik.Izin(t.Anahtar, "yaz")) throw new Hata(Kimlik.YetkiYok);
         if (t.SaltOkunur) throw new Hata($"{t.Tekil} kayıtları değiştirilemez.");
         if (yeni && t.KalemUst is { } ust)
             throw new Hata($"{t.Tekil} kayıtları {_app.Varlik(ust).Tekil} formundaki kalem tablosundan eklenir.");
@@ -57,9 +56,9 @@ public sealed partial class Motor
     /// <summary>Okunabilen bir kayıt; yoksa ya da erişilemiyorsa <see cref="Hata"/>.</summary>
     private Kayit Getir(VarlikTanim t, long id)
     {
-        if (!_app.Kimlik.Izin(t.Anahtar, "oku")) throw new Hata(YetkiYok);
+        if (!_app.Kimlik.Izin(t.Anahtar, "oku")) throw new Hata(Kimlik.YetkiYok);
         var k = _app.Bul(t.Anahtar, id) ?? throw new Hata("Kayıt bulunamadı.");
-        if (!ErisimVar(t.Anahtar, id)) throw new Hata(YetkiYok);
+        if (!ErisimVar(t.Anahtar, id)) throw new Hata(Kimlik.YetkiYok);
         return k;
     }
 

@@ -10,7 +10,7 @@ public sealed class Notlar
     public long Ekle(string v, long id, string metin)
     {
         if (string.IsNullOrWhiteSpace(metin)) return 0;
-        if (!_app.Kimlik.Izin(v, "oku")) throw new Hata("Bu işlem için yetkiniz yok. Yöneticinizle görüşün.");
+        if (!_app.Kimlik.Izin(v, "oku")) throw new Hata(Kimlik.YetkiYok);
         if (_app.Bul(v, id) == null) throw new Hata("Kayıt bulunamadı.");
         var k = _app.Kimlik.Kullanici!;
         var nid = _app.Db.Ekle("sistem_not", new Dictionary<string, object?>

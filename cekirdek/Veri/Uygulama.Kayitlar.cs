@@ -75,7 +75,7 @@ public sealed partial class Uygulama
     public void Sil(string v, long id)
     {
         var t = Varlik(v);
-        if (!Kimlik.Izin(v, "sil")) throw new Hata("Bu işlem için yetkiniz yok. Yöneticinizle görüşün.");
+        if (!Kimlik.Izin(v, "sil")) throw new Hata(Kimlik.YetkiYok);
         if (t.Silinemez) throw new Hata(t.Tekil + " kayıtları silinemez.");
         var kayit = Bul(v, id) ?? throw new Hata("Kayıt bulunamadı.");
         var ad = GorunumAdi(v, kayit);
