@@ -61,7 +61,7 @@ public sealed class PostaHizmeti
         sb.AppendLine();
     }
 
-    private string FirmaAdi() => _app.Ayar("firma_adi") is { Length: > 0 } f ? f : _app.Marka.Ad;
+    private string FirmaAdi() => _app.Ayar("firma_adi", _app.Marka.Ad);
 
     private List<string> Alicilar() => (_app.Ayar("posta_alici") ?? "")
         .Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
