@@ -29,9 +29,7 @@ public static class Tr
     public static string TelefonBicim(string? tel)
     {
         if (string.IsNullOrWhiteSpace(tel)) return "";
-        var r = new string(tel.Where(char.IsDigit).ToArray());
-        if (r.Length == 12 && r.StartsWith("90")) r = r[2..];
-        if (r.Length == 10) r = "0" + r;
+        var r = Alan.TelefonCoz(tel);
         return r.Length == 11 && r[0] == '0' ? $"{r[..4]} {r[4..7]} {r[7..9]} {r[9..]}" : tel.Trim();
     }
 
