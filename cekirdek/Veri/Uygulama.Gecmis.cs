@@ -56,11 +56,8 @@ public sealed partial class Uygulama
         var where = kosul.Count == 0 ? "" : " WHERE " + string.Join(" AND ", kosul);
         using var b = AramaBaglantisi();
         int toplam = (int)Cevir.Tam(Db.Satirlar(b, null, "SELECT COUNT(*) AS n FROM sistem_islem" + where, p.ToArray())[0]["n"]);
-        int adet = Math.Max(0, f.Adet);
-        int sayfaSayisi = adet == 0 ? 1 : Math.Max(1, (toplam + adet - 1) / adet);
-        int sayfa = Math.Clamp(f.Sayfa, 1, sayfaSayisi);
-        var sql = "SELECT * FROM sistem_islem" + where + " ORDER BY id DESC";
-        if (adet > 0) sql += $" LIMIT {adet} OFFSET {(sayfa - 1) * adet}";
+        var (sayfa, sayfaSayisi, limit) = Sayfala(toplam, f.Adet, f.Sayfa);
+        var sql = "SELECT * FROM sistem_islem" + where + " ORDER BY id DESC" + limit;
         return new ListeSonucu { Satirlar = Db.Satirlar(b, null, sql, p.ToArray()), Toplam = toplam, Sayfa = sayfa, SayfaSayisi = sayfaSayisi };
     }
 

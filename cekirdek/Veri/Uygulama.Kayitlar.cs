@@ -40,11 +40,8 @@ public sealed partial class Uygulama
         using var b = AramaBaglantisi();
         var ozet = Db.Satirlar(b, null, $"SELECT COUNT(*) AS n{string.Concat(toplanan.Select((a, i) => $", SUM({Db.QAd(a)}) AS t{i}"))} FROM {tablo}{s.Where}", s.Parametreler.ToArray())[0];
         int toplam = (int)ozet.Tam("n");
-        int adet = Math.Max(0, istek.Adet);
-        int sayfaSayisi = adet == 0 ? 1 : Math.Max(1, (toplam + adet - 1) / adet);
-        int sayfa = Math.Clamp(istek.Sayfa, 1, sayfaSayisi);
-        var sql = $"SELECT * FROM {tablo}{s.Where} ORDER BY {Siralama(t, istek.Siralama)}";
-        if (adet > 0) sql += $" LIMIT {adet} OFFSET {(sayfa - 1) * adet}";
+        var (sayfa, sayfaSayisi, limit) = Sayfala(toplam, istek.Adet, istek.Sayfa);
+        var sql = $"SELECT * FROM {tablo}{s.Where} ORDER BY {Siralama(t, istek.Siralama)}" + limit;
         var satirlar = Db.Satirlar(b, null, sql, s.Parametreler.ToArray());
 
         var renkler = new Dictionary<long, string>();
@@ -59,6 +56,15 @@ public sealed partial class Uygulama
             Varlik = v, Satirlar = satirlar, Toplam = toplam, Sayfa = sayfa, SayfaSayisi = sayfaSayisi, SatirRenkleri = renkler,
             Toplamlar = toplanan.Select((a, i) => (a, Cevir.Ondalik(ozet["t" + i]))).Where(x => !gizli.Any(g => g.Anahtar == x.a)).ToDictionary(x => x.a, x => x.Item2),
         };
+    }
+
+    /// <summary>İstenen sayfayı aralığa çeker (<paramref name="adet"/> 0 ise tek sayfa) ve SQL'in LIMIT ekini verir.</summary>
+    private static (int Sayfa, int SayfaSayisi, string Limit) Sayfala(int toplam, int adet, int sayfa)
+    {
+        adet = Math.Max(0, adet);
+        int sayfaSayisi = adet == 0 ? 1 : Math.Max(1, (toplam + adet - 1) / adet);
+        sayfa = Math.Clamp(sayfa, 1, sayfaSayisi);
+        return (sayfa, sayfaSayisi, adet > 0 ? $" LIMIT {adet} OFFSET {(sayfa - 1) * adet}" : "");
     }
 
     /// <summary>Kaydın saklı kalem satırları, eklenme sırasıyla.</summary>
