@@ -32,7 +32,7 @@ public sealed class BosTireDonusturucu : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        var metin = value is IFormattable f ? f.ToString(null, Bicim.Kultur) : value?.ToString();
+        var metin = value == null ? null : Ui.Metne(value);
         return string.IsNullOrWhiteSpace(metin) ? "—" : metin;
     }
 

@@ -654,7 +654,8 @@ public static class Ui
         return new Border { Child = ic, Padding = new Thickness(12, 8, 12, 8), Background = Brushes.Transparent };
     }
 
-    private static string Metne(object deger) => deger is IFormattable f ? f.ToString(null, Bicim.Kultur) : deger.ToString() ?? string.Empty;
+    /// <summary>Değerin arayüzde yazılan metni; sayı ve tarihler Türkçe biçimde.</summary>
+    internal static string Metne(object deger) => deger is IFormattable f ? f.ToString(null, Bicim.Kultur) : deger.ToString() ?? string.Empty;
 
     // ── Grafikler ─────────────────────────────────────────────────────────
 
