@@ -20,7 +20,7 @@ public sealed class Ekler
         var eid = _app.Db.Ekle("sistem_ek", new Dictionary<string, object?>
         {
             ["varlik"] = v, ["kayit_id"] = id, ["ad"] = ad, ["yol"] = goreli, ["boyut"] = new FileInfo(dosyaYolu).Length,
-            ["tarih"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["kullanici_id"] = k.Id,
+            ["tarih"] = Db.Simdi(), ["kullanici_id"] = k.Id,
             ["kullanici_ad"] = k.MetinVeyaNull("ad") ?? k.Metin("kullanici_adi"),
         });
         _app.KayitEkle("ek", v, id, ad + " eklendi");

@@ -44,7 +44,7 @@ public sealed class Kimlik
     {
         var k = Oku(kullaniciId) ?? throw new Hata("Kullanıcı bulunamadı.");
         if (k.Tam("aktif") != 1) throw new Hata("Bu kullanıcı pasif. Yöneticinizle görüşün.");
-        _app.Db.Calistir("UPDATE sistem_kullanici SET son_giris = @p0 WHERE id = @p1", Simdi(), kullaniciId);
+        _app.Db.Calistir("UPDATE sistem_kullanici SET son_giris = @p0 WHERE id = @p1", Db.Simdi(), kullaniciId);
         _kullanici = Oku(kullaniciId);
         _app.KayitEkle("giris", null, null, k.Metin("kullanici_adi") + " giriş yaptı");
     }
@@ -142,7 +142,7 @@ public sealed class Kimlik
         long sonuc;
         if (mevcut == null)
         {
-            degerler["olusturma"] = Simdi();
+            degerler["olusturma"] = Db.Simdi();
             sonuc = _app.Db.Ekle("sistem_kullanici", degerler);
         }
         else
@@ -200,7 +200,7 @@ public sealed class Kimlik
             ["ad"] = ad, ["kullanici_adi"] = kadi, ["rol"] = "yonetici", ["aktif"] = 1L, ["sifre"] = SifreOzeti(sifre),
         };
         if (AdIleBul(kadi) is { } mevcut) { _app.Db.Guncelle("sistem_kullanici", mevcut.Id, degerler); return mevcut.Id; }
-        degerler["olusturma"] = Simdi();
+        degerler["olusturma"] = Db.Simdi();
         return _app.Db.Ekle("sistem_kullanici", degerler);
     }
 
@@ -267,5 +267,4 @@ public sealed class Kimlik
 
     private long EtkinYoneticiSayisi() => _app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kullanici WHERE rol = 'yonetici' AND aktif = 1");
 
-    private static string Simdi() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 }

@@ -121,7 +121,7 @@ public sealed partial class Motor
         var kullanici = _app.Kimlik.Kullanici?.Id;
         long kid = _app.Db.Islem((b, tr) =>
         {
-            var simdi = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var simdi = Db.Simdi();
             foreach (var a in t.Alanlar.Values)
                 if (a.Tip == "otomatik_no" && !kayit.Var(a.Anahtar))
                     kayit[a.Anahtar] = SiradakiNo(b, tr, t, a);

@@ -15,7 +15,7 @@ public sealed class Notlar
         var k = _app.Kimlik.Kullanici!;
         var nid = _app.Db.Ekle("sistem_not", new Dictionary<string, object?>
         {
-            ["varlik"] = v, ["kayit_id"] = id, ["metin"] = metin.Trim(), ["tarih"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+            ["varlik"] = v, ["kayit_id"] = id, ["metin"] = metin.Trim(), ["tarih"] = Db.Simdi(),
             ["kullanici_id"] = k.Id, ["kullanici_ad"] = k.MetinVeyaNull("ad") ?? k.Metin("kullanici_adi"),
         });
         _app.KayitEkle("not", v, id, Tr.Kisalt(metin.Trim(), 120));

@@ -28,7 +28,7 @@ public sealed partial class Uygulama
 
     internal Dictionary<string, object?> IslemSatiri(string islem, string? varlik, long? kayitId, string? ozet, string? kayitAd) => new()
     {
-        ["tarih"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        ["tarih"] = Db.Simdi(),
         ["kullanici_id"] = Kimlik.KullaniciId,
         ["kullanici_ad"] = Kimlik.Kullanici is { } k ? k.MetinVeyaNull("ad") ?? k.Metin("kullanici_adi") : "",
         ["islem"] = islem, ["varlik"] = varlik, ["kayit_id"] = kayitId, ["kayit_ad"] = kayitAd, ["ozet"] = ozet,

@@ -80,7 +80,7 @@ public sealed partial class Uygulama : IDisposable
         long id = Kimlik.YoneticiOlustur(b.YoneticiAd.Trim(), b.KullaniciAdi, b.Sifre);
         // The install date is written before the sample data, so a failing sample run still leaves
         // a usable installation instead of a second setup that clashes with the stored admin.
-        AyarYaz("kurulum_tarihi", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        AyarYaz("kurulum_tarihi", Db.Simdi());
         if (b.Demo && Davranis.DemoFn is { } demo)
             Kimlik.Adina(id, () => demo(this));
     }
