@@ -32,10 +32,13 @@ public sealed class LisansTestleri : IDisposable
         Assert.Equal(ilk, File.ReadAllText(Dosya));
     }
 
-    [Fact]
-    public void OtuzBirGunOnceBaslayanDenemeBitmistir()
+    // 31 days ago the trial has run out; a start after today (the clock set back) gives no days.
+    [Theory]
+    [InlineData(-31)]
+    [InlineData(5)]
+    public void BitmisVeyaIleriTarihliDenemeKullanilamaz(int gun)
     {
-        var baslangic = DateTime.UtcNow.AddDays(-31).ToString("O", CultureInfo.InvariantCulture);
+        var baslangic = DateTime.UtcNow.AddDays(gun).ToString("O", CultureInfo.InvariantCulture);
         File.WriteAllText(Dosya, "{\"deneme_baslangic\": \"" + baslangic + "\"}");
         var d = new LisansHizmeti("TEST", _kok).Durum();
         Assert.Equal(LisansDurumu.DenemeBitti, d.Durum);

@@ -75,8 +75,8 @@ public sealed class LisansHizmeti
                 };
             }
             var gecen = (DateTime.Today - baslangic.ToLocalTime().Date).Days;
-            // A clock set back before the start gives no extra days.
-            var denemeKalan = Math.Clamp(DenemeGunu - gecen, 0, DenemeGunu);
+            // A start after today (the clock set back, or the state file edited) leaves no trial days.
+            var denemeKalan = gecen < 0 ? 0 : Math.Max(DenemeGunu - gecen, 0);
             return denemeKalan > 0
                 ? new LisansBilgisi { Durum = LisansDurumu.Deneme, DenemeKalanGun = denemeKalan, Ozet = $"Deneme sürümü: {denemeKalan} gün kaldı" }
                 : new LisansBilgisi { Durum = LisansDurumu.DenemeBitti, Ozet = "Deneme süresi doldu" };
