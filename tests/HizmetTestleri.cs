@@ -142,8 +142,8 @@ public sealed class HizmetTestleri
         File.WriteAllText(csv, "KOD;AD;SATIŞTA;Birim fiyat;Not\r\nY1;Yağ değişimi;Evet;\"1.250,50\";a\r\nY2;Balata;hayır;abc;b\r\n\r\nY3;\"Fren; ön\";1;10;c\r\n",
             Encoding.GetEncoding(1254));
         var (b, s) = ExcelHizmeti.DosyaOku(csv);
-        Assert.Equal(3, s.Count);
-        Assert.Equal("Fren; ön", s[2][1]);
+        Assert.Equal(4, s.Count);
+        Assert.Equal("Fren; ön", s[3][1]);
         var eslesme = x.Eslestir("urun", b);
         Assert.Equal(new Dictionary<int, string> { [0] = "kod", [1] = "ad", [2] = "aktif", [3] = "fiyat" }, eslesme);
 
@@ -188,6 +188,38 @@ public sealed class HizmetTestleri
         var (rb, rs) = ExcelHizmeti.DosyaOku(rapor);
         Assert.Equal(["Satır", "Hata", "Müşteri", "Tarih", "Tutar"], rb);
         Assert.Equal(("3", "Olmayan Müşteri"), (Assert.Single(rs)[0], rs[0][2]));
+    }
+
+    [Fact]
+    public void IceAktarmaSayfaSatiriTamAdGunOnceTarihVeOnizlemeKarariIceAktarmaylaAynidir()
+    {
+        using var o = new TestOrtami(ornekVeri: false);
+        var app = o.App;
+        var x = app.Excel;
+        for (var i = 1; i <= 11; i++) app.Db.Ekle("musteri", new Dictionary<string, object?> { ["ad"] = $"Ahmet Demir {i:00}", ["durum"] = "aktif" });
+        var demir = app.Db.Ekle("musteri", new Dictionary<string, object?> { ["ad"] = "Demir", ["durum"] = "aktif" });
+
+        // Sheet row 3 is blank; row 4 has no customer.
+        var csv = Path.Combine(o.Kok, "araclar.csv");
+        File.WriteAllText(csv, "Plaka;Müşteri;Muayene tarihi\r\n34 ABC 12;Demir;1.3.2024\r\n;;\r\n34 XYZ 99;;\r\n");
+        var (b, s) = ExcelHizmeti.DosyaOku(csv);
+        var e = x.Eslestir("arac", b);
+        var on = x.Onizle("arac", b, s, 20, e);
+        Assert.Equal((2, 1), (on.ToplamSatir, on.GecerliSatir));
+        Assert.Equal([2, 4], on.Satirlar.Select(r => r.SatirNo));
+        // The preview holds the customer found by name, as the import writes it.
+        Assert.Equal(demir.ToString(), on.Satirlar[0].Veri["musteri"]);
+        var sonuc = x.IceAktar("arac", b, s, e);
+        Assert.StartsWith("Satır 4:", Assert.Single(sonuc.Hatalar));
+        Assert.Equal(1, app.Db.DegerTam("SELECT COUNT(*) FROM arac WHERE musteri = @p0 AND muayene = '2024-03-01'", demir));
+
+        // An invoice row has no line items: the preview refuses it as the import does.
+        List<string> fb = ["Müşteri"];
+        List<string[]> fs = [["Demir"]];
+        var fe = x.Eslestir("fatura", fb);
+        var fo = x.Onizle("fatura", fb, fs, 20, fe);
+        Assert.Equal(0, fo.GecerliSatir);
+        Assert.Equal("Satır 2: " + fo.Satirlar[0].Hata, Assert.Single(x.IceAktar("fatura", fb, fs, fe).Hatalar));
     }
 
     /// <summary>Gelen iletileri toplayan, yalnız geri döngüde dinleyen en küçük SMTP sunucusu.</summary>

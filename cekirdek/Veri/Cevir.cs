@@ -7,7 +7,7 @@ namespace ALMERO.Veri;
 public static class Cevir
 {
     private static readonly string[] TarihBicimleri =
-        ["yyyy-MM-dd", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd HH:mm:ss.fff", "dd.MM.yyyy", "dd.MM.yyyy HH:mm"];
+        ["yyyy-MM-dd", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd HH:mm:ss.fff", "d.M.yyyy", "d.M.yyyy HH:mm"];
 
     public static string Metin(object? d) => d switch
     {

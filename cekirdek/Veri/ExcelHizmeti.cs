@@ -5,12 +5,13 @@ using Microsoft.Data.Sqlite;
 
 namespace ALMERO.Veri;
 
-/// <summary>İçe aktarmanın bir satırı: kaynaktaki satır numarası, alan başına ham metin ve varsa hata.</summary>
+/// <summary>İçe aktarmanın bir satırı: kaynaktaki satır numarası, alan başına aktarılacak değer ve varsa hata.</summary>
 public sealed class IceAktarmaSatiri
 {
     /// <summary>Excel'deki satır numarası (ilk veri satırı 2).</summary>
     public int SatirNo { get; init; }
-    /// <summary>Eşleşen her alan için dosyadaki metin.</summary>
+    /// <summary>Eşleşen her alan için aktarılacak değer, <c>Alan.GirdidenAl</c>'ın okuduğu metin olarak;
+    /// çevrilemeyen hücrede dosyadaki metin.</summary>
     public IReadOnlyDictionary<string, string?> Veri { get; init; } = new Dictionary<string, string?>();
     /// <summary>Satır aktarılamazsa nedeni; geçerliyse <c>null</c>.</summary>
     public string? Hata { get; init; }
@@ -161,7 +162,8 @@ public sealed class ExcelHizmeti
 
     // ── Dosya okuma ───────────────────────────────────────
 
-    /// <summary>.xlsx (ilk sayfa), .csv ya da .txt okur: ilk satır başlık, gerisi veri; boş satırlar atlanır.
+    /// <summary>.xlsx (ilk sayfa), .csv ya da .txt okur: ilk satır başlık, gerisi veri. Aradaki boş satırlar
+    /// listede kalır (aktarma onları atlar), böylece satır numaraları sayfadakilerle aynıdır.
     /// CSV'de ayraç (<c>;</c>, <c>,</c>, sekme) ve kodlama (UTF-8 / Windows-1254) kendiliğinden bulunur.
     /// Hatalar <see cref="IOException"/>, <see cref="InvalidDataException"/>,
     /// <see cref="UnauthorizedAccessException"/> ya da <see cref="ArgumentException"/> olarak gelir.</summary>
@@ -174,13 +176,15 @@ public sealed class ExcelHizmeti
             ".csv" or ".txt" => CsvOku(dosya),
             _ => throw new ArgumentException("Bu dosya türü okunamaz (" + uzanti + "); .xlsx, .csv ya da .txt seçin."),
         };
-        tablo = tablo.Where(s => s.Any(h => !string.IsNullOrWhiteSpace(h))).ToList();
+        tablo = tablo.SkipWhile(BosSatir).Reverse().SkipWhile(BosSatir).Reverse().ToList();
         if (tablo.Count == 0) return ([], []);
         var genislik = tablo.Max(s => s.Length);
         var basliklar = Enumerable.Range(0, genislik).Select(i => i < tablo[0].Length ? tablo[0][i].Trim() : "").ToList();
         var satirlar = tablo.Skip(1).Select(s => s.Length == genislik ? s : [.. s, .. Enumerable.Repeat("", genislik - s.Length)]).ToList();
         return (basliklar, satirlar);
     }
+
+    private static bool BosSatir(string[] satir) => satir.All(string.IsNullOrWhiteSpace);
 
     private static List<string[]> XlsxOku(string dosya)
     {
@@ -346,22 +350,27 @@ public sealed class ExcelHizmeti
         int enFazla, IReadOnlyDictionary<int, string> eslesme)
     {
         _aramalar = new(StringComparer.Ordinal);
+        var t = _app.Varlik(varlik);
         var alanlar = IceAktarilacakAlanlar(varlik);
         var gecerli = GecerliEslesme(alanlar, basliklar, eslesme);
         var eksik = EksikZorunlu(alanlar, gecerli);
         var ilk = new List<IceAktarmaSatiri>();
-        var hatali = 0;
+        int toplam = 0, hatali = 0;
         for (var i = 0; i < satirlar.Count; i++)
         {
-            var (veri, _, hata) = SatirHazirla(alanlar, gecerli, eksik, satirlar[i]);
+            if (BosSatir(satirlar[i])) continue;
+            toplam++;
+            var (veri, degerler, hata) = SatirHazirla(alanlar, gecerli, eksik, satirlar[i]);
+            // The import's own validation, without writing, so each row gets the verdict the import gives.
+            hata ??= SatirKaydet(t, degerler, false);
             if (hata != null) hatali++;
             if (ilk.Count < enFazla) ilk.Add(new IceAktarmaSatiri { SatirNo = i + 2, Veri = veri, Hata = hata });
         }
         return new IceAktarmaOnizlemesi
         {
             Eslesme = gecerli,
-            ToplamSatir = satirlar.Count,
-            GecerliSatir = satirlar.Count - hatali,
+            ToplamSatir = toplam,
+            GecerliSatir = toplam - hatali,
             HataliSatir = hatali,
             EksikZorunluAlanlar = eksik,
             EslesmeyenSutunlar = basliklar.Where((b, i) => !string.IsNullOrWhiteSpace(b) && !gecerli.ContainsKey(i)).ToList(),
@@ -385,26 +394,11 @@ public sealed class ExcelHizmeti
         var aktarilan = 0;
         for (var i = 0; i < satirlar.Count; i++)
         {
+            if (BosSatir(satirlar[i])) continue;
             var (_, degerler, hata) = SatirHazirla(alanlar, gecerli, eksik, satirlar[i]);
-            if (hata == null)
-            {
-                try
-                {
-                    // Defaults come from the same form preparation a new record gets on screen; an empty
-                    // cell keeps the default.
-                    var form = _app.Motor.FormHazirla(varlik, null, degerler.Where(kv => kv.Value != null).ToDictionary());
-                    var kayit = new Kayit();
-                    foreach (var a in t.Alanlar.Values.Where(a => a.FormdaDuzenlenir && (!a.RolKisitli || _app.Kimlik.AlaniDuzenler(a, true))))
-                        kayit[a.Anahtar] = form.Kayit[a.Anahtar];
-                    _app.Motor.FormKaydet(varlik, null, kayit, null);
-                    aktarilan++;
-                    continue;
-                }
-                catch (DogrulamaHatasi ex) { hata = DogrulamaMetni(t, ex); }
-                catch (Hata ex) { hata = ex.Message; }
-                catch (SqliteException ex) { hata = ex.Message; }
-            }
-            hatalar.Add((i + 2, hata, satirlar[i]));
+            hata ??= SatirKaydet(t, degerler, true);
+            if (hata == null) aktarilan++;
+            else hatalar.Add((i + 2, hata, satirlar[i]));
         }
 
         var ozet = aktarilan + " kayıt aktarıldı" + (hatalar.Count > 0 ? ", " + hatalar.Count + " hatalı satır atlandı." : ".");
@@ -417,6 +411,26 @@ public sealed class ExcelHizmeti
             Basliklar = basliklar.ToList(),
             HataliSatirlar = hatalar,
         };
+    }
+
+    /// <summary>Bir satırı formun yolundan yeni kayıt olarak yazar (<paramref name="yaz"/> false ise yalnız
+    /// doğrular); aktarılamazsa nedeni, yoksa null.</summary>
+    private string? SatirKaydet(VarlikTanim t, Dictionary<string, object?> degerler, bool yaz)
+    {
+        try
+        {
+            // Defaults come from the same form preparation a new record gets on screen; an empty
+            // cell keeps the default.
+            var form = _app.Motor.FormHazirla(t.Anahtar, null, degerler.Where(kv => kv.Value != null).ToDictionary());
+            var kayit = new Kayit();
+            foreach (var a in t.Alanlar.Values.Where(a => a.FormdaDuzenlenir && (!a.RolKisitli || _app.Kimlik.AlaniDuzenler(a, true))))
+                kayit[a.Anahtar] = form.Kayit[a.Anahtar];
+            _app.Motor.FormKaydet(t.Anahtar, null, kayit, null, yaz);
+            return null;
+        }
+        catch (DogrulamaHatasi ex) { return DogrulamaMetni(t, ex); }
+        catch (Hata ex) { return ex.Message; }
+        catch (SqliteException ex) { return ex.Message; }
     }
 
     /// <summary>Atlanan satırları nedenleri ve özgün değerleriyle bir .xlsx'e yazar; düzeltilip yeniden
@@ -450,7 +464,7 @@ public sealed class ExcelHizmeti
     private static List<AlanTanim> EksikZorunlu(IReadOnlyList<AlanTanim> alanlar, Dictionary<int, string> eslesme) =>
         alanlar.Where(a => a is { Zorunlu: true, Varsayilan: null } && !eslesme.ContainsValue(a.Anahtar)).ToList();
 
-    /// <summary>Bir satırın ham metinleri, çevrilmiş değerleri ve (varsa) ilk hatası.</summary>
+    /// <summary>Bir satırın aktarılacak metinleri, çevrilmiş değerleri ve (varsa) ilk hatası.</summary>
     private (Dictionary<string, string?> Veri, Dictionary<string, object?> Degerler, string? Hata) SatirHazirla(
         IReadOnlyList<AlanTanim> alanlar, Dictionary<int, string> eslesme, List<AlanTanim> eksik, string[] satir)
     {
@@ -464,7 +478,7 @@ public sealed class ExcelHizmeti
             if (veri.TryGetValue(anahtar, out var onceki) && !string.IsNullOrEmpty(onceki)) continue;
             veri[anahtar] = string.IsNullOrEmpty(ham) ? null : ham;
         }
-        foreach (var (anahtar, ham) in veri)
+        foreach (var (anahtar, ham) in veri.ToList())
         {
             var a = alanlar.First(x => x.Anahtar == anahtar);
             if (ham == null)
@@ -473,7 +487,8 @@ public sealed class ExcelHizmeti
                 degerler[anahtar] = null;
                 continue;
             }
-            try { degerler[anahtar] = Donustur(a, ham); }
+            // The converted value is shown as the form would read it; a cell that does not convert keeps its text.
+            try { veri[anahtar] = Cevir.MetinVeyaNull(degerler[anahtar] = Donustur(a, ham)); }
             catch (FormatException ex) { hatalar.Add(a.Etiket + ": " + ex.Message); }
         }
         if (eksik.Count > 0) hatalar.Insert(0, "Zorunlu alan dosyada yok: " + string.Join(", ", eksik.Select(a => a.Etiket)) + ".");
@@ -543,7 +558,7 @@ public sealed class ExcelHizmeti
         }
         if (a.Varlik is not { } hedef) return metin;
         if (long.TryParse(metin, out var id) && _app.Bul(hedef, id) != null) return id;
-        var bulunan = _app.Motor.IliskiAra(hedef, metin, 10, a.IliskiKosul).Where(s => Normal(s.Ad) == Normal(metin)).ToList();
+        var bulunan = _app.Motor.IliskiAra(hedef, metin, 0, a.IliskiKosul).Where(s => Normal(s.Ad) == Normal(metin)).ToList();
         if (bulunan.Count == 1) return bulunan[0].Id;
         return new Bulunamadi(bulunan.Count == 0
             ? "“" + metin + "” bulunamadı."

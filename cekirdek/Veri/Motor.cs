@@ -79,8 +79,9 @@ public sealed partial class Motor
     /// düzenlenen alanları taşır; kullanıcının düzenleyemediği alanlar kayıtlı değerini korur.
     /// <paramref name="kalemler"/> bütün ızgara satırlarıdır (boşlar dahil, "id" null = yeni); listede
     /// olmayan kayıtlı kalemler silinir. Hatalar <see cref="DogrulamaHatasi"/> olarak, alan anahtarı,
-    /// <c>kalem.&lt;n&gt;.&lt;alan&gt;</c> (n boş olmayan satırların sırası) ya da <c>_genel</c> ile.</summary>
-    public long FormKaydet(string v, long? id, Kayit alanlar, List<Kayit>? kalemler)
+    /// <c>kalem.&lt;n&gt;.&lt;alan&gt;</c> (n boş olmayan satırların sırası) ya da <c>_genel</c> ile.
+    /// <paramref name="yaz"/> false ise yalnız doğrular, hiçbir şey yazmaz ve 0 döndürür.</summary>
+    public long FormKaydet(string v, long? id, Kayit alanlar, List<Kayit>? kalemler, bool yaz = true)
     {
         var t = _app.Varlik(v);
         bool yeni = id is null or <= 0;
@@ -117,6 +118,7 @@ public sealed partial class Motor
         FormulGuvenli(t, kayit, "", hatalar);
         BenzersizDenetle(t, kayit, yeni ? 0 : id!.Value, hatalar);
         if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
+        if (!yaz) return 0;
 
         var kullanici = _app.Kimlik.Kullanici?.Id;
         long kid = _app.Db.Islem((b, tr) =>

@@ -194,9 +194,9 @@ public sealed partial class Motor
         return new IliskiListesi(arama, liste);
     }
 
-    /// <summary>Yazarken arama: hedef varlığın aramasıyla en çok <paramref name="enFazla"/> kayıt, koşul uygulanmış.</summary>
+    /// <summary>Yazarken arama: hedef varlığın aramasıyla en çok <paramref name="enFazla"/> kayıt (0 ise hepsi), koşul uygulanmış.</summary>
     public List<IliskiSecenegi> IliskiAra(string varlik, string metin, int enFazla, Kosul? kosul)
-        => _app.Listele(varlik, new ListeIstegi { Arama = metin, Sayfa = 1, Adet = Math.Max(1, enFazla), EkKosul = kosul })
+        => _app.Listele(varlik, new ListeIstegi { Arama = metin, Sayfa = 1, Adet = Math.Max(0, enFazla), EkKosul = kosul })
             .Satirlar.Select(k => new IliskiSecenegi(k.Id, _app.GorunumAdi(varlik, k), k)).ToList();
 
     private List<IliskiSecenegi> Secenekler(string h, IEnumerable<Kayit> satirlar)
