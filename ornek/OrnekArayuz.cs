@@ -52,7 +52,8 @@ public static class OrnekArayuz
         var sinir = baglam.Parametreler.GetValueOrDefault("mod") == "kisa" ? " LIMIT 10" : "";
         var hareketler = app.Db.Satirlar("SELECT * FROM fatura WHERE musteri = @p0 AND durum <> 'iptal' ORDER BY tarih DESC, id DESC" + sinir, mid)
             .Select(f => (Tarih: Cevir.Tarih(f["tarih"]), Aciklama: "Fatura " + f.Metin("no"), Borc: Cevir.Ondalik(f["toplam"]), Alacak: 0m, V: "fatura", f.Id))
-            .Concat(app.Db.Satirlar("SELECT * FROM odeme WHERE musteri = @p0 ORDER BY tarih DESC, id DESC" + sinir, mid)
+            // Payments only for a user who may read them, as the engine's own lists.
+            .Concat((app.Kimlik.Izin("odeme", "oku") ? app.Db.Satirlar("SELECT * FROM odeme WHERE musteri = @p0 ORDER BY tarih DESC, id DESC" + sinir, mid) : [])
                 .Select(o => (Tarih: Cevir.Tarih(o["tarih"]), Aciklama: "Tahsilat (" + Goster(app, "odeme", o, "yontem") + ")", Borc: 0m, Alacak: Cevir.Ondalik(o["tutar"]), V: "odeme", o.Id)))
             .OrderByDescending(h => h.Tarih).ToList();
         string Para(decimal d) => d == 0 ? "" : Tr.ParaBicim(d, "₺");
@@ -95,6 +96,7 @@ public static class OrnekArayuz
         var limit = Cevir.Ondalik(k["kredi_limiti"]);
         if (bakiye < 0) return Ui.Uyari($"Müşterinin {Tr.ParaBicim(-bakiye, "₺")} alacağı var.", "bilgi");
         if (limit > 0 && bakiye > limit) return Ui.Uyari($"Bakiye kredi limitini {Tr.ParaBicim(bakiye - limit, "₺")} aşıyor.", "uyari", "Kredi limiti");
+        if (!app.Kimlik.Izin("odeme", "oku")) return null;
         var son = app.Db.Satir("SELECT tarih, tutar FROM odeme WHERE musteri = @p0 ORDER BY tarih DESC LIMIT 1", k.Id);
         return Ui.Ipucu(son is null ? "Henüz tahsilat yok." : $"Son tahsilat: {Tr.TarihBicim(son["tarih"])} · {Tr.ParaBicim(Cevir.Ondalik(son["tutar"]), "₺")}");
     }

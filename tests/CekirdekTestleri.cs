@@ -126,6 +126,13 @@ public sealed class CekirdekTestleri
         Assert.Equal("Ayşe Kaya", tumu.Satirlar[0].Metin("ad"));
         Assert.Equal(290.5m, tumu.Toplamlar["bakiye"]);
         Assert.Equal("290,50 ₺", tumu.ToplamMetni("bakiye", app));
+        // A total in the rows' currency carries the one they share; rows in two currencies give none.
+        foreach (var (doviz, toplam) in new[] { ("EUR", 420.6m), ("TRY", 100m) })
+            app.Db.Ekle("fatura", new Dictionary<string, object?> { ["no"] = "F-" + doviz, ["doviz"] = doviz, ["toplam"] = toplam });
+        var eur = new ListeIstegi();
+        eur.Filtreler["doviz"] = "EUR";
+        Assert.Equal("420,60 €", app.Listele("fatura", eur).ToplamMetni("toplam", app));
+        Assert.False(app.Listele("fatura", new ListeIstegi()).Toplamlar.ContainsKey("toplam"));
         Assert.Equal("gri", Liste(i => i.Filtreler["durum"] = "pasif").SatirRenkleri.Values.Single());
 
         var son = Liste(i => { i.Sayfa = 99; i.Siralama = "-bakiye"; });
@@ -206,6 +213,11 @@ public sealed class CekirdekTestleri
         Assert.Empty(app.Kalemler("fatura", f));
         Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM fatura_kalem") + app.Db.DegerTam("SELECT COUNT(*) FROM sistem_not") + app.Db.DegerTam("SELECT COUNT(*) FROM sistem_ek"));
         Assert.False(File.Exists(kopya));
+        // A customer that a car points to is not deleted; both stay.
+        var arac = app.Db.Ekle("arac", new Dictionary<string, object?> { ["plaka"] = "34 AB 1", ["musteri"] = m });
+        Assert.Contains("1 kayıt", Assert.Throws<Hata>(() => app.Sil("musteri", m)).Message);
+        Assert.NotNull(app.Bul("musteri", m));
+        Assert.NotNull(app.Bul("arac", arac));
         var sil = app.IslemGecmisi(new IslemGecmisiFiltresi { Islem = "sil", KullaniciId = yonetici, Arama = "ft-1" });
         Assert.Equal((1, "fatura", f), (sil.Toplam, sil.Satirlar[0].Metin("varlik"), sil.Satirlar[0].Tam("kayit_id")));
         Assert.Equal("Fatura silindi", app.IslemAdi("sil", "fatura"));

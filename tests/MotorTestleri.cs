@@ -96,7 +96,8 @@ public sealed class MotorTestleri : IDisposable
     [Fact]
     public void KisitliVeSaltOkunurAlanKayitliDegeriniKorur()
     {
-        var id = M.FormKaydet("musteri", null, new Kayit { ["ad"] = "Zeynep Şahin", ["tckn"] = "10000000146" }, null);
+        var id = M.FormKaydet("musteri", null, new Kayit { ["ad"] = "Zeynep Şahin", ["tckn"] = "12345678950" }, null);
+        M.FormKaydet("musteri", id, new Kayit { ["tckn"] = "10000000146" }, null);
         var per = App.Kimlik.KullaniciKaydet(new KullaniciBilgisi { Ad = "Per Sonel", KullaniciAdi = "per", Rol = "personel", Sifre = "Parola123" }, null);
         App.Kimlik.OturumAc(per);
 
@@ -107,7 +108,11 @@ public sealed class MotorTestleri : IDisposable
         var satir = M.Detay("musteri", id).Bolumler.SelectMany(b => b.Alanlar).Single(s => s.Alan.Anahtar == "tckn");
         Assert.DoesNotContain("10000000146", satir.Metin);
         Assert.Contains('*', satir.Metin);
-        Assert.DoesNotContain("10000000146", App.Db.DegerMetin("SELECT ozet FROM sistem_islem WHERE islem = 'guncelle'"));
+        // The administrator's correction reaches the history without the restricted values.
+        var gecmis = string.Join("\n", M.Detay("musteri", id).Gecmis.Select(g => g.Metin("ozet")));
+        Assert.Contains("T.C. Kimlik No değişti", gecmis);
+        Assert.DoesNotContain("12345678950", gecmis);
+        Assert.DoesNotContain("10000000146", gecmis);
 
         // Personnel may read but not write products.
         Assert.Equal("Bu işlem için yetkiniz yok. Yöneticinizle görüşün.", Assert.Throws<Hata>(() => M.FormHazirla("urun", null, null)).Message);

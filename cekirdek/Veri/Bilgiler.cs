@@ -82,8 +82,10 @@ public sealed class ListeSonucu
     public int SayfaSayisi { get; init; } = 1;
     /// <summary>id → satır zemin rengi (palet adı).</summary>
     public IReadOnlyDictionary<long, string> SatirRenkleri { get; init; } = new Dictionary<long, string>();
-    /// <summary>Alan → süzülmüş tüm kayıtlar üzerinden toplam.</summary>
+    /// <summary>Alan → süzülmüş tüm kayıtlar üzerinden toplam; satırları farklı para birimli alanın toplamı yoktur.</summary>
     public IReadOnlyDictionary<string, decimal> Toplamlar { get; init; } = new Dictionary<string, decimal>();
+    /// <summary>Alan → döviz alanlı para toplamının, satırların ortak para biriminden simgesi.</summary>
+    public IReadOnlyDictionary<string, string> ToplamSimgeleri { get; init; } = new Dictionary<string, string>();
     /// <summary>Listelenen varlık; işlem geçmişinde <c>null</c>.</summary>
     public string? Varlik { get; init; }
 
@@ -92,7 +94,7 @@ public sealed class ListeSonucu
     {
         if (!Toplamlar.TryGetValue(alan, out var d)) return "";
         var a = Varlik == null ? null : app.Varlik(Varlik).Alan(alan);
-        return a?.Tip == "para" ? Tr.ParaBicim(d, a.Simge ?? "₺") : Tr.SayiBicim(d, a?.EtkinBasamak ?? 0);
+        return a?.Tip == "para" ? Tr.ParaBicim(d, ToplamSimgeleri.GetValueOrDefault(alan) ?? a.Simge ?? "₺") : Tr.SayiBicim(d, a?.EtkinBasamak ?? 0);
     }
 }
 

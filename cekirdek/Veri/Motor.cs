@@ -268,14 +268,15 @@ public sealed partial class Motor
         return onEk + sira.ToString(bicim, CultureInfo.InvariantCulture) + sonEk;
     }
 
-    /// <summary>"guncelle" kaydının özeti: değişen alanlar eski → yeni; görülemeyen alanın değeri yazılmaz.</summary>
+    /// <summary>"guncelle" kaydının özeti: değişen alanlar eski → yeni; rol kısıtlı alanın değeri, kim kaydederse
+    /// kaydetsin, yazılmaz (geçmişi her okuyan görür).</summary>
     private string DegisiklikOzeti(VarlikTanim t, Kayit eski, Kayit yeni, VarlikTanim? ct, List<Kayit> eskiSatirlar, List<Kayit>? satirlar)
     {
         var parcalar = new List<string>();
         foreach (var a in t.Alanlar.Values)
         {
             if (a.Sanal || Esit(eski[a.Anahtar], yeni[a.Anahtar])) continue;
-            if (!_app.Kimlik.AlaniGorur(a)) { parcalar.Add(a.Etiket + " değişti"); continue; }
+            if (a.RolKisitli) { parcalar.Add(a.Etiket + " değişti"); continue; }
             string G(object? d) => Alan.Goster(a, d, _app, yeni) is { Length: > 0 } s ? Tr.Kisalt(s, 40) : "—";
             parcalar.Add($"{a.Etiket}: {G(eski[a.Anahtar])} → {G(yeni[a.Anahtar])}");
         }

@@ -38,7 +38,8 @@ public sealed partial class Uygulama
         var toplanan = t.Alanlar.Values.Where(a => a is { Toplam: true, Sanal: false, Sayisal: true }).Select(a => a.Anahtar).ToList();
         var tablo = Db.QAd(t.Anahtar);
         using var b = AramaBaglantisi();
-        var ozet = Db.Satirlar(b, null, $"SELECT COUNT(*) AS n{string.Concat(toplanan.Select((a, i) => $", SUM({Db.QAd(a)}) AS t{i}"))} FROM {tablo}{s.Where}", s.Parametreler.ToArray())[0];
+        var ozet = Db.Satirlar(b, null, $"SELECT COUNT(*) AS n{string.Concat(toplanan.Select((a, i) => $", SUM({Db.QAd(a)}) AS t{i}"
+            + (t.Alan(a)!.DovizAlani is { } d ? $", GROUP_CONCAT(DISTINCT COALESCE({Db.QAd(d)}, '')) AS d{i}" : "")))} FROM {tablo}{s.Where}", s.Parametreler.ToArray())[0];
         int toplam = (int)ozet.Tam("n");
         var (sayfa, sayfaSayisi, limit) = Sayfala(toplam, istek.Adet, istek.Sayfa);
         var sql = $"SELECT * FROM {tablo}{s.Where} ORDER BY {Siralama(t, istek.Siralama)}" + limit;
@@ -51,10 +52,25 @@ public sealed partial class Uygulama
         var gizli = t.Alanlar.Values.Where(a => !Kimlik.AlaniGorur(a)).ToList();
         foreach (var k in satirlar)
             foreach (var a in gizli) k[a.Anahtar] = Alan.Maskele(a, k[a.Anahtar]);
+        var toplamlar = new Dictionary<string, decimal>();
+        var simgeler = new Dictionary<string, string>();
+        for (var i = 0; i < toplanan.Count; i++)
+        {
+            var a = t.Alan(toplanan[i])!;
+            if (gizli.Contains(a)) continue;
+            // A money total in the rows' currency carries the one they share; rows in several currencies give none.
+            if (a.DovizAlani is { } d)
+            {
+                var dovizler = Cevir.Metin(ozet["d" + i]).Split(',').Select(x => Alan.ParaSimgesi(a, new Kayit { [d] = x })).Distinct().ToList();
+                if (dovizler.Count > 1) continue;
+                simgeler[a.Anahtar] = dovizler[0];
+            }
+            toplamlar[a.Anahtar] = Cevir.Ondalik(ozet["t" + i]);
+        }
         return new ListeSonucu
         {
             Varlik = v, Satirlar = satirlar, Toplam = toplam, Sayfa = sayfa, SayfaSayisi = sayfaSayisi, SatirRenkleri = renkler,
-            Toplamlar = toplanan.Select((a, i) => (a, Cevir.Ondalik(ozet["t" + i]))).Where(x => !gizli.Any(g => g.Anahtar == x.a)).ToDictionary(x => x.a, x => x.Item2),
+            Toplamlar = toplamlar, ToplamSimgeleri = simgeler,
         };
     }
 
@@ -84,6 +100,11 @@ public sealed partial class Uygulama
         if (!Kimlik.Izin(v, "sil")) throw new Hata(Kimlik.YetkiYok);
         if (t.Silinemez) throw new Hata(t.Tekil + " kayıtları silinemez.");
         var kayit = Bul(v, id) ?? throw new Hata("Kayıt bulunamadı.");
+        // Records that point here would be left pointing at nothing; the record's own line items go with it.
+        var bagli = Tanim.Varliklar.Values.Sum(h => h.Alanlar.Values
+            .Where(a => a is { Tip: "iliski", Sanal: false } && a.Varlik == v && !(h.KalemUst == v && a.Anahtar == h.KalemBaglanti))
+            .Sum(a => Db.DegerTam($"SELECT COUNT(*) FROM {Db.QAd(h.Anahtar)} WHERE {Db.QAd(a.Anahtar)} = @p0", id)));
+        if (bagli > 0) throw new Hata($"Bu kayda bağlı {bagli} kayıt var; önce onları silin ya da başka bir kayda bağlayın.");
         var ad = GorunumAdi(v, kayit);
         var dosyalar = Db.Islem((b, tr) =>
         {
