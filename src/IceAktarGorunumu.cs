@@ -120,7 +120,7 @@ public sealed class IceAktarGorunumu : UserControl, IGezinmeHedefi
         {
             (_basliklar, _satirlar) = ExcelHizmeti.DosyaOku(dosya);
             _dosya = dosya;
-            _dosyaAdi.Text = System.IO.Path.GetFileName(dosya) + "  ·  " + _satirlar.Count + " satır";
+            _dosyaAdi.Text = System.IO.Path.GetFileName(dosya) + "  ·  " + _satirlar.Count(s => !ExcelHizmeti.BosSatir(s)) + " satır";
         }
         catch (Exception ex) when (ex is System.IO.IOException or System.IO.InvalidDataException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
         { Ileti.Hata("Dosya okunamadı: " + ex.Message + "\n\nExcel'de açıksa kapatıp yeniden deneyin."); return; }
@@ -236,7 +236,7 @@ public sealed class IceAktarGorunumu : UserControl, IGezinmeHedefi
         var tanim = _app.Varlik(v);
         // The count in this message is every data row in the file, not the number of valid rows.
         // Invalid rows are skipped during the import.
-        if (!Ileti.Sor(_satirlar.Count + " satır “" + tanim.Baslik + "” olarak aktarılacak. Hatalı satırlar atlanır.\n\nDevam edilsin mi?",
+        if (!Ileti.Sor(_satirlar.Count(s => !ExcelHizmeti.BosSatir(s)) + " satır “" + tanim.Baslik + "” olarak aktarılacak. Hatalı satırlar atlanır.\n\nDevam edilsin mi?",
             "Aktarımı başlat", "Aktar", "Vazgeç")) return;
         IceAktarmaSonucu sonuc;
         try

@@ -184,7 +184,7 @@ public sealed class ExcelHizmeti
         return (basliklar, satirlar);
     }
 
-    private static bool BosSatir(string[] satir) => satir.All(string.IsNullOrWhiteSpace);
+    public static bool BosSatir(string[] satir) => satir.All(string.IsNullOrWhiteSpace);
 
     private static List<string[]> XlsxOku(string dosya)
     {
