@@ -43,10 +43,11 @@ public class AppPencere : Window
         TemaYoneticisi.BaslikCubugunuAyarla(this);
     }
 
-    protected override void OnPreviewKeyDown(KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
-        base.OnPreviewKeyDown(e);
-        // Handlers that already consumed Escape win; the window closes only when no one else
+        base.OnKeyDown(e);
+        // The bubbling event reaches the window after the controls inside it, so a grid cell edit
+        // or an open drop-down that consumed Escape wins; the window closes only when no one else
         // handled the key.
         if (!e.Handled && EscIleKapat && e.Key == Key.Escape)
         {
@@ -75,17 +76,20 @@ public class AppPencere : Window
         {
             try
             {
-                // Assigning DialogResult on a modal window closes it by itself; returning here
-                // avoids a second Close call.
-                DialogResult = sonuc;
-                return;
+                // Assigning DialogResult on a modal window closes it by itself, but only when the
+                // value changes; an unchanged value (null on a fresh window) falls through to Close.
+                if (DialogResult != sonuc)
+                {
+                    DialogResult = sonuc;
+                    return;
+                }
             }
             catch (InvalidOperationException)
             {
             }
         }
-        // Reached for modeless windows, and for modal ones when the DialogResult assignment throws
-        // InvalidOperationException.
+        // Reached for modeless windows, for modal ones whose DialogResult already holds the value,
+        // and for modal ones when the DialogResult assignment throws InvalidOperationException.
         Close();
     }
 

@@ -22,6 +22,7 @@ public class DuzenlePenceresi : AppPencere
         SizeToContent = SizeToContent.Height;
         MaxHeight = SystemParameters.WorkArea.Height * 0.94;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        EscIleKapat = true;
 
         var ust = new DockPanel { Margin = new Thickness(24, 20, 24, 14) };
         var karo = Ui.SimgeKarosu(simge ?? "belge", "ana", 40);
@@ -171,16 +172,6 @@ public class DuzenlePenceresi : AppPencere
             return;
         }
         Kapat(true);
-    }
-
-    // Escape closes the form in the bubbling key event, so a control inside that uses the key (an
-    // open pick list) keeps it.
-    protected override void OnKeyDown(KeyEventArgs e)
-    {
-        base.OnKeyDown(e);
-        if (e.Handled || e.Key != Key.Escape) return;
-        e.Handled = true;
-        Kapat(false);
     }
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
