@@ -29,8 +29,9 @@ public static class ArayuzTestleri
     /// <summary>Pencerenin içeriğini göstermeden ölçer, sonra pencereyi kapatır.</summary>
     static void PencereOlc(Window p, double w = 900, double h = 820)
     {
-        if (p.Content is UIElement icerik) Olc(icerik, w, h);
-        p.Close();
+        // The window is closed even when measuring throws, which is what the step looks for.
+        try { if (p.Content is UIElement icerik) Olc(icerik, w, h); }
+        finally { p.Close(); }
     }
 
     public static void Ekranlar(OzTestBaglami b, Sektor sektor, MarkaBilgisi marka)
@@ -315,22 +316,28 @@ public static class ArayuzTestleri
         b.Adim("Rol " + rol + " arayüz: menü ve pano", () =>
         {
             var oturum = new ProgramOturumu(sektor, app, marka);
-            Gezgin.Hedef = new SessizGezgin();
-            var kabuk = oturum.KabukOlustur();
-            foreach (var oge in kabuk.Menu.SelectMany(g => g.Ogeler).Where(o => o.Sayfa is not null))
+            KabukPenceresi? kabuk = null;
+            try
             {
-                // Under a role the result of Git is not checked, so pages the role cannot open do
-                // not fail the step; only custom page errors do.
-                kabuk.Git(oge.Anahtar);
-                if (kabuk.Content is UIElement it) Olc(it, 1600, 1000);
-                if (kabuk.AktifSayfa is OzelSayfaGorunumu ozel && ozel.SonHata is not null)
-                    throw new InvalidOperationException(oge.Anahtar + ": " + ozel.SonHata.Message, ozel.SonHata);
+                Gezgin.Hedef = new SessizGezgin();
+                kabuk = oturum.KabukOlustur();
+                foreach (var oge in kabuk.Menu.SelectMany(g => g.Ogeler).Where(o => o.Sayfa is not null))
+                {
+                    // Under a role the result of Git is not checked, so pages the role cannot open do
+                    // not fail the step; only custom page errors do.
+                    kabuk.Git(oge.Anahtar);
+                    if (kabuk.Content is UIElement it) Olc(it, 1600, 1000);
+                    if (kabuk.AktifSayfa is OzelSayfaGorunumu ozel && ozel.SonHata is not null)
+                        throw new InvalidOperationException(oge.Anahtar + ": " + ozel.SonHata.Message, ozel.SonHata);
+                }
             }
-            // Close and Dispose run only when no page throws; a failing page leaves the session
-            // open and the navigator reset is skipped.
-            kabuk.Close();
-            oturum.Dispose();
-            Gezgin.Hedef = new SessizGezgin();
+            // Close and Dispose run whether or not a page throws, and the navigator is reset.
+            finally
+            {
+                kabuk?.Close();
+                oturum.Dispose();
+                Gezgin.Hedef = new SessizGezgin();
+            }
         });
     }
 

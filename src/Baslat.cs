@@ -83,7 +83,7 @@ public static class Baslat
             };
             // SetObserved stops an unobserved task error from being escalated; it is only logged.
             TaskScheduler.UnobservedTaskException += (_, e) => { Gunluk.Hata(vy.GunlukDosyasi, e.Exception, "Gözlenmeyen görev hatası"); e.SetObserved(); };
-            var akis = new ProgramAkisi(app, sektor, marka, vy, demo);
+            var akis = new ProgramAkisi(app, sektor, marka, vy, demo, temaGecersizKilma is not null);
             // The notification can arrive off the UI thread, so it is marshalled onto the
             // dispatcher.
             tekOrnek.Dinle(() => app.Dispatcher.BeginInvoke(akis.OneGetir));
@@ -123,13 +123,14 @@ public static class Baslat
         private readonly MarkaBilgisi _marka;
         private readonly VeriYollari _yollar;
         private readonly bool _demo;
+        private readonly bool _temaVerildi;
         private Uygulama? _app;
         private ProgramOturumu? _oturum;
         private LisansHizmeti? _lisans;
         private bool _kapaniyor;
 
-        public ProgramAkisi(Application wpf, Sektor sektor, MarkaBilgisi marka, VeriYollari yollar, bool demo)
-        { _wpf = wpf; _sektor = sektor; _marka = marka; _yollar = yollar; _demo = demo; }
+        public ProgramAkisi(Application wpf, Sektor sektor, MarkaBilgisi marka, VeriYollari yollar, bool demo, bool temaVerildi)
+        { _wpf = wpf; _sektor = sektor; _marka = marka; _yollar = yollar; _demo = demo; _temaVerildi = temaVerildi; }
 
         /// <summary>Başka bir örnek başlarken de çağrılır, açık pencere önplana gelsin diye.</summary>
         public void OneGetir()
@@ -152,7 +153,8 @@ public static class Baslat
             try { _app = Uygulama.Ac(_sektor, _yollar, false); }
             catch (Exception ex) { Gunluk.Hata(_yollar.GunlukDosyasi, ex, "Veri açılamadı"); Ileti.Hata(ex, "Program verileri açılamadı (" + _yollar.Kok + ")."); _wpf.Shutdown(1); return; }
             var app = _app;
-            var tema = app.Ayar("tema");
+            // A theme given on the command line wins over the saved one.
+            var tema = _temaVerildi ? null : app.Ayar("tema");
             if (tema is not null) TemaYoneticisi.Uygula(tema);
             GuncellemeHizmeti.EskiSurumuSil();
             _lisans = new LisansHizmeti(_sektor.Marka.UrunKodu, _yollar.Kok);

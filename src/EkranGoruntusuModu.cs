@@ -65,7 +65,8 @@ public static class EkranGoruntusuModu
 
     private static async Task<int> Yakala(Sektor sektor, MarkaBilgisi marka, VeriYollari yollar, bool koyu)
     {
-        Uygulama app = Uygulama.Ac(sektor, yollar, sifirla: false);
+        // Released when the method ends, also when a setup step or the dashboard capture throws.
+        using Uygulama app = Uygulama.Ac(sektor, yollar, sifirla: false);
         if (!app.Kurulu) Baslat.DemoKur(app, sektor);
         // Signs in as the lowest-id active administrator. If none exists, the result depends on
         // how DegerTam handles an empty result.
@@ -279,7 +280,6 @@ public static class EkranGoruntusuModu
         // The status log is written with a BOM so the Turkish characters read correctly in any
         // editor.
         await File.WriteAllTextAsync(Path.Combine(klasor, on + "durum.txt"), gunluk.ToString(), new UTF8Encoding(true));
-        app.Dispose();
         return hata == 0 ? 0 : 1;
     }
 

@@ -29,15 +29,15 @@ public static class EkranYakalayici
         {
             var alan = new Rect(0, 0, genislik, yukseklik);
             if (zemin is not null) ctx.DrawRectangle(zemin, null, alan);
-            // The element's offset inside its parent places the viewbox, so the margin area around
-            // the element is captured too.
-            var konum = VisualTreeHelper.GetOffset(oge);
+            // A VisualBrush draws the element in its own coordinates, without its offset in the
+            // parent, so the viewbox starts a margin before the element's origin and the margin
+            // area around the element is captured too.
             var fircca = new VisualBrush(oge)
             {
                 Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top,
                 ViewboxUnits = BrushMappingMode.Absolute,
                 // Tuvalin dışına taşan öğeler kırpılır — ekran görüntüsü penceredeki GÖRÜNENDİR.
-                Viewbox = new Rect(konum.X - kenarlik.Left, konum.Y - kenarlik.Top, genislik, yukseklik),
+                Viewbox = new Rect(-kenarlik.Left, -kenarlik.Top, genislik, yukseklik),
                 ViewportUnits = BrushMappingMode.Absolute,
                 Viewport = alan,
             };
@@ -91,10 +91,14 @@ public static class EkranYakalayici
         pencere.ShowActivated = false;
         pencere.ShowInTaskbar = false;
         pencere.Show();
-        await Bekle(250);
-        if (hazirla is not null) await hazirla(pencere);
-        await Bekle(bekleme);
-        PencereKaydet(pencere, dosya);
-        if (kapat) pencere.Close();
+        try
+        {
+            await Bekle(250);
+            if (hazirla is not null) await hazirla(pencere);
+            await Bekle(bekleme);
+            PencereKaydet(pencere, dosya);
+        }
+        // A failing preparation or save still closes the hidden window.
+        finally { if (kapat) pencere.Close(); }
     }
 }

@@ -292,6 +292,8 @@ public partial class KabukPenceresi : AppPencere
         var oge = new MenuOgesi(anahtar, baslik, null, uret, altBaslik) { Onbellek = onbellek };
         _ekSayfalar[anahtar] = oge;
         _ogeler[anahtar] = oge;
+        // A page built by the replaced factory is not shown again.
+        _onbellek.Remove(anahtar);
     }
 
     public MenuOgesi? OgeBul(string anahtar)

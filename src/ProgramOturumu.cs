@@ -31,12 +31,16 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
         Etkin = this;
         ResimYoluDonusturucu.YolBulucu = app.DosyaYolu;
         Gezgin.Hedef = this;
-        app.Bildirildi += (_, _) => BildirimleriPlanla();
-        KayitIslemleri.Degisti += (_, _) => RozetleriPlanla();
+        app.Bildirildi += BildirimGeldi;
+        KayitIslemleri.Degisti += KayitDegisti;
         Yedekleyici.DurumDegisti += (_, _) => Application.Current?.Dispatcher.BeginInvoke((Action)YedekGostergesiniYaz);
     }
 
     public static ProgramOturumu? Etkin { get; private set; }
+
+    // Named so that Dispose can take them off the app's and the static event again.
+    private void BildirimGeldi(object? sender, EventArgs e) => BildirimleriPlanla();
+    private void KayitDegisti(object? sender, (string Varlik, long Id) e) => RozetleriPlanla();
 
     public Sektor Sektor { get; }
     public Uygulama App { get; }
@@ -102,8 +106,10 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
         _rozetZamanlayici = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
         _rozetZamanlayici.Tick += (_, _) => { RozetleriGuncelle(); YedekGostergesiniYaz(); };
         _rozetZamanlayici.Start();
-        // Only stops the timer; Dispose stops it again, which is harmless.
-        kabuk.Closed += (_, _) => _rozetZamanlayici?.Stop();
+        // Stops this shell's own timer, so an earlier shell closed after a rebuild leaves the new
+        // shell's timer running; Dispose stops it again, which is harmless.
+        var zamanlayici = _rozetZamanlayici;
+        kabuk.Closed += (_, _) => zamanlayici.Stop();
         return kabuk;
     }
 
@@ -492,6 +498,8 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
     {
         _rozetZamanlayici?.Stop();
         Yedekleyici.Dispose();
+        App.Bildirildi -= BildirimGeldi;
+        KayitIslemleri.Degisti -= KayitDegisti;
         // Global hooks are cleared only if they still point to this session, so a newer session
         // keeps its own.
         if (ReferenceEquals(Gezgin.Hedef, this)) { Gezgin.Hedef = null; }

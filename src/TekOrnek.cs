@@ -72,8 +72,9 @@ sealed class TekOrnek : IDisposable
         try { if (Ilk) _mutex.ReleaseMutex(); }
         catch (ApplicationException) { /* zaten bırakılmış */ }
         _mutex.Dispose();
-        // Bekleyen dinleyici uyanıp bayrağı görsün diye olay tetiklenir, ardından sökülür.
-        try { _olay.Set(); }
+        // Bekleyen dinleyici uyanıp bayrağı görsün diye olay tetiklenir, ardından sökülür. Dinleyici
+        // yalnız ilk süreçtedir; sonraki bir süreç tetiklerse ilk süreç eylemi bir kez daha çalıştırırdı.
+        try { if (Ilk) _olay.Set(); }
         catch (ObjectDisposedException) { /* zaten sökülmüş */ }
         _olay.Dispose();
     }

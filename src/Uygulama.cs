@@ -65,6 +65,8 @@ public static class DisaAktar
             Ileti.Hata("Dosya yazılamadı: " + e.Message);
             return null;
         }
+        // Any other error escapes to the caller without leaving the wait cursor on.
+        finally { System.Windows.Input.Mouse.OverrideCursor = null; }
     }
 
     /// <summary>Excel'in açabileceği CSV üretir: UTF-8 BOM, <c>;</c> ayraç, tırnak kaçışı.</summary>

@@ -48,7 +48,7 @@ namespace ALMERO.Arayuz
             kutu.PasswordChanged += SifreDegisti;
             // Seeds SifreBos from the current password, since a box that already holds text when
             // Metin is set would otherwise keep the default of true.
-            SetSifreBos(kutu, kutu.SecurePassword.Length == 0);
+            SetSifreBos(kutu, SifreBosMu(kutu));
         }
 
         /// <summary>
@@ -58,7 +58,14 @@ namespace ALMERO.Arayuz
         private static void SifreDegisti(object sender, RoutedEventArgs e)
         {
             if (sender is PasswordBox kutu)
-                SetSifreBos(kutu, kutu.SecurePassword.Length == 0);
+                SetSifreBos(kutu, SifreBosMu(kutu));
+        }
+
+        // SecurePassword hands out a new copy on every read, so the copy is disposed at once.
+        private static bool SifreBosMu(PasswordBox kutu)
+        {
+            using var sifre = kutu.SecurePassword;
+            return sifre.Length == 0;
         }
     }
 }

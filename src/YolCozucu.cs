@@ -178,9 +178,8 @@ internal sealed class YolCozucu
 
     private void SekilBaslat(Point p)
     {
-        // Figures are created unfilled, so closed shapes are outlines only, although the
-        // geometry's fill rule is Nonzero.
-        _sekil = new PathFigure { StartPoint = p, IsClosed = false, IsFilled = false };
+        // Figures are filled, as in SVG; a line icon drawn without a fill brush stays an outline.
+        _sekil = new PathFigure { StartPoint = p, IsClosed = false, IsFilled = true };
         _geo.Figures.Add(_sekil);
         _simdiki = _baslangic = p;
         _yeniSekilGerekli = false;
