@@ -23,9 +23,9 @@ public static class Ayristir
         if (long.TryParse(temiz, NumberStyles.Integer, CultureInfo.InvariantCulture, out deger))
             return deger;
         // Fractional input falls back to decimal parsing and is rounded half away from zero: "2,5"
-        // gives 3 and "-2,5" gives -3.
-        var ondalik = Ondalik(metin);
-        return ondalik.HasValue ? (long)Math.Round(ondalik.Value, MidpointRounding.AwayFromZero) : null;
+        // gives 3 and "-2,5" gives -3. A value outside long range gives null.
+        var ondalik = Ondalik(metin) is { } o ? Math.Round(o, MidpointRounding.AwayFromZero) : (decimal?)null;
+        return ondalik is >= long.MinValue and <= long.MaxValue ? (long)ondalik.Value : null;
     }
 
     public static int? Int(string? metin)

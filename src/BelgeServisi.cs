@@ -219,8 +219,8 @@ public static class BelgeServisi
             // A column's wanted width is its widest unbroken line, never less than its longest
             // word, capped at 45% of the content width. The cap applies only to this wanted width;
             // the longest-word width is never cut.
-            enAzDeger[i] = Math.Min(Math.Max(bloklu + HucreBoslugu, satirUzunlugu[i]),
-                genislik * 0.45f);                      // tek sütun genişliğin %45'ini aşmaz
+            enAzDeger[i] = Math.Max(Math.Min(bloklu + HucreBoslugu,
+                genislik * 0.45f), satirUzunlugu[i]);   // satır payı genişliğin %45'ini aşmaz
         }
         // If even the unbreakable words overflow, no width choice can fit, so null tells the
         // caller to try landscape or fall back to character ratios.
@@ -309,7 +309,9 @@ public static class BelgeServisi
                     if (guvenli == null)
                     {
                         basarili = false; // bu tablo verilen genişliğe sığmadı
-                        guvenli = EnAzOranlari(basliklar, satirlar, toplamListesi);
+                        var oranlar = EnAzOranlari(basliklar, satirlar, toplamListesi);
+                        // The ratios are scaled to the width, so Yeterli compares them as points.
+                        guvenli = oranlar.Select(o => genislik * o / oranlar.Sum()).ToArray();
                     }
                     if (!Yeterli(mevcutlar, guvenli, genislik))
                     {

@@ -84,9 +84,9 @@ public static class Bicim
         if (an.Date == simdi0.Date) return $"bugün {an:HH:mm}";
         if (an.Date == simdi0.Date.AddDays(-1)) return $"dün {an:HH:mm}";
         if (an.Date == simdi0.Date.AddDays(1)) return $"yarın {an:HH:mm}";
-        // Reached only for times at least two days old. A difference of 2.1 days rounds up to "3
-        // gün önce".
-        if (fark.TotalDays > 0 && fark.TotalDays < 7) return $"{(int)Math.Ceiling(fark.TotalDays)} gün önce";
+        // Reached only for dates at least two days back; the count is of calendar days, as for
+        // "dün".
+        if (fark.TotalDays > 0 && fark.TotalDays < 7) return $"{(simdi0.Date - an.Date).Days} gün önce";
         return an.ToString("dd.MM.yyyy", Kultur);
     }
 

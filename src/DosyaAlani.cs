@@ -103,9 +103,8 @@ public class DosyaAlani : GirdiAlani
             // A plain string is taken as the stored path, and an empty string counts as no file.
             _mevcut = value is DosyaDegeri d ? d.Mevcut : value == null ? null : Cevir.MetinVeyaNull(value) is { Length: > 0 } m ? m : null;
             _secilen = (value as DosyaDegeri)?.Secilen;
-            // Setting the value always resets the removal flag, so a DosyaDegeri with Kaldir set
-            // comes back as an unremoved file.
-            _kaldirildi = false;
+            // A DosyaDegeri keeps its removal request; any other value is an unremoved file.
+            _kaldirildi = (value as DosyaDegeri)?.Kaldir ?? false;
             Yaz();
         }
     }

@@ -259,7 +259,11 @@ public sealed class IceAktarGorunumu : UserControl, IGezinmeHedefi
                      "Aktarım tamamlandı", "Raporu kaydet", "Kapat"))
         {
             var rap = Ileti.DosyaKaydet("Excel dosyası|*.xlsx", "aktarim-hatalari.xlsx");
-            if (rap != null) { _app.Excel.HataRaporuYaz(sonuc, rap); Ileti.KabuklaAc(rap); }
+            if (rap != null)
+            {
+                try { _app.Excel.HataRaporuYaz(sonuc, rap); Ileti.KabuklaAc(rap); }
+                catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { Ileti.Hata("Rapor kaydedilemedi: " + e.Message); }
+            }
         }
 
         // After the import, all file state is reset so the same file cannot be imported twice by

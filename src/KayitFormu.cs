@@ -131,8 +131,8 @@ public sealed class KayitFormu : DuzenlePenceresi
             {
                 var a = k.Alan;
                 // Only formula or total fields are written back, so a field the user typed into is
-                // never overwritten by the candidate.
-                if (!string.IsNullOrEmpty(a.Formul) || !string.IsNullOrEmpty(a.ToplamKaynak)) k.Yaz(aday[a.Anahtar]);
+                // never overwritten by the candidate; a masked field keeps its masked text.
+                if ((!string.IsNullOrEmpty(a.Formul) || !string.IsNullOrEmpty(a.ToplamKaynak)) && !_maskeli.Contains(a.Anahtar)) k.Yaz(aday[a.Anahtar]);
                 if (a.GosterEger is not null) k.Gorunur = _app.Motor.GorunurMu(a, aday);
                 if (a.Tip == "para" && a.DovizAlani is not null && k.Girdi is SayiAlani sa)
                     sa.Birim = ALMERO.Veri.Alan.ParaSimgesi(a, aday);           // döviz alanına bağlı para birimi anında

@@ -224,7 +224,7 @@ public sealed partial class ListeGorunumu : UserControl, IYenilenebilir, IAramaH
             Arama = _filtre.AramaMetni,
             Siralama = _siralama,
             Sayfa = _sayfa,
-            Adet = tumu ? 0 : Math.Clamp(Math.Max(_t.SayfaBasina, 50), 5, 200),
+            Adet = tumu ? 0 : Math.Clamp(_t.SayfaBasina, 5, 200),
         };
         foreach (string anahtar in _filtreAlanlari)
         {

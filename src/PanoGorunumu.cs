@@ -136,8 +136,8 @@ public sealed class PanoGorunumu : UserControl, IYenilenebilir
             case "ozel":
                 object? sonuc;
                 // A missing function becomes a warning element, not null, so it is always shown,
-                // even on an untitled card.
-                try { sonuc = _app.Davranis.PanoOzelFn(k.Oge.Sira)?.Invoke(_app) ?? Ui.Uyari("Taşınmamış fonksiyon: pano." + k.Oge.Sira.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".fn", "hata"); }
+                // even on an untitled card; a function that returns null has no data.
+                try { sonuc = _app.Davranis.PanoOzelFn(k.Oge.Sira) is { } fn ? fn(_app) : Ui.Uyari("Taşınmamış fonksiyon: pano." + k.Oge.Sira.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".fn", "hata"); }
                 catch (Hata h) { sonuc = Ui.Uyari(h.Message, "uyari"); }
                 catch (Exception x) { _app.GunlukYaz("Pano kartı çizilemedi (" + k.Baslik + "): " + x); sonuc = Ui.Uyari("Kart hazırlanamadı: " + x.Message, "hata"); }
                 // Başlıksız kart çerçevesiz çizilir; boş sonuç veriyorsa hiç gösterilmez.

@@ -77,8 +77,8 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
         if (parametre is string anahtar)
         {
             // Selecting the report already shown does nothing, so its date range is kept; an
-            // unknown key is ignored.
-            if (_app.Tanim.Raporlar.ContainsKey(anahtar) && anahtar != _secili)
+            // unknown key is ignored, and so is any key in a single-report view.
+            if (_tekRapor is null && _app.Tanim.Raporlar.ContainsKey(anahtar) && anahtar != _secili)
             {
                 _secili = anahtar;
                 // A new report starts without a range, so its own default period applies.
