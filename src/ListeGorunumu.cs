@@ -425,6 +425,8 @@ public sealed partial class ListeGorunumu : UserControl, IYenilenebilir, IAramaH
             Mouse.OverrideCursor = null;
             Ileti.Hata("Excel dosyası yazılamadı: " + e.Message);
         }
+        // Any other error escapes to the caller without leaving the wait cursor on.
+        finally { Mouse.OverrideCursor = null; }
     }
 
     // ── Gezinti ──────────────────────────────────────────
