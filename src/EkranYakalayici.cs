@@ -32,7 +32,7 @@ public static class EkranYakalayici
             // A VisualBrush draws the element in its own coordinates, without its offset in the
             // parent, so the viewbox starts a margin before the element's origin and the margin
             // area around the element is captured too.
-            var fircca = new VisualBrush(oge)
+            var firca = new VisualBrush(oge)
             {
                 Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top,
                 ViewboxUnits = BrushMappingMode.Absolute,
@@ -41,7 +41,7 @@ public static class EkranYakalayici
                 ViewportUnits = BrushMappingMode.Absolute,
                 Viewport = alan,
             };
-            ctx.DrawRectangle(fircca, null, alan);
+            ctx.DrawRectangle(firca, null, alan);
         }
         // At 96 DPI one device-independent unit maps to one pixel, so the bitmap matches the
         // measured size whatever the screen scaling.
