@@ -75,7 +75,7 @@ public partial class KurulumPenceresi : AppPencere
 
         // Focus goes to the first field still to fill: company name on a fresh setup, otherwise
         // the administrator name.
-        Loaded += (_, _) => (string.IsNullOrEmpty(FirmaKutusu.Text) ? (UIElement)FirmaKutusu : AdSoyadKutusu).Focus();
+        Loaded += (_, _) => (string.IsNullOrEmpty(FirmaKutusu.Text) ? FirmaKutusu : AdSoyadKutusu).Focus();
     }
 
     public void HataGoster(string? mesaj)
