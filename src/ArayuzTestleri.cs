@@ -199,7 +199,7 @@ public static class ArayuzTestleri
         }
 
         // Pano ve hatırlatmalar: görünümler ağaca eklenmeden yaratılıp ölçülür.
-        b.Adim("Arayüz: pano", () => Olc(new PanoGorunumu(app), 1350, 900));
+        b.Adim("Arayüz: pano", () => Olc(new PanoGorunumu(app), Genislik, Yukseklik));
         foreach (var p in t.Pano.Where(p => p.Fn is not null))
         {
             b.Adim($"Arayüz: pano kartı {p.Sira.ToString(CultureInfo.InvariantCulture)} ({p.Baslik})", () =>
@@ -224,11 +224,11 @@ public static class ArayuzTestleri
                     // parameter, then opened through the report view as well; only non-custom
                     // reports go on to PDF.
                     var ozel = app.Raporlar.Ozel(rk, new SayfaBaglami(new Dictionary<string, string>(StringComparer.Ordinal) { ["k"] = rk }));
-                    if (ozel is SayfaIcerigi si) Olc(si.Icerik, 1350, 900);
-                    else if (ozel is UIElement uid) Olc(uid, 1350, 900);
+                    if (ozel is SayfaIcerigi si) Olc(si.Icerik, Genislik, Yukseklik);
+                    else if (ozel is UIElement uid) Olc(uid, Genislik, Yukseklik);
                 }
                 var rg = new RaporlarGorunumu(app, rk);
-                Olc(rg, 1350, 900);
+                Olc(rg, Genislik, Yukseklik);
                 if (rg.SonHata is not null) throw new InvalidOperationException(rg.SonHata.Message, rg.SonHata);
                 // The PDF is generated from a fresh run of the report, not from what the view
                 // displayed.
@@ -290,9 +290,9 @@ public static class ArayuzTestleri
         });
 
         // Yardımcı ekranlar: işlem geçmişi, kullanıcılar ve Excel içe aktarma.
-        b.Adim("Arayüz: işlem geçmişi", () => Olc(new IslemGecmisiGorunumu(app), 1350, 900));
-        b.Adim("Arayüz: kullanıcılar", () => Olc(new KullanicilarGorunumu(app), 1350, 900));
-        b.Adim("Arayüz: Excel'den aktar", () => Olc(new IceAktarGorunumu(app), 1350, 900));
+        b.Adim("Arayüz: işlem geçmişi", () => Olc(new IslemGecmisiGorunumu(app), Genislik, Yukseklik));
+        b.Adim("Arayüz: kullanıcılar", () => Olc(new KullanicilarGorunumu(app), Genislik, Yukseklik));
+        b.Adim("Arayüz: Excel'den aktar", () => Olc(new IceAktarGorunumu(app), Genislik, Yukseklik));
 
         // Arama hizmeti: örnek bir sorgu çalıştırılır.
         b.Adim("Arayüz: arama", () =>
