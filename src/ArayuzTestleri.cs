@@ -271,8 +271,8 @@ public static class ArayuzTestleri
             if (k is null) continue; // Kayıt yoksa bu işlem sayfası geçilir.
             b.Adim($"Arayüz: işlem {vk} → {isl.Sayfa}", () =>
             {
-                var bildiri = new Dictionary<string, string>(StringComparer.Ordinal) { ["v"] = vk, ["id"] = k.Id.ToString(CultureInfo.InvariantCulture) };
-                var sayfa = new OzelSayfaGorunumu(app, isl.Sayfa, bildiri);
+                var parametreler = new Dictionary<string, string>(StringComparer.Ordinal) { ["v"] = vk, ["id"] = k.Id.ToString(CultureInfo.InvariantCulture) };
+                var sayfa = new OzelSayfaGorunumu(app, isl.Sayfa, parametreler);
                 if (sayfa.SonHata is not null) throw new InvalidOperationException(sayfa.SonHata.Message, sayfa.SonHata);
                 Olc(sayfa);
             });
