@@ -248,9 +248,9 @@ public static class EkranGoruntusuModu
                     Func<ALMERO.Veri.Kayit, Uygulama, bool>? kosul = app.Davranis.BelgeKosuluFn(bk);
                     // Searches the first 200 records for one that meets the document's condition.
                     // A document with no condition takes the first record.
-                    ALMERO.Veri.Kayit? ek = app.Listele(bt.Varlik, limit: 200).FirstOrDefault(k => kosul == null || kosul(k, app));
-                    if (ek == null) { gunluk.AppendLine("atlandı belge-" + bk + ": örnek veride uygun kayıt yok"); continue; }
-                    IReadOnlyList<string> sayfalar = BelgeServisi.Belge(app, bk, bt.Varlik, ek.Id).SayfaGorselleri(klasor, "belge-" + bk, 100);
+                    ALMERO.Veri.Kayit? kayit = app.Listele(bt.Varlik, limit: 200).FirstOrDefault(k => kosul == null || kosul(k, app));
+                    if (kayit == null) { gunluk.AppendLine("atlandı belge-" + bk + ": örnek veride uygun kayıt yok"); continue; }
+                    IReadOnlyList<string> sayfalar = BelgeServisi.Belge(app, bk, bt.Varlik, kayit.Id).SayfaGorselleri(klasor, "belge-" + bk, 100);
                     // Only the first two pages of each document are kept as samples.
                     foreach (string gereksiz in sayfalar.Skip(2)) File.Delete(gereksiz);
                     gunluk.AppendLine("tamam  belge-" + bk + " (" + sayfalar.Count + " sayfa)");
