@@ -44,22 +44,22 @@ internal sealed class YolCozucu
             }
 
             _i++;
-            // Despite the name, this is true for a lowercase letter, and every point or H/V value
+            // This is true for a lowercase letter, and every point or H/V value
             // read under it is added to the current point.
-            bool mutlaksiym = char.IsLower(c);
+            bool goreli = char.IsLower(c);
             char kom = char.ToUpperInvariant(c);
             switch (kom)
             {
                 case 'M':
                 {
-                    Point baslangic = Nokta(mutlaksiym);
+                    Point baslangic = Nokta(goreli);
                     SekilBaslat(baslangic);
                     _sonKomut = 'M';
                     // Extra coordinate pairs after M become line segments, and they count as L for
                     // the S/T reflection rules.
                     while (SayiVar())
                     {
-                        Cizgi(Nokta(mutlaksiym));
+                        Cizgi(Nokta(goreli));
                         _sonKomut = 'L';
                     }
 
@@ -68,7 +68,7 @@ internal sealed class YolCozucu
                 case 'L':
                     do
                     {
-                        Cizgi(Nokta(mutlaksiym));
+                        Cizgi(Nokta(goreli));
                     } while (SayiVar());
 
                     _sonKomut = 'L';
@@ -77,7 +77,7 @@ internal sealed class YolCozucu
                     do
                     {
                         double x = Sayi();
-                        Cizgi(new Point(mutlaksiym ? _simdiki.X + x : x, _simdiki.Y));
+                        Cizgi(new Point(goreli ? _simdiki.X + x : x, _simdiki.Y));
                     } while (SayiVar());
 
                     _sonKomut = 'L';
@@ -86,7 +86,7 @@ internal sealed class YolCozucu
                     do
                     {
                         double y = Sayi();
-                        Cizgi(new Point(_simdiki.X, mutlaksiym ? _simdiki.Y + y : y));
+                        Cizgi(new Point(_simdiki.X, goreli ? _simdiki.Y + y : y));
                     } while (SayiVar());
 
                     _sonKomut = 'L';
@@ -94,9 +94,9 @@ internal sealed class YolCozucu
                 case 'C':
                     do
                     {
-                        Point k1 = Nokta(mutlaksiym);
-                        Point k2 = Nokta(mutlaksiym);
-                        Point p = Nokta(mutlaksiym);
+                        Point k1 = Nokta(goreli);
+                        Point k2 = Nokta(goreli);
+                        Point p = Nokta(goreli);
                         Bezier(k1, k2, p);
                         _sonKontrol = k2;
                         _sonKomut = 'C';
@@ -111,7 +111,7 @@ internal sealed class YolCozucu
                         // point. For example, current (10,10) and previous (6,8) give (14,12).
                         // After any command other than C or S, the current point itself is used.
                         Point k1 = _sonKomut is 'C' or 'S' ? Yansit(_sonKontrol) : _simdiki;
-                        Point k2 = Nokta(mutlaksiym), p = Nokta(mutlaksiym);
+                        Point k2 = Nokta(goreli), p = Nokta(goreli);
                         Bezier(k1, k2, p);
                         _sonKontrol = k2;
                         _sonKomut = 'S';
@@ -121,7 +121,7 @@ internal sealed class YolCozucu
                 case 'Q':
                     do
                     {
-                        Point k = Nokta(mutlaksiym), p = Nokta(mutlaksiym);
+                        Point k = Nokta(goreli), p = Nokta(goreli);
                         Kuadratik(k, p);
                         _sonKontrol = k;
                         _sonKomut = 'Q';
@@ -132,7 +132,7 @@ internal sealed class YolCozucu
                     do
                     {
                         Point k = _sonKomut is 'Q' or 'T' ? Yansit(_sonKontrol) : _simdiki;
-                        Point p = Nokta(mutlaksiym);
+                        Point p = Nokta(goreli);
                         Kuadratik(k, p);
                         // The control point actually used is stored, including a reflected one, so
                         // chained T commands keep reflecting.
@@ -146,7 +146,7 @@ internal sealed class YolCozucu
                     {
                         double rx = Math.Abs(Sayi()), ry = Math.Abs(Sayi()), aci = Sayi();
                         bool buyuk = Bayrak(), saatYonu = Bayrak();
-                        Point p = Nokta(mutlaksiym);
+                        Point p = Nokta(goreli);
                         Yay(rx, ry, aci, buyuk, saatYonu, p);
                         _sonKomut = 'A';
                     } while (SayiVar());
