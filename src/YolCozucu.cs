@@ -280,7 +280,7 @@ internal sealed class YolCozucu
 
         if (_i < _d.Length && (_d[_i] == 'E' || _d[_i] == 'e'))
         {
-            int onekyi = _i;
+            int eKonumu = _i;
             _i++;
             if (_i < _d.Length && (_d[_i] == '+' || _d[_i] == '-')) _i++;
             bool es = false;
@@ -292,7 +292,7 @@ internal sealed class YolCozucu
 
             // If no exponent digits follow, the reader steps back to the E, so "2e" reads as 2.
             // The E is then skipped by the main loop rather than taken as a command.
-            if (!es) _i = onekyi;
+            if (!es) _i = eKonumu;
         }
 
         // Nothing was consumed, so the position has not moved. Loops only call this after SayiVar
