@@ -273,11 +273,11 @@ public static class TemaYoneticisi
     /// </summary>
     private static ResourceDictionary CanliSozlukOlustur(ResourceDictionary palet)
     {
-        ResourceDictionary trekopya = new();
+        ResourceDictionary kopya = new();
         foreach (var anahtar in palet.Keys)
         {
             var deger = palet[anahtar];
-            trekopya[anahtar] = deger is SolidColorBrush firca
+            kopya[anahtar] = deger is SolidColorBrush firca
                 ? CanliFirca(anahtar.ToString()!, firca.Color)
                 : deger is Color renk ? renk : deger;
         }
@@ -290,18 +290,18 @@ public static class TemaYoneticisi
                 string anahtar = RenkPaleti.Anahtar(ad, tur);
                 // Gray is only a placeholder; Uygula replaces it right after Kur builds the
                 // dictionary.
-                trekopya[anahtar] = CanliFirca(anahtar, System.Windows.Media.Colors.Gray);
+                kopya[anahtar] = CanliFirca(anahtar, System.Windows.Media.Colors.Gray);
             }
         }
 
         // Marka renginden üretilen tonlar da aynı canlı sözlüğe yazılan fırçalardır.
-        trekopya["MarkaVurguBrush"] = CanliFirca("MarkaVurguBrush", Colors.LightBlue);
+        kopya["MarkaVurguBrush"] = CanliFirca("MarkaVurguBrush", Colors.LightBlue);
         // These hex colours are only starting values; MarkaTonlariniUret rewrites every stop from
         // the brand colour.
-        trekopya["MarkaKarosuBrush"] = CanliGecis("MarkaKarosuBrush", RenkAraclari.Coz("#3B82F6"), RenkAraclari.Coz("#6366F1"));
-        trekopya["MarkaPaneliBrush"] = CanliGecis("MarkaPaneliBrush", RenkAraclari.Coz("#0B1528"), RenkAraclari.Coz("#132A55"), RenkAraclari.Coz("#1D3E8A"));
+        kopya["MarkaKarosuBrush"] = CanliGecis("MarkaKarosuBrush", RenkAraclari.Coz("#3B82F6"), RenkAraclari.Coz("#6366F1"));
+        kopya["MarkaPaneliBrush"] = CanliGecis("MarkaPaneliBrush", RenkAraclari.Coz("#0B1528"), RenkAraclari.Coz("#132A55"), RenkAraclari.Coz("#1D3E8A"));
         // Orta durak 0.6 konumundadır.
-        if (trekopya["MarkaPaneliBrush"] is LinearGradientBrush yaziPanelGecis)
+        if (kopya["MarkaPaneliBrush"] is LinearGradientBrush yaziPanelGecis)
             yaziPanelGecis.GradientStops[1].Offset = 0.6;
         // Sabit renkli canlı fırçalar.
         foreach (var tanim in new (string Anahtar, string Hex)[]
@@ -316,8 +316,8 @@ public static class TemaYoneticisi
             ("YedekUyariBrush", "#FBBF24"),
             ("YedekHataBrush", "#F87171"),
         })
-            trekopya[tanim.Anahtar] = CanliFirca(tanim.Anahtar, RenkAraclari.Coz(tanim.Hex));
-        return trekopya;
+            kopya[tanim.Anahtar] = CanliFirca(tanim.Anahtar, RenkAraclari.Coz(tanim.Hex));
+        return kopya;
     }
 
     /// <summary>
