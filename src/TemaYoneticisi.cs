@@ -301,8 +301,8 @@ public static class TemaYoneticisi
         kopya["MarkaKarosuBrush"] = CanliGecis("MarkaKarosuBrush", RenkAraclari.Coz("#3B82F6"), RenkAraclari.Coz("#6366F1"));
         kopya["MarkaPaneliBrush"] = CanliGecis("MarkaPaneliBrush", RenkAraclari.Coz("#0B1528"), RenkAraclari.Coz("#132A55"), RenkAraclari.Coz("#1D3E8A"));
         // Orta durak 0.6 konumundadır.
-        if (kopya["MarkaPaneliBrush"] is LinearGradientBrush yaziPanelGecis)
-            yaziPanelGecis.GradientStops[1].Offset = 0.6;
+        if (kopya["MarkaPaneliBrush"] is LinearGradientBrush panelGecisi)
+            panelGecisi.GradientStops[1].Offset = 0.6;
         // Sabit renkli canlı fırçalar.
         foreach (var tanim in new (string Anahtar, string Hex)[]
         {
