@@ -367,12 +367,12 @@ public static class TemaYoneticisi
         var beyaz = Colors.White;
         var koyuYazi = RenkAraclari.Coz("#0B1528");
         var (h, s, l) = RenkAraclari.Hsl(_marka);
-        Color uygunKoyuEtken = RenkAraclari.Coz("#111A2A");
+        Color koyuZemin = RenkAraclari.Coz("#111A2A");
         // The dark-theme accent starts 0.08 lighter than the brand, kept between 0.42 and 0.72,
         // then rises in 0.02 steps until it reaches 4.3:1 contrast on #111A2A or lightness 0.8.
         double koyuSatir = Math.Clamp(l + 0.08, 0.42, 0.72);
         Color koyuAccent = RenkAraclari.HsldenRenk(h, s, koyuSatir);
-        while (RenkAraclari.Kontrast(koyuAccent, uygunKoyuEtken) < 4.3 && koyuSatir < 0.8)
+        while (RenkAraclari.Kontrast(koyuAccent, koyuZemin) < 4.3 && koyuSatir < 0.8)
         {
             koyuSatir += 0.02;
             koyuAccent = RenkAraclari.HsldenRenk(h, s, koyuSatir);
@@ -399,7 +399,7 @@ public static class TemaYoneticisi
             accent = koyuAccent;
             hover = RenkAraclari.AcikligiDegistir(accent, -0.05);
             pressed = RenkAraclari.AcikligiDegistir(accent, -0.10);
-            light = RenkAraclari.Karistir(accent, uygunKoyuEtken, 0.17);
+            light = RenkAraclari.Karistir(accent, koyuZemin, 0.17);
             metin = RenkAraclari.Karistir(accent, RenkAraclari.Coz("#E6EAF2"), 0.85);
         }
 
