@@ -370,12 +370,12 @@ public static class TemaYoneticisi
         Color koyuZemin = RenkAraclari.Coz("#111A2A");
         // The dark-theme accent starts 0.08 lighter than the brand, kept between 0.42 and 0.72,
         // then rises in 0.02 steps until it reaches 4.3:1 contrast on #111A2A or lightness 0.8.
-        double koyuSatir = Math.Clamp(l + 0.08, 0.42, 0.72);
-        Color koyuAccent = RenkAraclari.HsldenRenk(h, s, koyuSatir);
-        while (RenkAraclari.Kontrast(koyuAccent, koyuZemin) < 4.3 && koyuSatir < 0.8)
+        double koyuAciklik = Math.Clamp(l + 0.08, 0.42, 0.72);
+        Color koyuAccent = RenkAraclari.HsldenRenk(h, s, koyuAciklik);
+        while (RenkAraclari.Kontrast(koyuAccent, koyuZemin) < 4.3 && koyuAciklik < 0.8)
         {
-            koyuSatir += 0.02;
-            koyuAccent = RenkAraclari.HsldenRenk(h, s, koyuSatir);
+            koyuAciklik += 0.02;
+            koyuAccent = RenkAraclari.HsldenRenk(h, s, koyuAciklik);
         }
         Color accent, hover, pressed, light, metin;
         if (!koyu)
