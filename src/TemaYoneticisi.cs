@@ -436,9 +436,9 @@ public static class TemaYoneticisi
         FircaRengi("MarkaPaneliBrush#2", RenkAraclari.Karistir(koyuAccent, koyuYazi, 0.44));
 
         // MarkaKarosuBrush: aynı etkenden iki tonluk çapraz geçiş, ikincisi 20° ilerde.
-        var (kh, ksus, klum) = RenkAraclari.Hsl(koyuAccent);
+        var (kh, ks, kl) = RenkAraclari.Hsl(koyuAccent);
         FircaRengi("MarkaKarosuBrush#0", koyuAccent);
-        FircaRengi("MarkaKarosuBrush#1", RenkAraclari.HsldenRenk(kh + 20, ksus, Math.Max(0.45, klum - 0.02)));
+        FircaRengi("MarkaKarosuBrush#1", RenkAraclari.HsldenRenk(kh + 20, ks, Math.Max(0.45, kl - 0.02)));
 
         // MarkaVurguBrush: marka renginden türeyen açık fırça
         {
