@@ -90,9 +90,9 @@ public static class RenkPaleti
             return (ton, RenkAraclari.Karistir(ton, arka, 0.17), RenkAraclari.Karistir(ton, aci, 0.82));
         }
         var beyaz = Colors.White;
-        var koyu0 = RenkAraclari.Coz("#0F172A");
+        var koyuYazi = RenkAraclari.Coz("#0F172A");
         // On light backgrounds the wide colour keeps only 12% of the tone over white, and the
         // muted colour is 80% tone toward dark text.
-        return (ton, RenkAraclari.Karistir(ton, beyaz, 0.12), RenkAraclari.Karistir(ton, koyu0, 0.8));
+        return (ton, RenkAraclari.Karistir(ton, beyaz, 0.12), RenkAraclari.Karistir(ton, koyuYazi, 0.8));
     }
 }
