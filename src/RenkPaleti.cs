@@ -80,14 +80,14 @@ public static class RenkPaleti
     /// </summary>
     public static (Color Ana, Color Genis, Color Donuk) Hesapla(Color ton, bool koyu)
     {
-        Color arka, aci;
+        Color arka, acikYazi;
         if (koyu)
         {
             // On dark backgrounds the wide colour is 17% tone over the dark base, and the muted
             // colour is 82% tone toward light text.
             arka = RenkAraclari.Coz("#111A2A");
-            aci = RenkAraclari.Coz("#E6EAF2");
-            return (ton, RenkAraclari.Karistir(ton, arka, 0.17), RenkAraclari.Karistir(ton, aci, 0.82));
+            acikYazi = RenkAraclari.Coz("#E6EAF2");
+            return (ton, RenkAraclari.Karistir(ton, arka, 0.17), RenkAraclari.Karistir(ton, acikYazi, 0.82));
         }
         var beyaz = Colors.White;
         var koyuYazi = RenkAraclari.Coz("#0F172A");
