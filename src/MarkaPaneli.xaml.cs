@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -33,7 +32,7 @@ public partial class MarkaPaneli : UserControl
         AdText.Text = _marka.Ad;
         SektorText.Text = _marka.Sektor;
         BaslikText.Text = _marka.Baslik;
-        MaddeListesi.ItemsSource = (IEnumerable)_marka.GosterilecekMaddeler;
+        MaddeListesi.ItemsSource = _marka.GosterilecekMaddeler;
         SurumText.Text = "Sürüm " + _marka.Surum;
     }
 
