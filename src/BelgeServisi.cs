@@ -186,8 +186,8 @@ public static class BelgeServisi
         // A table with no headings and no cells gets null, which sends it to the ratio fallback.
         if (sutunSayisi == 0)
             return null;
-        var satirUzunlugu = new float[sutunSayisi];   // en uzun sözcük
-        var enAzDeger = new float[sutunSayisi];       // en uzun satır
+        var sozcukGenisligi = new float[sutunSayisi];   // en uzun sözcük
+        var satirGenisligi = new float[sutunSayisi];    // en uzun satır
         for (var i = 0; i < sutunSayisi; i++)
         {
             var icerikler = new List<(string Metin, float Punto, bool Kalin)>();
@@ -215,28 +215,28 @@ public static class BelgeServisi
                         enUzun = Math.Max(enUzun, Genislik(sozcuk, punto, kalin));
                 }
             }
-            satirUzunlugu[i] = enUzun + HucreBoslugu;
+            sozcukGenisligi[i] = enUzun + HucreBoslugu;
             // A column's wanted width is its widest unbroken line, never less than its longest
             // word, capped at 45% of the content width. The cap applies only to this wanted width;
             // the longest-word width is never cut.
-            enAzDeger[i] = Math.Max(Math.Min(bloklu + HucreBoslugu,
-                genislik * 0.45f), satirUzunlugu[i]);   // satır payı genişliğin %45'ini aşmaz
+            satirGenisligi[i] = Math.Max(Math.Min(bloklu + HucreBoslugu,
+                genislik * 0.45f), sozcukGenisligi[i]);   // satır payı genişliğin %45'ini aşmaz
         }
         // If even the unbreakable words overflow, no width choice can fit, so null tells the
         // caller to try landscape or fall back to character ratios.
-        if (satirUzunlugu.Sum() > genislik)
+        if (sozcukGenisligi.Sum() > genislik)
             return null; // en uzun sözcükler bile sığmıyor
         // When every column can show its lines unbroken, those widths are returned as they are and
         // any spare page width stays unused.
-        if (enAzDeger.Sum() <= genislik)
-            return enAzDeger;
-        var fazla = enAzDeger.Zip(satirUzunlugu, (a, b) => a - b).ToArray();
+        if (satirGenisligi.Sum() <= genislik)
+            return satirGenisligi;
+        var fazla = satirGenisligi.Zip(sozcukGenisligi, (a, b) => a - b).ToArray();
         var fazlaToplam = fazla.Sum();
-        var kalan = genislik - satirUzunlugu.Sum();
+        var kalan = genislik - sozcukGenisligi.Sum();
         // Leftover width is shared by each column's excess of full-line width over longest word;
         // if no column has excess, it is split evenly. Example: width 500, word widths 100+100,
         // excesses 300 and 100, leftover 300 gives 100+225 and 100+75.
-        return satirUzunlugu.Select((m, i) => m + (fazlaToplam <= 0 ? kalan / sutunSayisi
+        return sozcukGenisligi.Select((m, i) => m + (fazlaToplam <= 0 ? kalan / sutunSayisi
             : kalan * fazla[i] / fazlaToplam)).ToArray();
     }
 
