@@ -273,8 +273,7 @@ public static class BelgeServisi
     {
         var basarili = true;
         var bloklar = typeof(BelgeIcerigi)
-            .GetProperty("Bloklar", System.Reflection.BindingFlags.Instance
-                | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+            .GetProperty("Bloklar", IcUye)
             ?.GetValue(icerik) as System.Collections.IList;
         // When the block list cannot be read, the content counts as fitting, so no landscape
         // switch is triggered.
@@ -288,21 +287,14 @@ public static class BelgeServisi
             {
                 case "TabloBlogu":
                 {
-                    var basliklar = (IReadOnlyList<string>)tip.GetProperty("Basliklar",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                        | System.Reflection.BindingFlags.NonPublic).GetValue(blok);
-                    var satirlar = ((System.Collections.IEnumerable)tip.GetProperty("Satirlar",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                        | System.Reflection.BindingFlags.NonPublic).GetValue(blok))
+                    var basliklar = (IReadOnlyList<string>)tip.GetProperty("Basliklar", IcUye).GetValue(blok);
+                    var satirlar = ((System.Collections.IEnumerable)tip.GetProperty("Satirlar", IcUye).GetValue(blok))
                         .Cast<IReadOnlyList<string>>().Select(r =>
                             (IReadOnlyList<string>)r.Cast<string>().ToList()).ToList();
-                    var toplam = (IReadOnlyList<string>)tip.GetProperty("ToplamSatiri", System.Reflection.BindingFlags.Instance
-                        | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                    var toplam = (IReadOnlyList<string>)tip.GetProperty("ToplamSatiri", IcUye)
                         .GetValue(blok);
                     var toplamListesi = toplam?.ToList();
-                    var mevcutlar = (IReadOnlyList<float>)tip.GetProperty("Genislikler",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                        | System.Reflection.BindingFlags.NonPublic).GetValue(blok);
+                    var mevcutlar = (IReadOnlyList<float>)tip.GetProperty("Genislikler", IcUye).GetValue(blok);
                     var guvenli = GuvenliGenislikler(basliklar, satirlar, toplamListesi, yatay, genislik);
                     // A table that cannot fit still gets the character ratio widths, but the whole
                     // pass reports failure so the caller can switch to landscape.
@@ -318,11 +310,9 @@ public static class BelgeServisi
                         // The block is copied through its record clone method and the copy gets
                         // the new widths; the list slot is then replaced, and the original block
                         // is left unchanged.
-                        var yeni = blok.GetType().GetMethod("<Clone>$", System.Reflection.BindingFlags.Instance
-                            | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                        var yeni = blok.GetType().GetMethod("<Clone>$", IcUye)
                             .Invoke(blok, null);
-                        tip.GetProperty("Genislikler", System.Reflection.BindingFlags.Instance
-                            | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                        tip.GetProperty("Genislikler", IcUye)
                             .SetValue(yeni, guvenli);
                         bloklar[i] = yeni;
                     }
@@ -330,8 +320,7 @@ public static class BelgeServisi
                 }
                 case "KutuBlogu":
                 {
-                    var prop = tip.GetProperty("Icerik", System.Reflection.BindingFlags.Instance
-                        | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                    var prop = tip.GetProperty("Icerik", IcUye);
                     var alt = prop?.GetValue(blok) as BelgeIcerigi;
                     if (alt != null)
                         basarili &= IcerigiOnar(alt, genislik - 2 * 11, yatay);
@@ -339,9 +328,7 @@ public static class BelgeServisi
                 }
                 case "KutularBlogu":
                 {
-                    var sutunlar = tip.GetProperty("Kutular",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                        | System.Reflection.BindingFlags.NonPublic)?.GetValue(blok) as System.Collections.IList;
+                    var sutunlar = tip.GetProperty("Kutular", IcUye)?.GetValue(blok) as System.Collections.IList;
                     if (sutunlar == null || sutunlar.Count == 0) break;
                     // Each box column gets an equal share after 10 points of gap between
                     // neighbours, minus 11 points of padding on both sides. Example: 504.58 wide
@@ -349,9 +336,7 @@ public static class BelgeServisi
                     var sutunGenisligi = (genislik - 5 * 2 * (sutunlar.Count - 1)) / sutunlar.Count - 2 * 11;
                     foreach (var sutun in sutunlar)
                     {
-                        var alt = sutun?.GetType().GetProperty("Icerik",
-                            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                            | System.Reflection.BindingFlags.NonPublic)?.GetValue(sutun) as BelgeIcerigi;
+                        var alt = sutun?.GetType().GetProperty("Icerik", IcUye)?.GetValue(sutun) as BelgeIcerigi;
                         if (alt != null)
                             basarili &= IcerigiOnar(alt, sutunGenisligi, yatay);
                     }
@@ -359,9 +344,7 @@ public static class BelgeServisi
                 }
                 case "SutunlarBlogu":
                 {
-                    var sutunlar = tip.GetProperty("Sutunlar",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                        | System.Reflection.BindingFlags.NonPublic)?.GetValue(blok) as System.Collections.IList;
+                    var sutunlar = tip.GetProperty("Sutunlar", IcUye)?.GetValue(blok) as System.Collections.IList;
                     if (sutunlar == null || sutunlar.Count == 0) break;
                     // Plain columns share the width equally after 16 points of gap between
                     // neighbours, with no padding taken off.
