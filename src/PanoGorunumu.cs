@@ -88,9 +88,9 @@ public sealed class PanoGorunumu : UserControl, IYenilenebilir
             var sag = kartlar[i + 1];
             // Each weight goes to its own column, so in a chart and non-chart pair the chart
             // column gets 2 and the other gets 1.
-            var sagYuk = k.Grafik && !sag.Grafik ? 2.0 : 1.0;
-            var solYuk = sag.Grafik && !k.Grafik ? 2.0 : 1.0;
-            icerik.Add(Ui.Kolonlar((k.Element, sagYuk), (sag.Element, solYuk)));
+            var solYuk = k.Grafik && !sag.Grafik ? 2.0 : 1.0;
+            var sagYuk = sag.Grafik && !k.Grafik ? 2.0 : 1.0;
+            icerik.Add(Ui.Kolonlar((k.Element, solYuk), (sag.Element, sagYuk)));
             // The right-hand card has been placed, so it is skipped.
             i++;
         }
