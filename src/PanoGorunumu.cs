@@ -71,8 +71,8 @@ public sealed class PanoGorunumu : UserControl, IYenilenebilir
             // Column count for the tiles: 1 to 4 tiles use that many columns but at least 2, 5, 6
             // or 9 use 3, and any other count uses 4. For example, 7 tiles give 4 columns, filling
             // a 4 + 3 layout.
-            var kisitlayici = kutular.Count switch { <= 4 => Math.Max(2, kutular.Count), 5 or 6 or 9 => 3, _ => 4 };
-            icerik.Add(Ui.Izgara(kutular, kisitlayici, 16, 220));
+            var sutunSayisi = kutular.Count switch { <= 4 => Math.Max(2, kutular.Count), 5 or 6 or 9 => 3, _ => 4 };
+            icerik.Add(Ui.Izgara(kutular, sutunSayisi, 16, 220));
         }
         // Tam genişlikte olmayan kartlar peş peşe geliyorsa ikişer ikişer yan yana dizilir;
         // grafik olan kart, yanındaki grafik olmayan karttan iki kat geniş tutulur.
