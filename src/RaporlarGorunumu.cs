@@ -160,9 +160,9 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
         {
             _icerik.Content = RaporCiz(_secili);
         }
-        catch (Hata olcumHatasi)
+        catch (Hata hata)
         {
-            _icerik.Content = Ui.Kart(Ui.Uyari(olcumHatasi.Message, "uyari"));
+            _icerik.Content = Ui.Kart(Ui.Uyari(hata.Message, "uyari"));
         }
         catch (Exception ex)
         {
@@ -276,14 +276,14 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
             var sayfa = cocuk as SayfaIcerigi;
             // A custom report may return a page content with actions, a bare element, or something
             // else; anything else is shown as an empty-report notice.
-            UIElement govdea = sayfa is not null ? sayfa.Icerik : cocuk as UIElement ?? Ui.Bos("Rapor boş döndü.", "grafik");
+            UIElement govde = sayfa is not null ? sayfa.Icerik : cocuk as UIElement ?? Ui.Bos("Rapor boş döndü.", "grafik");
             var ozelAksiyonlar = sayfa?.Aksiyonlar.ToArray() ?? [];
 
             // Gezgine gömülüyken kabuk zaten başlık çiziyor; aksiyonları o şeridin sağına alırız.
-            var tepeag = _tekRapor is null
+            var ust = _tekRapor is null
                 ? Ui.SayfaBasligi(rapor.Baslik, rapor.Aciklama.Length > 0 ? rapor.Aciklama : null, ozelAksiyonlar)
                 : AksiyonSatiri(null, ozelAksiyonlar);
-            return Kaydir(Ui.Dikey(16, tepeag, govdea));
+            return Kaydir(Ui.Dikey(16, ust, govde));
         }
 
         // Dates go out as invariant yyyy-MM-dd strings; null means no bound, and the result then
@@ -305,10 +305,10 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
             ? Ui.SayfaBasligi(rapor.Baslik, (rapor.Aciklama.Length > 0 ? rapor.Aciklama + "  ·  " : string.Empty) + ozet, disa, pdf)
             : AksiyonSatiri(ozet, new UIElement[] { disa, pdf });
 
-        var ay = new List<UIElement> { baslikSatiri };
+        var parcalar = new List<UIElement> { baslikSatiri };
         if (sonuc.TarihFiltreli)
         {
-            ay.Add(DonemCubugu());
+            parcalar.Add(DonemCubugu());
         }
 
         var ist = new List<UIElement>();
@@ -332,7 +332,7 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
         if (ist.Count > 0)
         {
             // At most four stat cards per row; with fewer, each takes a full column share.
-            ay.Add(Ui.Izgara(ist, System.Math.Min(4, ist.Count), 16, 200));
+            parcalar.Add(Ui.Izgara(ist, System.Math.Min(4, ist.Count), 16, 200));
         }
 
         if (rapor.Grafik && sonuc.Grafik.Count > 0)
@@ -340,7 +340,7 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
             var grafik = Ui.CubukGrafik(
                 sonuc.Grafik.Select(g => (Tr.Kisalt(g.Item1, 14), (double)g.Item2)),
                 sonuc.GrafikBicimi);
-            ay.Add(Ui.Kart(grafik, sonuc.Olcumler.FirstOrDefault()?.Etiket is { } ilkEtiket ? Tr.TrBasBuyuk(ilkEtiket) : "Grafik",
+            parcalar.Add(Ui.Kart(grafik, sonuc.Olcumler.FirstOrDefault()?.Etiket is { } ilkEtiket ? Tr.TrBasBuyuk(ilkEtiket) : "Grafik",
                 ustMetin: "Gruplara göre (en çok 24)"));
         }
 
@@ -354,12 +354,12 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
         var toplamsatiri = sonuc.Satirlar.Count > 0
             ? new object?[] { "Toplam" }.Concat(sonuc.ToplamMetinleri.Select(t => t.Length > 0 ? (object?)t : null)).ToArray()
             : null;
-        ay.Add(Ui.Kart(
+        parcalar.Add(Ui.Kart(
             Ui.Tablo(sutunlar, satirlar, toplamsatiri, bosYazi: "Seçilen aralıkta veri yok."),
             "Rapor tablosu",
             ustMetin: sonuc.Satirlar.Count + " satır"));
 
-        return Kaydir(Ui.Dikey(16, ay.ToArray()));
+        return Kaydir(Ui.Dikey(16, parcalar.ToArray()));
     }
 
     /// <summary>
@@ -390,20 +390,20 @@ public sealed class RaporlarGorunumu : UserControl, IYenilenebilir, IGezinmeHede
 
         if (aksiyonlar.Count > 0)
         {
-            var aksiyonlarDiziKepi = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+            var aksiyonPaneli = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
             foreach (var el in aksiyonlar)
             {
-                aksiyonlarDiziKepi.Children.Add(el);
+                aksiyonPaneli.Children.Add(el);
             }
 
             // The last action's trailing margin is cleared so it lines up with the right edge.
-            if (aksiyonlarDiziKepi.Children[^1] is FrameworkElement son)
+            if (aksiyonPaneli.Children[^1] is FrameworkElement son)
             {
                 son.Margin = new Thickness(0);
             }
 
-            Grid.SetColumn(aksiyonlarDiziKepi, 1);
-            izgara.Children.Add(aksiyonlarDiziKepi);
+            Grid.SetColumn(aksiyonPaneli, 1);
+            izgara.Children.Add(aksiyonPaneli);
         }
 
         return izgara;
