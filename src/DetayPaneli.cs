@@ -254,12 +254,12 @@ public class DetayPaneli : Border
             // the label column wraps instead.
             if (!string.IsNullOrWhiteSpace(sag))
             {
-                var dogruluk = Ui.Ipucu(sag);
-                dogruluk.TextWrapping = TextWrapping.NoWrap;
-                dogruluk.Margin = new Thickness(10, 1, 0, 0);
-                dogruluk.VerticalAlignment = VerticalAlignment.Top;
-                Grid.SetColumn(dogruluk, 2);
-                iz.Children.Add(dogruluk);
+                var sagMetin = Ui.Ipucu(sag);
+                sagMetin.TextWrapping = TextWrapping.NoWrap;
+                sagMetin.Margin = new Thickness(10, 1, 0, 0);
+                sagMetin.VerticalAlignment = VerticalAlignment.Top;
+                Grid.SetColumn(sagMetin, 2);
+                iz.Children.Add(sagMetin);
             }
             sira.Child = iz;
             panel.Children.Add(sira);
