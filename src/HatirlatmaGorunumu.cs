@@ -153,12 +153,12 @@ public sealed class HatirlatmaGorunumu : UserControl, IYenilenebilir
         govde.Children.Add(Ui.Ipucu(h.DurumMetni + (varlik == null ? string.Empty : "  ·  " + varlik.Baslik)));
         Grid.SetColumn(govde, 2); satir.Children.Add(govde);
 
-        var batis = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) };
-        batis.Children.Add(Ui.Rozet(h.DurumMetni, h.Renk, dolu: true));
+        var sag = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) };
+        sag.Children.Add(Ui.Rozet(h.DurumMetni, h.Renk, dolu: true));
         var ac = Ui.Buton("Aç", "ikincil", "goz", () => Gezgin.Ac(h.Varlik, h.Id));
         ac.Margin = new Thickness(12, 0, 0, 0);
-        batis.Children.Add(ac);
-        Grid.SetColumn(batis, 3); satir.Children.Add(batis);
+        sag.Children.Add(ac);
+        Grid.SetColumn(sag, 3); satir.Children.Add(sag);
 
         kart.Child = satir;
         // The whole card and the "Aç" button open the same record.
