@@ -59,8 +59,8 @@ public sealed class KullanicilarGorunumu : UserControl, IYenilenebilir {
         ana.ColumnDefinitions.Add(new() { Width = new GridLength(18) });
         ana.ColumnDefinitions.Add(new() { Width = new GridLength(380) });
         ana.Children.Add(sol);
-        var kav = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _form, Focusable = false };
-        Grid.SetColumn(kav, 2); ana.Children.Add(kav);
+        var kaydirici = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _form, Focusable = false };
+        Grid.SetColumn(kaydirici, 2); ana.Children.Add(kaydirici);
         Content = ana;
         Yenile();
         FormuGoster(null);
