@@ -143,7 +143,7 @@ public sealed class KayitDetayPaneli : DetayPaneli
 
         // Bölümler: kısa alanlar tanım listesi olarak, uzun metinler altında tam genişlikte.
         // Başlıksız bölüm "<tekil ad> bilgileri" olarak gösterilir.
-        foreach (var (ac, alanlari) in d.Bolumler)
+        foreach (var (baslik, alanlari) in d.Bolumler)
         {
             List<KeyValuePair<string, object?>> kisaAlanlar = [];
             List<(string Etiket, string Metin)> metinler = []; // Uzun (çok satırlı) metin alanları — tam genişlikte değer.
@@ -169,7 +169,7 @@ public sealed class KayitDetayPaneli : DetayPaneli
             // below.
             if (kisaAlanlar.Count > 0)
             {
-                Bolum(ac.Length > 0 ? ac : (t.Tekil + " bilgileri"), Ui.TanimListesi(kisaAlanlar, 2));
+                Bolum(baslik.Length > 0 ? baslik : (t.Tekil + " bilgileri"), Ui.TanimListesi(kisaAlanlar, 2));
             }
 
             foreach ((string etiket, string metin) in metinler)
