@@ -99,13 +99,13 @@ public sealed class KayitDetayPaneli : DetayPaneli
         Baslik(d.Ad, t.Tekil + "  ·  #" + id.ToString(CultureInfo.InvariantCulture), rozetler.ToArray());
 
         // Büyük sayı: para alanlarından biri (ör. bakiye).
-        AlanTanim? sayisi = t.ListeAlanlari.Select(la => t.Alanlar[la]).FirstOrDefault(a => a.Tip == "para" && !Cevir.NullVeyaBos(d.Kayit[a.Anahtar]));
+        AlanTanim? paraAlani = t.ListeAlanlari.Select(la => t.Alanlar[la]).FirstOrDefault(a => a.Tip == "para" && !Cevir.NullVeyaBos(d.Kayit[a.Anahtar]));
         // This is the first money field, in list-field order, that has a value. If none has one,
         // no big number is shown. A negative amount is drawn in "kirmizi".
-        if (sayisi is not null)
+        if (paraAlani is not null)
         {
-            decimal para = Cevir.Ondalik(d.Kayit[sayisi.Anahtar]);
-            BuyukDeger(Alan.Goster(sayisi, para, _app, d.Kayit), para < 0 ? "kirmizi" : "ana", sayisi.Etiket);
+            decimal para = Cevir.Ondalik(d.Kayit[paraAlani.Anahtar]);
+            BuyukDeger(Alan.Goster(paraAlani, para, _app, d.Kayit), para < 0 ? "kirmizi" : "ana", paraAlani.Etiket);
         }
 
         // Olağan eylemler: Düzenle, belge basımı ve özel işlemler.
