@@ -122,7 +122,7 @@ public sealed class KayitDetayPaneli : DetayPaneli
         }
 
         // Belge basımı: "Yazdır" menüsü.
-        List<(string Dosya, string Etiket)> belgeler = BelgeServisi.Secenekler(_app, v, d.Kayit);
+        List<(string Anahtar, string Etiket)> belgeler = BelgeServisi.Secenekler(_app, v, d.Kayit);
         // The print button appears only when at least one document option exists for this record.
         if (belgeler.Count > 0)
         {
@@ -310,19 +310,19 @@ public sealed class KayitDetayPaneli : DetayPaneli
     }
 
     /// <summary>"Yazdır" düğmesi: her belge için PDF açan bir menü, ayrıca yazıcıya gönderme alt menüsü.</summary>
-    private Button YazdirDugmesi(string v, long id, List<(string Dosya, string Etiket)> belgeler)
+    private Button YazdirDugmesi(string v, long id, List<(string Anahtar, string Etiket)> belgeler)
     {
         Button d = Ui.Buton("Yazdır", "ikincil", "yazdir", null);
         // The menu is attached to the button but opened from Click, so a left click shows it below
         // the button.
         var menu = new ContextMenu { Placement = PlacementMode.Bottom, PlacementTarget = d };
 
-        foreach ((string dosya, string etiket) in belgeler)
+        foreach ((string anahtar, string etiket) in belgeler)
         {
             var oge = new MenuItem { Header = etiket + " (PDF)" };
-            SimgeEki.SetAd(oge, dosya == null ? "belge" : "pdf");
+            SimgeEki.SetAd(oge, anahtar == null ? "belge" : "pdf");
             // Each menu item captures its own document key for its click handler.
-            string? belge = dosya;
+            string? belge = anahtar;
             oge.Click += (_, _) => Gezgin.Yazdir(v, id, belge);
             menu.Items.Add(oge);
         }
@@ -330,10 +330,10 @@ public sealed class KayitDetayPaneli : DetayPaneli
         menu.Items.Add(new Separator());
         var yazici = new MenuItem { Header = "Yazıcıya gönder" };
         SimgeEki.SetAd(yazici, "yazdir");
-        foreach ((string dosya, string etiket) in belgeler)
+        foreach ((string anahtar, string etiket) in belgeler)
         {
             var oge = new MenuItem { Header = etiket };
-            string? belge = dosya;
+            string? belge = anahtar;
             oge.Click += (_, _) => Gezgin.YaziciyaGonder(v, id, belge);
             yazici.Items.Add(oge);
         }
