@@ -500,7 +500,7 @@ public sealed class KayitDetayPaneli : DetayPaneli
             return Ui.Rozet(g, ton);
         }
 
-        return g.Length > 0 ? g : (object?)null;
+        return g.Length > 0 ? g : null;
     }
 
     private UIElement NotlarBolumu(string v, long id, List<Kayit> notlar)
