@@ -23,7 +23,7 @@ namespace ALMERO.Arayuz;
 public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHedefi
 {
     private readonly Uygulama _app;
-    private readonly SayfaTanim _s;
+    private readonly SayfaTanim _tanim;
     private readonly SayfaBaglami _baglam;
     private readonly ContentControl _govde = new() { Focusable = false };
     private readonly StackPanel _aksiyonlar = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
@@ -36,9 +36,9 @@ public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHed
         _app = app;
         if (!app.Tanim.Sayfalar.TryGetValue(sayfa, out var s))
             throw new Hata("Sayfa bulunamadı: " + sayfa);
-        _s = s;
-        _baslik = _s.Baslik;
-        _altBaslik = _s.Aciklama.Length > 0 ? _s.Aciklama : null;
+        _tanim = s;
+        _baslik = _tanim.Baslik;
+        _altBaslik = _tanim.Aciklama.Length > 0 ? _tanim.Aciklama : null;
         _baglam = new SayfaBaglami(parametreler)
         {
             YenileIslemi = Ciz,
@@ -58,7 +58,7 @@ public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHed
     }
 
     /// <summary>Sayfanın tanımı.</summary>
-    public SayfaTanim Tanim => _s;
+    public SayfaTanim Tanim => _tanim;
 
     /// <summary>Kabuğun bu sayfaya verdiği çalışma bağı.</summary>
     public SayfaBaglami Baglam => _baglam;
@@ -93,11 +93,11 @@ public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHed
         object? sonuc;
         UIElement icerik; bool kaydirsin;
         try {
-            var yazici = _app.Davranis.SayfaFn(_s.Anahtar)
-                ?? throw new Hata("Taşınmamış fonksiyon: sayfalar." + _s.Anahtar);
+            var yazici = _app.Davranis.SayfaFn(_tanim.Anahtar)
+                ?? throw new Hata("Taşınmamış fonksiyon: sayfalar." + _tanim.Anahtar);
             // The role check runs after the function lookup, so a page with no function reports
             // that before it reports a missing role.
-            if (!_app.Kimlik.RolIzinli(_s.Roller)) throw new Hata("Bu sayfaya erişim yetkiniz yok. Yöneticinizle görüşün.");
+            if (!_app.Kimlik.RolIzinli(_tanim.Roller)) throw new Hata("Bu sayfaya erişim yetkiniz yok. Yöneticinizle görüşün.");
             sonuc = yazici(_app, _baglam);
         } catch (Hata h) {
             sonuc = Ui.Kart(Ui.Uyari(h.Message, "uyari"), null);
@@ -105,7 +105,7 @@ public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHed
             // Only unexpected exceptions are kept in SonHata and logged; a Hata is treated as a
             // message for the user and leaves SonHata null.
             SonHata = x;
-            _app.GunlukYaz("Sayfa çizilemedi (" + _s.Anahtar + "): " + x);
+            _app.GunlukYaz("Sayfa çizilemedi (" + _tanim.Anahtar + "): " + x);
             sonuc = Ui.Kart(Ui.Dikey(10,
                 Ui.Uyari("Sayfa hazırlanırken bir hata oluştu: " + x.Message, "hata"),
                 Ui.Ipucu("Ayrıntılar günlük dosyasına yazıldı.")), null);
@@ -113,7 +113,7 @@ public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHed
         _aksiyonlar.Children.Clear();
         // Title, subtitle and scrolling are reset on every draw so that values from an earlier
         // SayfaIcerigi do not carry over when the page later returns something else.
-        kaydirsin = true; _baslik = _s.Baslik; _altBaslik = _s.Aciklama.Length > 0 ? _s.Aciklama : null;
+        kaydirsin = true; _baslik = _tanim.Baslik; _altBaslik = _tanim.Aciklama.Length > 0 ? _tanim.Aciklama : null;
         if (sonuc is SayfaIcerigi si) {
             icerik = si.Icerik;
             kaydirsin = si.Kaydir;
@@ -124,7 +124,7 @@ public sealed class OzelSayfaGorunumu : UserControl, IYenilenebilir, IGezinmeHed
             foreach (var a in si.Aksiyonlar) { if (a is FrameworkElement fc) fc.Margin = new Thickness(8, 0, 0, 0); _aksiyonlar.Children.Add(a); }
         } else icerik = sonuc switch {
             UIElement u => u,
-            null => Ui.Kart(Ui.Bos("Bu sayfada gösterilecek bilgi yok.", _s.Ikon)),
+            null => Ui.Kart(Ui.Bos("Bu sayfada gösterilecek bilgi yok.", _tanim.Ikon)),
             _ => Ui.Kart(Ui.Yazi(Cevir.Metin(sonuc), false, 13, false, wrap: true)),
         };
         Icerik = icerik;
