@@ -75,18 +75,18 @@ public static class Bicim
     /// </summary>
     public static string Goreli(DateTime an, DateTime? simdi = null)
     {
-        var simdi0 = simdi ?? DateTime.Now;
-        var fark = simdi0 - an;
+        var suan = simdi ?? DateTime.Now;
+        var fark = suan - an;
         // A one-minute window in both directions, so slightly future times also count as "az
         // önce".
         if (fark.TotalMinutes < 1 && fark.TotalMinutes > -1) return "az önce";
         if (fark.TotalMinutes > 0 && fark.TotalMinutes < 60) return $"{(int)fark.TotalMinutes} dk önce";
-        if (an.Date == simdi0.Date) return $"bugün {an:HH:mm}";
-        if (an.Date == simdi0.Date.AddDays(-1)) return $"dün {an:HH:mm}";
-        if (an.Date == simdi0.Date.AddDays(1)) return $"yarın {an:HH:mm}";
+        if (an.Date == suan.Date) return $"bugün {an:HH:mm}";
+        if (an.Date == suan.Date.AddDays(-1)) return $"dün {an:HH:mm}";
+        if (an.Date == suan.Date.AddDays(1)) return $"yarın {an:HH:mm}";
         // Reached only for dates at least two days back; the count is of calendar days, as for
         // "dün".
-        if (fark.TotalDays > 0 && fark.TotalDays < 7) return $"{(simdi0.Date - an.Date).Days} gün önce";
+        if (fark.TotalDays > 0 && fark.TotalDays < 7) return $"{(suan.Date - an.Date).Days} gün önce";
         return an.ToString("dd.MM.yyyy", Kultur);
     }
 
