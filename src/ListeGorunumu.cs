@@ -386,13 +386,13 @@ public sealed partial class ListeGorunumu : UserControl, IYenilenebilir, IAramaH
         if (secenekler.Count == 0) { Ileti.Bilgi("Bu kayıt için yazdırılabilecek belge yok."); return; }
         if (secenekler.Count == 1) { Gezgin.Yazdir(_t.Anahtar, s.Id, secenekler[0].Anahtar); return; }
         var menu = new ContextMenu { PlacementTarget = _yazdirDugmesi, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        foreach ((string busama, string etiket) in secenekler)
+        foreach ((string belgeAnahtari, string etiket) in secenekler)
         {
             var oge = new MenuItem { Header = etiket + " (PDF)" };
-            SimgeEki.SetAd(oge, busama == null ? "belge" : "pdf");
+            SimgeEki.SetAd(oge, belgeAnahtari == null ? "belge" : "pdf");
             // Locals are copied so each menu item's handler keeps its own document key and record
             // id.
-            string? bs = busama; long kid = s.Id;
+            string? bs = belgeAnahtari; long kid = s.Id;
             oge.Click += (_, _) => Gezgin.Yazdir(_t.Anahtar, kid, bs);
             menu.Items.Add(oge);
         }
