@@ -403,10 +403,10 @@ public sealed partial class ListeGorunumu : UserControl, IYenilenebilir, IAramaH
     {
         const string Filtre = "Excel dosyası|*.xlsx";
         var ad = Tr.KisaAdYap(_t.Baslik, "-");
-        const string Ayrac2 = "-";
+        const string Ayrac = "-";
         // The suggested file name is the title slug plus today's date, e.g.
         // "Faturalar-2024-05-01.xlsx" style.
-        string? yol = Ileti.DosyaKaydet(Filtre, ad + Ayrac2 + DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".xlsx");
+        string? yol = Ileti.DosyaKaydet(Filtre, ad + Ayrac + DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".xlsx");
         if (yol == null) return;
         try
         {
