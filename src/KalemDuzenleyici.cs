@@ -28,7 +28,7 @@ public sealed class KalemDuzenleyici : Border
 
     private readonly Uygulama _app;
     private readonly KalemTanim _tanim;
-    private readonly VarlikTanim _ct;
+    private readonly VarlikTanim _kalemVarligi;
     private readonly List<AlanTanim> _sutunlar;
     /// <summary>
     /// Set while code writes into cells, so the cell change events raised by those writes do not
@@ -48,7 +48,7 @@ public sealed class KalemDuzenleyici : Border
     {
         _app = app;
         _tanim = tanim;
-        _ct = app.Varlik(tanim.Varlik);
+        _kalemVarligi = app.Varlik(tanim.Varlik);
         _sutunlar = sutunlar.ToList();
 
         SetResourceReference(BorderBrushProperty, "LineBrush");
@@ -306,7 +306,7 @@ public sealed class KalemDuzenleyici : Border
                 var satir = SatirKaydi(s);
                 // A failing formula calculation is ignored, so the row keeps the values it had and
                 // is still processed.
-                try { _app.Motor.FormulHesapla(_ct, satir); } catch { }
+                try { _app.Motor.FormulHesapla(_kalemVarligi, satir); } catch { }
                 foreach (var (anahtar, h) in s.Hucreler)
                     if (!string.IsNullOrEmpty(h.Alan.Formul))
                         h.Yaz(satir[anahtar]);
@@ -343,7 +343,7 @@ public sealed class KalemDuzenleyici : Border
             var satir = new Kayit { ["id"] = s.Id };
             foreach (var (anahtar, h) in s.Hucreler)
                 if (h.Alan.FormdaDuzenlenir)
-                    satir[anahtar] = h.KayitDegeri(_ct.Anahtar);
+                    satir[anahtar] = h.KayitDegeri(_kalemVarligi.Anahtar);
             // Unlike Hesapla, empty rows are kept here; each row carries its id, null for new
             // rows.
             sonuc.Add(satir);
