@@ -227,7 +227,7 @@ public static class Sutun
         kok.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         // Background, dot and text colours each come from the same colour value with a different
         // Tur ("Zemin", null, "Metin"). All three follow one palette family.
-        kok.SetBinding(Border.BackgroundProperty, MtBagla(renk, "Zemin"));
+        kok.SetBinding(Border.BackgroundProperty, RenkBagla(renk, "Zemin"));
         // When the label is empty the whole capsule is hidden. The label's own converter runs
         // before the visibility test, so the test sees the final label text.
         kok.SetBinding(UIElement.VisibilityProperty, new Binding
@@ -243,12 +243,12 @@ public static class Sutun
         nokta.SetValue(FrameworkElement.HeightProperty, 6.0);
         nokta.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
         nokta.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        nokta.SetBinding(System.Windows.Shapes.Shape.FillProperty, MtBagla(renk, null));
+        nokta.SetBinding(System.Windows.Shapes.Shape.FillProperty, RenkBagla(renk, null));
         var etiket = new FrameworkElementFactory(typeof(TextBlock));
         etiket.SetValue(TextBlock.FontSizeProperty, 11.5);
         etiket.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
         etiket.SetBinding(TextBlock.TextProperty, metin);
-        etiket.SetBinding(TextBlock.ForegroundProperty, MtBagla(renk, "Metin"));
+        etiket.SetBinding(TextBlock.ForegroundProperty, RenkBagla(renk, "Metin"));
         satir.AppendChild(nokta);
         satir.AppendChild(etiket);
         kok.AppendChild(satir);
@@ -337,7 +337,7 @@ public static class Sutun
     /// Kaynak bağlamanın yolundan bir renk bağlaması üretir; kaynağın dönüştürücüsü varsa
     /// <see cref="AdliRenkDonusturucu"/> ile zincirlenir.
     /// </summary>
-    internal static Binding MtBagla(Binding kaynak, string tur) =>
+    internal static Binding RenkBagla(Binding kaynak, string tur) =>
         new() { Path = kaynak.Path, Converter = kaynak.Converter != null ? new ZincirDonusturucu(kaynak.Converter, new AdliRenkDonusturucu { Tur = tur }) : new AdliRenkDonusturucu { Tur = tur }, Mode = BindingMode.OneWay };
 }
 
