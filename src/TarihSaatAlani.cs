@@ -22,10 +22,10 @@ public class TarihSaatAlani : GirdiAlani
         {
             // Only when the helper parses the text is the error swallowed; otherwise the picker's
             // own validation handling stays in effect.
-            var turlu = Ayristir.Tarih(e.Text);
-            if (turlu == null) return;
+            var tarih = Ayristir.Tarih(e.Text);
+            if (tarih == null) return;
             // Only the date part is kept here; the time box is left untouched.
-            Secici.SelectedDate = turlu.Value.Date;
+            Secici.SelectedDate = tarih.Value.Date;
             e.ThrowException = false;
         };
         YerTutucu.SetMetin(_saat, "SS:DD");
