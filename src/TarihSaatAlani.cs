@@ -153,8 +153,8 @@ public class CokluSecimAlani : GirdiAlani
             // and "c"; values with no matching option are ignored and every other box is cleared.
             var secilen = value == null
                 ? new HashSet<string>()
-                : value is IEnumerable<string> geleler
-                    ? new HashSet<string>(geleler)
+                : value is IEnumerable<string> gelenler
+                    ? new HashSet<string>(gelenler)
                     : new HashSet<string>(Cevir.Metin(value).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             // Each box raises its own change notification while being set, so one assignment can
             // report several changes.
