@@ -35,8 +35,8 @@ public class TarihSaatAlani : GirdiAlani
         {
             // Text that fails to parse is left as typed so the user can correct it; parsed input
             // is rewritten, which raises TextChanged and a second change notification.
-            if (Ayristir.Saat(_saat.Text) is { } toplam)
-                _saat.Text = toplam.ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture);
+            if (Ayristir.Saat(_saat.Text) is { } saat)
+                _saat.Text = saat.ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture);
         };
         var kutu = new Grid
         {
@@ -93,8 +93,8 @@ public class SaatAlani : GirdiAlani
         Kutu.TextChanged += delegate { DegistiBildir(); };
         Kutu.LostKeyboardFocus += delegate
         {
-            if (Ayristir.Saat(Kutu.Text) is { } toplam)
-                Kutu.Text = toplam.ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture);
+            if (Ayristir.Saat(Kutu.Text) is { } saat)
+                Kutu.Text = saat.ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture);
         };
         GirdiAyarla(Kutu);
     }
@@ -105,8 +105,8 @@ public class SaatAlani : GirdiAlani
         // callers may receive a string that is not in "hh:mm" form.
         get => string.IsNullOrWhiteSpace(Kutu.Text)
             ? null
-            : Ayristir.Saat(Kutu.Text) is { } toplam
-                ? toplam.ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture)
+            : Ayristir.Saat(Kutu.Text) is { } saat
+                ? saat.ToString(@"hh\:mm", System.Globalization.CultureInfo.InvariantCulture)
                 : Kutu.Text.Trim();
         // Incoming text is cut to five characters to fit the box's MaxLength, so "09:15:30"
         // becomes "09:15".
