@@ -141,10 +141,10 @@ public abstract class GirdiAlani : StackPanel
         _etiket.Inlines.Add(new Run(_etiketMetni));
         if (_zorunlu)
         {
-            var isik = new Run(" *") { FontWeight = FontWeights.Bold };
+            var yildiz = new Run(" *") { FontWeight = FontWeights.Bold };
             // A resource reference keeps the star following theme changes of DangerBrush.
-            isik.SetResourceReference(TextElement.ForegroundProperty, "DangerBrush");
-            _etiket.Inlines.Add(isik);
+            yildiz.SetResourceReference(TextElement.ForegroundProperty, "DangerBrush");
+            _etiket.Inlines.Add(yildiz);
         }
         _etiket.Visibility = Visibility.Visible;
     }
