@@ -213,8 +213,7 @@ public static class AlanGirdisi
 
             case "dosya":
             case "resim":
-                var dosya = new DosyaAlani(a.Tip == "resim") { Uzantilar = a.Tip == "resim" ? null : Uygulama.AlanUzantilari(a) };
-                kontrol = dosya;
+                kontrol = new DosyaAlani(a.Tip == "resim") { Uzantilar = a.Tip == "resim" ? null : Uygulama.AlanUzantilari(a) };
                 break;
 
             case "renk":

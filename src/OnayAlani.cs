@@ -12,8 +12,7 @@ public class OnayAlani : GirdiAlani
     {
         // An empty or null text is passed through unchanged instead of being wrapped, so the box
         // shows no label block.
-        var onay = new CheckBox { Content = string.IsNullOrEmpty(metin) ? metin : new TextBlock { Text = metin, TextWrapping = TextWrapping.Wrap }, Margin = new Thickness(0, 2, 0, 2) };
-        Kutu = onay;
+        Kutu = new CheckBox { Content = string.IsNullOrEmpty(metin) ? metin : new TextBlock { Text = metin, TextWrapping = TextWrapping.Wrap }, Margin = new Thickness(0, 2, 0, 2) };
         if (anahtar) Kutu.SetResourceReference(FrameworkElement.StyleProperty, "Anahtar");
         Kutu.Checked += (_, _) => DegistiBildir();
         Kutu.Unchecked += (_, _) => DegistiBildir();

@@ -167,7 +167,7 @@ public static class Sutun
     /// </summary>
     public static DataGridTextColumn Tarih(string baslik, string yol, bool saatli = false, string genislik = "110")
     {
-        var sutun = new DataGridTextColumn
+        return new DataGridTextColumn
         {
             Header = baslik,
             Binding = new Binding(yol) { Converter = saatli ? (IValueConverter)new TarihSaatDonusturucu() : new TarihDonusturucu(), Mode = BindingMode.OneWay },
@@ -176,7 +176,6 @@ public static class Sutun
             ElementStyle = MetinStili(false, false, false),
             SortMemberPath = yol
         };
-        return sutun;
     }
 
     /// <summary>Evet/hayır — bool değeri "Evet"/"Hayır" metnine çevirir.</summary>
