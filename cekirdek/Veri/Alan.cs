@@ -58,9 +58,8 @@ public static class Alan
             case "para":
             case "ondalik":
             case "yuzde":
-                var m = metin is null ? Cevir.OndalikVeyaNull(deger)
+                return metin is null ? Cevir.OndalikVeyaNull(deger)
                     : Cevir.OndalikVeyaNull(metin.Replace("₺", "").Replace("%", "").Replace(a.Simge ?? "₺", "").Trim());
-                return m;
             case "tarih": return Cevir.Tarih(deger)?.Date;
             case "tarihsaat": return Cevir.Tarih(deger);
             case "saat":

@@ -121,7 +121,7 @@ public sealed partial class Motor
         if (!yaz) return 0;
 
         var kullanici = _app.Kimlik.Kullanici?.Id;
-        long kid = _app.Db.Islem((b, tr) =>
+        return _app.Db.Islem((b, tr) =>
         {
             var simdi = Db.Simdi();
             foreach (var a in t.Alanlar.Values)
@@ -174,7 +174,6 @@ public sealed partial class Motor
                 yeni ? _app.GorunumAdi(v, kayit) : DegisiklikOzeti(t, eski!, kayit, ct, eskiSatirlar, satirlar));
             return kid;
         });
-        return kid;
     }
 
     /// <summary>Sistem sütunlarının adları.</summary>
