@@ -75,7 +75,7 @@ public sealed partial class Motor
             Tanim = kt,
             Sutunlar = sutunlar,
             Kayitlar = kayitlar,
-            Satirlar = kayitlar.Select(r => (IReadOnlyList<string?>)sutunlar.Select(a => (string?)HucreMetni(a, r)).ToList()).ToList(),
+            Satirlar = kayitlar.Select(r => (IReadOnlyList<string?>)sutunlar.Select(a => HucreMetni(a, r)).ToList()).ToList(),
             ToplamSatiri = sutunlar.Any(Toplanir)
                 ? sutunlar.Select(a => Toplanir(a) ? Alan.Goster(a, TipeGoreYuvarla(a, kayitlar.Sum(r => Cevir.Ondalik(r[a.Anahtar]))), _app, k) : null).ToList()
                 : null,

@@ -105,7 +105,7 @@ public sealed class Pano(Uygulama app)
         List<Kayit> kayitlar;
         using (var b = app.AramaBaglantisi())
             kayitlar = Db.Satirlar(b, null, $"SELECT * FROM {Db.QAd(t.Anahtar)}{s.Where} ORDER BY {sira} LIMIT {limit}", s.Parametreler.ToArray());
-        kart.Basliklar = [.. sutunlar.Select(a => (string?)a.Etiket)];
+        kart.Basliklar = [.. sutunlar.Select(a => a.Etiket)];
         kart.Satirlar = [.. kayitlar.Select(k =>
         {
             var hucreler = sutunlar.Select(a => app.Motor.HucreMetni(a, k)).ToList();
