@@ -10,7 +10,7 @@ public sealed partial class Motor
     /// denetiminden (sağlama, e-posta…); değer yine de çevrilmiş metindir.</summary>
     private (object? Deger, string? Hata, bool Desen) Donustur(AlanTanim a, object? ham)
     {
-        if (ham is string s0) ham = s0.Trim();
+        if (ham is string s) ham = s.Trim();
         if (a.Tip == "coklusecim" && ham is IEnumerable liste and not string)
             ham = string.Join(",", liste.Cast<object?>().Select(Cevir.Metin).Where(x => x.Length > 0));
         if (BosDeger(ham)) return (a.Tip == "evethayir" ? false : null, null, false);
