@@ -110,7 +110,7 @@ public static class OrnekDavranis
             }), u.Fiyat)).ToList();
 
             // Follow-up dates: overdue, today, this week, this month and later, then none.
-            int?[] takip = [-6, -1, 0, 0, 2, 5, 12, 24, 45, 120];
+            int[] takip = [-6, -1, 0, 0, 2, 5, 12, 24, 45, 120];
             var musteriler = new List<long>();
             for (var i = 0; i < 60; i++)
             {
@@ -133,7 +133,7 @@ public static class OrnekDavranis
                     ["ortalama_km"] = Math.Round((decimal)r.NextDouble() * 30 + 5, 1), ["kayit_tarihi"] = kayit,
                     ["son_gorusme"] = bugun.AddDays(-r.Next(0, 60)).AddHours(9 + r.Next(0, 8)).AddMinutes(r.Next(0, 4) * 15),
                     ["uygun_saat"] = $"{10 + i % 7:00}:00",
-                    ["takip_tarihi"] = i < takip.Length ? bugun.AddDays(takip[i]!.Value) : null,
+                    ["takip_tarihi"] = i < takip.Length ? bugun.AddDays(takip[i]) : null,
                     ["ebulten"] = i % 3 != 0, ["ilgi"] = (i % 4) switch { 0 => "bakim", 1 => "bakim,lastik", 2 => "kaporta", _ => "ekspertiz,bakim" },
                     ["temsilci"] = i % 2 == 0 ? kullanici : usta ?? kullanici,
                     ["referans"] = i > 5 && i % 6 == 0 ? musteriler[i / 6] : null,
