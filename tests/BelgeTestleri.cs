@@ -84,7 +84,7 @@ public sealed class BelgeTestleri : IDisposable
         var b = Yazici();
         Assert.Equal(504.58f, b.IcerikGenisligi, 2);
         b.Tablo(Enumerable.Range(1, 14).Select(i => "Sütun " + i).ToList(),
-            [Enumerable.Range(1, 14).Select(i => (string?)("değer" + i)).ToList()], null, null, Enumerable.Repeat(1f, 14).ToList(), null);
+            [Enumerable.Range(1, 14).Select(i => "değer" + i).ToList()], null, null, Enumerable.Repeat(1f, 14).ToList(), null);
         // What BelgeServisi.TablolariOnar does: read the blocks by reflection, clone the table record with
         // new widths, replace the slot, then turn the page.
         var bloklar = (System.Collections.IList)typeof(BelgeIcerigi).GetProperty("Bloklar",
