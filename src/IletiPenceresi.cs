@@ -97,14 +97,14 @@ public sealed class IletiPenceresi : AppPencere
         butonCubugu.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         butonCubugu.SetResourceReference(Border.BackgroundProperty, "CardAltBrush");
 
-        var koku = new DockPanel();
+        var kok = new DockPanel();
         // The button bar has to be added first with Dock.Bottom, so the last child, the content
         // grid, fills the remaining space.
         DockPanel.SetDock(butonCubugu, Dock.Bottom);
-        koku.Children.Add(butonCubugu);
-        koku.Children.Add(ust);
+        kok.Children.Add(butonCubugu);
+        kok.Children.Add(ust);
 
-        Content = koku;
+        Content = kok;
         // Focus goes to the confirm button on load, so Enter confirms immediately.
         Loaded += (_, _) => _tamam.Focus();
     }
