@@ -186,7 +186,7 @@ public class TanimTestleri
         var app = o.App;
         foreach (var v in app.Tanim.Varliklar.Keys)
             Assert.True(app.Db.DegerTam($"SELECT COUNT(*) FROM {Db.QAd(v)}") > 0, v);
-        Assert.True(app.Db.DegerTam("SELECT COUNT(*) FROM musteri") > 50);   // the list pages at 50
+        Assert.True(app.Db.DegerTam("SELECT COUNT(*) FROM musteri") > 50);   // the list runs to several pages
 
         // Reminders overdue, today, this week, this month and later.
         var gunler = app.Hatirlatmalar(365).Select(h => h.Gun).ToList();
