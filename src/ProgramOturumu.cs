@@ -33,7 +33,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
         Gezgin.Hedef = this;
         app.Bildirildi += BildirimGeldi;
         KayitIslemleri.Degisti += KayitDegisti;
-        Yedekleyici.DurumDegisti += (_, _) => Application.Current?.Dispatcher.BeginInvoke((Action)YedekGostergesiniYaz);
+        Yedekleyici.DurumDegisti += (_, _) => Application.Current?.Dispatcher.BeginInvoke(YedekGostergesiniYaz);
     }
 
     public static ProgramOturumu? Etkin { get; private set; }
@@ -262,7 +262,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
 
     // --- Rozetler, yedek göstergesi, bildirimler ---
 
-    private void RozetleriPlanla() => Application.Current?.Dispatcher.BeginInvoke((Action)RozetleriGuncelle, DispatcherPriority.Background);
+    private void RozetleriPlanla() => Application.Current?.Dispatcher.BeginInvoke(RozetleriGuncelle, DispatcherPriority.Background);
 
     public void RozetleriGuncelle()
     {
@@ -311,7 +311,7 @@ public sealed class ProgramOturumu : IGezginHedefi, IRaporGezginHedefi, IDisposa
         // runs.
         if (_bildirimBekliyor) { return; }
         _bildirimBekliyor = true;
-        Application.Current?.Dispatcher.BeginInvoke((Action)BildirimleriGoster, DispatcherPriority.Background);
+        Application.Current?.Dispatcher.BeginInvoke(BildirimleriGoster, DispatcherPriority.Background);
     }
 
     /// <summary>Kuyruktaki bildirimleri gösterir; aynı bildirim bir kez gösterilir.</summary>
