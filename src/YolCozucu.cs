@@ -33,7 +33,7 @@ internal sealed class YolCozucu
     {
         while (true)
         {
-            Boslugu();
+            BosluguAtla();
             if (_i >= _d.Length) break;
             char c = _d[_i];
             // Harf olmayan karakterler ve sayı üssü olarak kalan E/e komut sayılmaz, atlanır.
@@ -233,14 +233,14 @@ internal sealed class YolCozucu
         return goreli ? new Point(_simdiki.X + x, _simdiki.Y + y) : new Point(x, y);
     }
 
-    private void Boslugu()
+    private void BosluguAtla()
     {
         while (_i < _d.Length && (char.IsWhiteSpace(_d[_i]) || _d[_i] == ',')) _i++;
     }
 
     private bool SayiVar()
     {
-        Boslugu();
+        BosluguAtla();
         // A sign or a dot can also start a number, so "-1-2" and ".5.5" each read as two values.
         return _i < _d.Length && (char.IsDigit(_d[_i]) || _d[_i] == '+' || _d[_i] == '-' || _d[_i] == '.');
     }
@@ -248,7 +248,7 @@ internal sealed class YolCozucu
     // Yay bayrakları ayırıcısız tek hane olarak yazılabilir ("01"); bu durumda tek karakter okunur.
     private bool Bayrak()
     {
-        Boslugu();
+        BosluguAtla();
         // A lone 0 or 1 is consumed as one character, so "011" yields two flags and then the
         // number 1.
         if (_i < _d.Length && (_d[_i] == '0' || _d[_i] == '1')) return _d[_i++] == '1';
@@ -259,7 +259,7 @@ internal sealed class YolCozucu
     /// İkinci nokta yeni bir sayı başlatır (".5.5" iki sayıdır). Okunamazsa 0 döner.</summary>
     private double Sayi()
     {
-        Boslugu();
+        BosluguAtla();
         int bas = _i;
         if (_i < _d.Length && (_d[_i] == '+' || _d[_i] == '-')) _i++;
         bool noktavar = false;
